@@ -91,7 +91,7 @@ namespace Hermes.Forms
         /// </summary>
         public string OutlineIconKey
         {
-            get => GetValue<string>(OutlineIconKeyProperty);
+            get => this.GetValue<string>(OutlineIconKeyProperty);
             set => SetValue(OutlineIconKeyProperty, value);
         }
 
@@ -102,7 +102,7 @@ namespace Hermes.Forms
         /// </summary>
         public string FilledIconKey
         {
-            get => GetValue<string>(FilledIconKeyProperty);
+            get => this.GetValue<string>(FilledIconKeyProperty);
             set => SetValue(FilledIconKeyProperty, value);
         }
 
@@ -111,7 +111,7 @@ namespace Hermes.Forms
         /// </summary>
         public Color IconColor
         {
-            get => GetValue<Color>(IconColorProperty);
+            get => this.GetValue<Color>(IconColorProperty);
             set => SetValue(IconColorProperty, value);
         }
 
@@ -121,7 +121,7 @@ namespace Hermes.Forms
         public Thickness IconMargin
         {
             // Insets only the icon button, while the disc keeps the full cell.
-            get => GetValue<Thickness>(IconMarginProperty);
+            get => this.GetValue<Thickness>(IconMarginProperty);
             set => SetValue(IconMarginProperty, value);
         }
 
@@ -130,7 +130,7 @@ namespace Hermes.Forms
         /// </summary>
         public Color DiscFillColor
         {
-            get => GetValue<Color>(DiscFillColorProperty);
+            get => this.GetValue<Color>(DiscFillColorProperty);
             set => SetValue(DiscFillColorProperty, value);
         }
 
@@ -139,7 +139,7 @@ namespace Hermes.Forms
         /// </summary>
         public Color DiscStrokeColor
         {
-            get => GetValue<Color>(DiscStrokeColorProperty);
+            get => this.GetValue<Color>(DiscStrokeColorProperty);
             set => SetValue(DiscStrokeColorProperty, value);
         }
 
@@ -151,7 +151,7 @@ namespace Hermes.Forms
         {
             // When true, a trigger in the XAML swaps the icon to FilledIconKey. When false, the
             // button shows OutlineIconKey.
-            get => GetValue<bool>(IsToggledProperty);
+            get => this.GetValue<bool>(IsToggledProperty);
             set => SetValue(IsToggledProperty, value);
         }
 
@@ -162,7 +162,7 @@ namespace Hermes.Forms
         {
             // The XAML binds this to both the single row height and the single column width, so
             // the cell stays square and the circular disc fills it.
-            get => GetValue<GridLength>(SideLengthProperty);
+            get => this.GetValue<GridLength>(SideLengthProperty);
             set => SetValue(SideLengthProperty, value);
         }
 
@@ -171,7 +171,7 @@ namespace Hermes.Forms
         /// </summary>
         public double FontSize
         {
-            get => GetValue<double>(FontSizeProperty);
+            get => this.GetValue<double>(FontSizeProperty);
             set => SetValue(FontSizeProperty, value);
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using Hermes.Forms.Items;
 using System.Collections.Generic;
 using ValtaNor.Core;
 using ValtaNor.Xamarin.Forms;
@@ -177,6 +176,19 @@ namespace Hermes.Forms
             }
             return article;
         }
+        void OnBookmarkList(HermesArticle[] articles)
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                BookmarkedArticles.Clear();
+                foreach (var article in articles ?? new HermesArticle[0])
+                {
+                    BookmarkedArticles.Add(article);
+                }
+                UpdateVisibility();
+            });
+        }
+
         public void RegisterLoadedArticleItem(ArticleItem article)
         {
             LoadedArticleItems.Add(article);

@@ -1,7 +1,5 @@
 using System;
-using ValtaNor.Util;
 using ValtaNor.Xamarin.Forms;
-using Hermes.Lib;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -5,7 +5,6 @@ using FFImageLoading.Forms;
 
 namespace Hermes.Forms
 {
-	[XamlFilePath ("src/Widgets/ConnectedProfileView.xaml")]
 	public partial class ConnectedProfileView:StackLayout
 	{
 		public ConnectedProfileView ()

@@ -59,6 +59,12 @@ namespace Hermes.Forms {
             }
         }
 
+        public static readonly BindableProperty OrientationProperty = BindableProperty.Create(nameof(Orientation), typeof(StackOrientation), typeof(Frame), StackOrientation.Vertical);
+        public StackOrientation Orientation {
+            get => (StackOrientation) GetValue(OrientationProperty);
+            set => SetValue(OrientationProperty, value);
+        }
+
         public Frame() {
             InitializeComponent();
         }

@@ -24,7 +24,7 @@ namespace Hermes.Forms
 
         public bool IsAuthenticated
         {
-            get => GetValue<bool>(IsAuthenticatedProperty);
+            get => this.GetValue<bool>(IsAuthenticatedProperty);
             set => SetValue(IsAuthenticatedProperty, value);
         }
 

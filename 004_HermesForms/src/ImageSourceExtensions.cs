@@ -14,12 +14,12 @@ namespace Hermes.Forms
              typeof(ImageSource),
              null);
 
-        public static EventHandler<bool> GetStatusChangedHandler(BindableObject bo)
+        public static EventHandler<bool> GetStatusChangedHandler(this BindableObject bo)
         {
             return (EventHandler<bool>)bo.GetValue(StatusChangedHandlerProperty);
         }
 
-        public static void SetStatusChangedHandler(BindableObject bo, EventHandler<bool> value)
+        public static void SetStatusChangedHandler(this BindableObject bo, EventHandler<bool> value)
         {
             bo.SetValue(StatusChangedHandlerProperty, value);
         }

@@ -262,8 +262,8 @@ namespace Hermes.Forms
             FeedbackPanel.IsVisible = true;
             Feedback.Text = AppResources.TopicImportStepLinkSearch;
 
-            // Up to 100 tweets from the last 7 days, keeping only links that pass IsValidLink.
-            TwitterClient.GetUserTimelineLinks(maxTweetCount: 100, daysCount: 7, linkFilter: IsValidLink).Forget();
+            // Up to 100 links over at most 7 timeline calls, keeping only links that pass IsValidLink.
+            TwitterClient.GetUserTimelineLinks(collectMax: 100, callMax: 7, IsValidLink: IsValidLink).Forget();
         }
 
         private void OnTwitterUserTimelineLinks(string[] links)
@@ -349,9 +349,9 @@ namespace Hermes.Forms
                     Feedback.Text = AppResources.TopicImportStepLinkSearch;
 
                     FacebookClient.GetPostedLinks(
-                        maxPostCount: 100,
-                        daysCount: 100,
-                        linkFilter: IsValidLink).Forget();
+                        collectMax: 100,
+                        callMax: 100,
+                        IsValidLink: IsValidLink).Forget();
                 }
                 else
                 {

@@ -11,7 +11,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Hermes.Forms
 {
-    [XamlFilePath( "src/Views/NewsfeedArticleView.xaml" )]
     public partial class NewsfeedArticleView : RoundedContentView
     {
         private static readonly string Tag = Log.CreateLogTag( typeof( NewsfeedArticleView ) );

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Hermes.Forms
 {
-    [XamlFilePath("src/Views/Settings/ReaderMode/ReaderModeSettingsPage.xaml")]
     public sealed partial class ReaderModeSettingsPage : HermesPage
     {
         private static readonly string Tag = Log.CreateLogTag(typeof(ReaderModeSettingsPage));

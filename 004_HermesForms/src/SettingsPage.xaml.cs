@@ -11,7 +11,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Hermes.Forms
 {
-    [XamlFilePath("src/Views/Settings/SettingsPage.xaml")]
     public sealed partial class SettingsPage: HermesPage
     {
         HermesClient HermesClient;

@@ -1,0 +1,24 @@
+using System;
+
+namespace Hermes.Forms
+{
+    /// <summary>What a Google sign-in returns to GoogleLoginView.Completed.</summary>
+    public class GoogleLoginResult : EventArgs
+    {
+        public string IdToken { get; set; }
+        public string UserID { get; set; }
+        public string Name { get; set; }
+        public string ImageUrl { get; set; }
+
+        public override string ToString() => $"[GoogleLoginResult: UserID={UserID}, Name={Name}]";
+    }
+
+    /// <summary>The HTTP status codes that the Hermes server uses for account states.</summary>
+    public enum HermesStatusCodes
+    {
+        /// <summary>The token is no longer valid: sign in again.</summary>
+        Unauthorized = 401,
+        /// <summary>The account is unknown to the server.</summary>
+        PreconditionFailed = 412,
+    }
+}
