@@ -5,6 +5,7 @@ using Android.Webkit;
 using Android.Views;
 using Plugin.CurrentActivity;
 using Xamarin.Forms;
+using Hermes.Forms;
 using Xamarin.Forms.Platform.Android;
 
 namespace Hermes.Droid

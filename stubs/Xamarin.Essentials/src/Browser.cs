@@ -1,7 +1,7 @@
 // Stand-in for Xamarin.Essentials' Browser (the served package's netstandard build throws on every
-// platform call): the URI goes to the platform, as Android's build would.
-using System;
+// platform call): the URI goes to the Android stand-in as a view intent, as Android's build does.
 using System.Threading.Tasks;
+using Android.Content;
 
 namespace Xamarin.Essentials
 {
@@ -13,14 +13,13 @@ namespace Xamarin.Essentials
 
     public static class Browser
     {
-        /// <summary>Set by the platform: opens a URI in the phone's browser.</summary>
-        public static Action<string> Opener { get; set; }
-
         public static Task OpenAsync(string uri) => OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
 
         public static Task OpenAsync(string uri, BrowserLaunchMode launchMode)
         {
-            Opener?.Invoke(uri);
+            var intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(uri));
+            intent.AddFlags(ActivityFlags.NewTask);
+            Android.App.Application.Context.StartActivity(intent);
             return Task.CompletedTask;
         }
     }

@@ -1,0 +1,219 @@
+// Stand-in for Mono.Android's Android.App and Android.Content: the application and activity, intents,
+// broadcast receivers, notifications and alarms. What the app hands to the system (started activities,
+// opened URIs, notifications, alarms, broadcasts) is kept in AndroidSystem and logged.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.Content;
+using Android.OS;
+
+namespace Android.App
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ApplicationAttribute : Attribute
+    {
+        public bool Debuggable { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ActivityAttribute : Attribute
+    {
+        public string Label { get; set; }
+        public string Icon { get; set; }
+        public string Theme { get; set; }
+        public bool MainLauncher { get; set; }
+        public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
+        public Android.Content.PM.LaunchMode LaunchMode { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class IntentFilterAttribute : Attribute
+    {
+        public IntentFilterAttribute(string[] actions) => Actions = actions;
+        public string[] Actions { get; }
+        public string[] Categories { get; set; }
+    }
+
+    public class Application : ContextWrapper
+    {
+        /// <summary>The running application's context, set when the host creates it.</summary>
+        public static Context Context { get; private set; }
+
+        public Application(IntPtr handle, Runtime.JniHandleOwnership transfer)
+        {
+            Context = this;
+        }
+
+        public virtual void OnCreate() { }
+    }
+
+    public class Activity : ContextWrapper
+    {
+        public Window Window { get; } = new Window();
+        public Intent Intent { get; set; }
+        public bool IsFinishing { get; private set; }
+
+        protected virtual void OnCreate(Bundle savedInstanceState) { }
+        protected virtual void OnStart() { }
+        protected virtual void OnRestart() { }
+        protected virtual void OnResume() { }
+        protected virtual void OnPause() { }
+        protected virtual void OnStop() { }
+        protected virtual void OnDestroy() { }
+        protected virtual void OnNewIntent(Intent intent) { }
+        protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
+
+        public virtual void Finish() => IsFinishing = true;
+
+        /// <summary>What the OS calls, in the order of the activity lifecycle.</summary>
+        public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
+        public void PerformStart() => OnStart();
+        public void PerformRestart() => OnRestart();
+        public void PerformResume() => OnResume();
+        public void PerformPause() => OnPause();
+        public void PerformStop() => OnStop();
+        public void PerformDestroy() => OnDestroy();
+        public void PerformNewIntent(Intent intent) => OnNewIntent(intent);
+        public void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
+    }
+
+    public enum Result { Canceled = 0, Ok = -1 }
+
+    public class Window
+    {
+        public Views.View DecorView { get; } = new Views.View(null);
+        public Views.WindowManagerFlags Flags { get; private set; }
+        public void AddFlags(Views.WindowManagerFlags flags) => Flags |= flags;
+        public void ClearFlags(Views.WindowManagerFlags flags) => Flags &= ~flags;
+    }
+
+    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
+
+    public class NotificationChannel : Java.Lang.Object
+    {
+        public NotificationChannel(string id, string name, NotificationImportance importance)
+        {
+            Id = id;
+            Name = name;
+            Importance = importance;
+        }
+
+        public string Id { get; }
+        public string Name { get; }
+        public NotificationImportance Importance { get; }
+    }
+
+    public class NotificationManager : Java.Lang.Object
+    {
+        public void CreateNotificationChannel(NotificationChannel channel)
+        {
+            AndroidSystem.Channels[channel.Id] = channel;
+        }
+    }
+
+    public class Notification : Java.Lang.Object
+    {
+        public string ChannelId { get; set; }
+        public string Title { get; set; }
+        public string Text { get; set; }
+        public int SmallIcon { get; set; }
+        public bool AutoCancel { get; set; }
+        public PendingIntent ContentIntent { get; set; }
+
+        public override string ToString() => $"Notification[channel={ChannelId}, title={Title}, text={Text}]";
+    }
+
+    [Flags]
+    public enum PendingIntentFlags { UpdateCurrent = 134217728, CancelCurrent = 268435456, NoCreate = 536870912, Immutable = 67108864 }
+
+    /// <summary>An intent that the system sends later on the app's behalf.</summary>
+    public class PendingIntent : Java.Lang.Object
+    {
+        public Intent Intent { get; private set; }
+        public bool IsBroadcast { get; private set; }
+
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) =>
+            new PendingIntent { Intent = intent };
+
+        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) =>
+            new PendingIntent { Intent = intent, IsBroadcast = true };
+
+        /// <summary>Delivers the intent: a broadcast goes to its receiver, an activity is started.</summary>
+        public void Send()
+        {
+            if (IsBroadcast)
+                Application.Context.SendBroadcast(Intent);
+            else
+                Application.Context.StartActivity(Intent);
+        }
+
+        public override bool Equals(object obj) => obj is PendingIntent other && IsBroadcast == other.IsBroadcast && Intent.Filters(other.Intent);
+        public override int GetHashCode() => Intent.Action?.GetHashCode() ?? 0;
+        public override string ToString() => $"PendingIntent[{Intent}]";
+    }
+
+    public enum AlarmType { RtcWakeup = 0, Rtc = 1, ElapsedRealtimeWakeup = 2, ElapsedRealtime = 3 }
+
+    public class AlarmManager : Java.Lang.Object
+    {
+        public const long IntervalDay = 86400000;
+
+        public void SetInexactRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation)
+        {
+            Cancel(operation);
+            var alarm = new Alarm { TriggerAtMillis = triggerAtMillis, IntervalMillis = intervalMillis, Operation = operation };
+            lock (AndroidSystem.Alarms)
+                AndroidSystem.Alarms.Add(alarm);
+            Util.Log.Info("AlarmManager", $"set {alarm}");
+        }
+
+        public void Cancel(PendingIntent operation)
+        {
+            lock (AndroidSystem.Alarms)
+                AndroidSystem.Alarms.RemoveAll(a => a.Operation.Equals(operation));
+        }
+    }
+
+    public class Alarm
+    {
+        public long TriggerAtMillis { get; set; }
+        public long IntervalMillis { get; set; }
+        public PendingIntent Operation { get; set; }
+
+        public DateTime TriggerAt => DateTimeOffset.FromUnixTimeMilliseconds(TriggerAtMillis).LocalDateTime;
+
+        public override string ToString() => $"Alarm[at={TriggerAt:yyyy-MM-dd HH:mm}, every={IntervalMillis}ms, {Operation}]";
+    }
+
+    /// <summary>
+    /// The system's side of what the app asked for: kept here for whoever plays the OS (the host
+    /// or a test), and logged.
+    /// </summary>
+    public static class AndroidSystem
+    {
+        public static readonly Dictionary<string, NotificationChannel> Channels = new Dictionary<string, NotificationChannel>();
+        public static readonly Dictionary<string, Notification> Notifications = new Dictionary<string, Notification>();
+        public static readonly List<Alarm> Alarms = new List<Alarm>();
+        public static readonly List<Intent> StartedActivities = new List<Intent>();
+        public static readonly List<string> OpenedUris = new List<string>();
+        public static readonly List<Intent> Broadcasts = new List<Intent>();
+
+        /// <summary>The receivers that the manifest declares, by type.</summary>
+        public static readonly List<Type> Receivers = new List<Type>();
+
+        /// <summary>Delivers due alarms to their receivers and moves them to their next time.</summary>
+        public static int FireDueAlarms(DateTime now)
+        {
+            List<Alarm> due;
+            lock (Alarms)
+                due = Alarms.Where(a => a.TriggerAt <= now).ToList();
+            foreach (var alarm in due)
+            {
+                while (alarm.TriggerAt <= now)
+                    alarm.TriggerAtMillis += alarm.IntervalMillis;
+                alarm.Operation.Send();
+            }
+            return due.Count;
+        }
+    }
+}
