@@ -23,7 +23,7 @@ namespace ValtaNor.Core
 
         readonly HttpClient HttpClient;
 
-        const string GraphApi = "https://graph.facebook.com";
+        static readonly string GraphApi = Environment.GetEnvironmentVariable("HERMES_FACEBOOK_GRAPH_API") ?? "https://graph.facebook.com";
 
         public string AccessToken { get; set; }
 

@@ -45,7 +45,7 @@ namespace Hermes.Droid
             
             if (HermesClient == null)
             {
-                HermesClient = new HermesClient("https://app.example");
+                HermesClient = new HermesClient(HConstants.HermesServerAddress);
                 HermesClient.Authenticated += OnAuthenticated;
                 HermesClient.GetPendingQuerySuccess += (query) =>
                 {

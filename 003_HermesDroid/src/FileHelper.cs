@@ -11,7 +11,7 @@ namespace Hermes.Droid
     {
         public string GetLocalFilePath(string filename)
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), filename);
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create), filename);
         }
 
         public string GetBaseUrl()

@@ -98,7 +98,7 @@ namespace Hermes.Forms {
 			InitializeComponent();
 			ApplyLanguage(null, null);
 			Highlighter = new Highlighter(AbsoluteContainer);
-			HermesClient = new HermesClient("https://api.newsbot.example");
+			HermesClient = new HermesClient(HConstants.HermesServerAddress);
 			HermesClient.GetArticlesSuccess += delegate (HermesArticle[] articles) {
 				OnReadResult(articles).Forget();
 			};

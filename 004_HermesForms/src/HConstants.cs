@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 using ValtaNor.Core;
@@ -44,9 +45,9 @@ namespace Hermes.Forms
 
         public const int SignInRequestCode = 42;
 
-        public const string HermesServerAddress = "https://server.example";
+        public static readonly string HermesServerAddress = Environment.GetEnvironmentVariable("HERMES_SERVER_ADDRESS") ?? "https://server.example";
 
-        public const string HermesWSServerAddress = "wss://server.example:8084/ws";
+        public static readonly string HermesWSServerAddress = Environment.GetEnvironmentVariable("HERMES_WS_SERVER_ADDRESS") ?? "wss://server.example:8084/ws";
 
         /// <summary>
         /// Request timeout for the server client, in milliseconds.

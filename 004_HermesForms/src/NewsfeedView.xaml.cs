@@ -52,7 +52,7 @@ namespace Hermes.Forms
         {
             InitializeComponent();
 
-            HermesWSClient = new HermesWSClient("wss://news-service.example:8084/ws");
+            HermesWSClient = new HermesWSClient(HConstants.HermesWSServerAddress);
             HermesWSClient.GetArticlesSuccess += (HermesArticle[] articles) =>
             {
                 Device.BeginInvokeOnMainThread(() =>

@@ -36,7 +36,7 @@ namespace Hermes.Forms
 
 		const string OAuthHeader = "Authorization";
 
-		public const string ApiRoot = "https://api.twitter.com";
+		public static readonly string ApiRoot = Environment.GetEnvironmentVariable("HERMES_TWITTER_API_ROOT") ?? "https://api.twitter.com";
 		public const string OAuthCallback = "http://localhost/sign-in-with-twitter/";
 
 		public TwitterClient()
@@ -84,7 +84,7 @@ namespace Hermes.Forms
 		// https://dev.twitter.com/web/sign-in-with-twitter
 		public async Task RequestToken()
 		{
-			string uri = "https://api.twitter.com/oauth/request_token";
+			string uri = ApiRoot + "/oauth/request_token";
 			Log.Debug(Tag, "RequestToken uri=" + uri);
 
 			// Clears any earlier credentials so the request-token call is signed with an empty
@@ -140,7 +140,7 @@ namespace Hermes.Forms
 		// https://dev.twitter.com/web/sign-in-with-twitter
 		public async Task GetAccessToken(string oauthToken, string oauthVerifier)
 		{
-			string uri = "https://api.twitter.com/oauth/access_token";
+			string uri = ApiRoot + "/oauth/access_token";
 			Log.Debug(Tag, "GetAccessToken uri=" + uri);
 
 			var request = new HttpRequestMessage
@@ -188,7 +188,7 @@ namespace Hermes.Forms
 		// https://dev.twitter.com/rest/reference/get/account/verify_credentials
 		public async Task VerifyCredentials()
 		{
-			string uri = "https://api.twitter.com/1.1/account/verify_credentials.json";
+			string uri = ApiRoot + "/1.1/account/verify_credentials.json";
 			Log.Debug(Tag, "VerifyCredentials uri=" + uri);
 
 			var request = BuildAuthenticatedRequest(uri, HttpMethod.Get);
@@ -230,7 +230,7 @@ namespace Hermes.Forms
 			do
 			{
 				// NOTE: queries must be pre-sorted in the correct order (Twitter API limitation)
-				string uri = "https://api.twitter.com/1.1/statuses/user_timeline.json" +
+				string uri = ApiRoot + "/1.1/statuses/user_timeline.json" +
 					"?count=200" +
 					"&trim_user=true" +
 					"&include_rts=false" + // no retweets

@@ -22,7 +22,7 @@ namespace Plugin.Settings
     public static class CrossSettings
     {
         static readonly Lazy<ISettings> Settings = new Lazy<ISettings>(() => new FileSettings(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.Personal), "settings.txt")));
+            Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create), "settings.txt")));
 
         public static ISettings Current => Settings.Value;
     }

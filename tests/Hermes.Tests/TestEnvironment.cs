@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Android.Runtime;
+using Hermes.Droid;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Hermes.Tests
+{
+    /// <summary>
+    /// Before any test: a home folder of its own, the stand-in server on a free loopback port, the
+    /// settings that point the app at it, and the application created as Android would.
+    /// </summary>
+    static class TestEnvironment
+    {
+        public static int Port { get; private set; }
+        public static string ServerAddress => $"http://127.0.0.1:{Port}";
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "hermes-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            Environment.SetEnvironmentVariable("HOME", home);
+
+            Port = FreePort();
+            Environment.SetEnvironmentVariable("HERMES_SERVER_ADDRESS", ServerAddress);
+            Environment.SetEnvironmentVariable("HERMES_WS_SERVER_ADDRESS", $"ws://127.0.0.1:{Port}/ws");
+            Environment.SetEnvironmentVariable("HERMES_FACEBOOK_GRAPH_API", ServerAddress + "/graph");
+            Environment.SetEnvironmentVariable("HERMES_TWITTER_API_ROOT", ServerAddress + "/twitter");
+            Hermes.Server.HermesServer.Build(Port).StartAsync().GetAwaiter().GetResult();
+
+            var application = new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
+            application.OnCreate();
+            MainActivity.InitGlobals(application);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Runs the action and waits for the value that the subscribed event hands over.</summary>
+        public static async Task<T> Next<T>(Action<Action<T>> subscribe, Func<Task> act, int timeoutSeconds = 15)
+        {
+            var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            subscribe(value => result.TrySetResult(value));
+            var running = act();
+            return await result.Task.WaitAsync(TimeSpan.FromSeconds(timeoutSeconds));
+        }
+    }
+}
