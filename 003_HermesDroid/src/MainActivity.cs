@@ -49,6 +49,8 @@ namespace Hermes.Droid
             DependencyService.Register<IWebViewSupport, WebViewSupport>();
             DependencyService.Register<IFileHelper, FileHelper>();
             DependencyService.Register<INotificationsHelper, NotificationsHelper>();
+            DependencyService.Register<IAuthHelper, AuthHelper>();
+            DependencyService.Register<IOtherAppHelper, OtherAppHelper>();
         }
 
         protected override void OnCreate(Bundle savedInstanceState)

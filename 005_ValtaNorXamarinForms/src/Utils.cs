@@ -16,11 +16,22 @@ namespace ValtaNor.Xamarin.Forms
         public static readonly Easing CubicInOutOutIn = new Easing(t => t < 0.5 ? Easing.CubicInOut.Ease(t * 2) : Easing.CubicInOut.Ease((1 - t) * 2));
 
         /// <summary>
-        /// A resource of the application, merged dictionaries included; default(T) when absent.
+        /// A resource of the application, merged dictionaries included, with OnPlatform and OnIdiom
+        /// values resolved for this device; default(T) when absent.
         /// </summary>
         public static T GetResource<T>(string key)
         {
-            return Application.Current.Resources.TryGetValue(key, out var value) ? (T)value : default(T);
+            if (!Application.Current.Resources.TryGetValue(key, out var value))
+                return default(T);
+            switch (value)
+            {
+                case OnPlatform<T> onPlatform:
+                    return onPlatform;
+                case OnIdiom<T> onIdiom:
+                    return onIdiom;
+                default:
+                    return (T)value;
+            }
         }
 
         public static T FindParent<T>(Element element) where T : Element

@@ -33,11 +33,26 @@ namespace Hermes.Tests
             Environment.SetEnvironmentVariable("HERMES_WS_SERVER_ADDRESS", $"ws://127.0.0.1:{Port}/ws");
             Environment.SetEnvironmentVariable("HERMES_FACEBOOK_GRAPH_API", ServerAddress + "/graph");
             Environment.SetEnvironmentVariable("HERMES_TWITTER_API_ROOT", ServerAddress + "/twitter");
-            Hermes.Server.HermesServer.Build(Port).StartAsync().GetAwaiter().GetResult();
+            StartServer();
 
             var application = new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
             application.OnCreate();
             MainActivity.InitGlobals(application);
+        }
+
+        static Microsoft.AspNetCore.Builder.WebApplication server;
+
+        /// <summary>A new stand-in server on Port, with empty state.</summary>
+        public static void StartServer()
+        {
+            server = Hermes.Server.HermesServer.Build(Port);
+            server.StartAsync().GetAwaiter().GetResult();
+        }
+
+        public static void StopServer()
+        {
+            server.StopAsync().GetAwaiter().GetResult();
+            server.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }
 
         public static int FreePort()

@@ -65,6 +65,18 @@ namespace Android.App
 
         public virtual void Finish() => IsFinishing = true;
 
+        /// <summary>Google's sign-in screen answers at once, as the local test user who signs in; other activities are only started.</summary>
+        public void StartActivityForResult(Intent intent, int requestCode)
+        {
+            if (intent.Action == Android.Gms.Auth.Api.SignIn.GoogleSignInClient.SignInAction)
+            {
+                Util.Log.Info("ActivityManager", "START Google sign-in for result " + requestCode);
+                OS.Looper.MainLooper.Post(() => OnActivityResult(requestCode, Result.Ok, Android.Gms.Auth.Api.SignIn.GoogleSignIn.TestUserResult()));
+                return;
+            }
+            StartActivity(intent);
+        }
+
         /// <summary>What the OS calls, in the order of the activity lifecycle.</summary>
         public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
         public void PerformStart() => OnStart();
@@ -147,6 +159,8 @@ namespace Android.App
                 Application.Context.StartActivity(Intent);
         }
 
+        public IntentSender IntentSender => new IntentSender(this);
+
         public override bool Equals(object obj) => obj is PendingIntent other && IsBroadcast == other.IsBroadcast && Intent.Filters(other.Intent);
         public override int GetHashCode() => Intent.Action?.GetHashCode() ?? 0;
         public override string ToString() => $"PendingIntent[{Intent}]";
@@ -200,6 +214,17 @@ namespace Android.App
 
         /// <summary>The receivers that the manifest declares, by type.</summary>
         public static readonly List<Type> Receivers = new List<Type>();
+
+        /// <summary>The user picks an app in the last chooser that was shown; the app that asked learns the choice.</summary>
+        public static void ChooseInLastChooser(ComponentName app)
+        {
+            Intent chooser;
+            lock (StartedActivities)
+                chooser = StartedActivities.LastOrDefault(i => i.Action == Intent.ActionChooser) ?? throw new InvalidOperationException("no chooser was shown");
+            Util.Log.Info("ChooserActivity", $"chose {app.PackageName} for {chooser}");
+            if (chooser.Extras.Get(Intent.ExtraChosenComponentIntentSender) is IntentSender sender)
+                sender.SendIntent(new Intent().PutExtra(Intent.ExtraChosenComponent, app));
+        }
 
         /// <summary>Delivers due alarms to their receivers and moves them to their next time.</summary>
         public static int FireDueAlarms(DateTime now)

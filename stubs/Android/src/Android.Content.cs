@@ -73,6 +73,21 @@ namespace Android.Content
         public const string ActionBootCompleted = "android.intent.action.BOOT_COMPLETED";
         public const string ExtraChosenComponent = "android.intent.extra.CHOSEN_COMPONENT";
         public const string ExtraText = "android.intent.extra.TEXT";
+        public const string ExtraSubject = "android.intent.extra.SUBJECT";
+        public const string ActionChooser = "android.intent.action.CHOOSER";
+        public const string ExtraIntent = "android.intent.extra.INTENT";
+        public const string ExtraChosenComponentIntentSender = "android.intent.extra.CHOSEN_COMPONENT_INTENT_SENDER";
+
+        /// <summary>The system's app chooser for the target; the sender learns which app was chosen.</summary>
+        public static Intent CreateChooser(Intent target, string title, IntentSender sender)
+        {
+            var chooser = new Intent(ActionChooser).PutExtra(ExtraIntent, target).PutExtra(ExtraTitle, title);
+            if (sender != null)
+                chooser.PutExtra(ExtraChosenComponentIntentSender, sender);
+            return chooser;
+        }
+
+        public const string ExtraTitle = "android.intent.extra.TITLE";
 
         public Intent() { }
 
@@ -132,6 +147,21 @@ namespace Android.Content
         public bool Filters(Intent other) => Action == other.Action && Component == other.Component && Data?.ToString() == other.Data?.ToString();
 
         public override string ToString() => $"Intent {{ act={Action} dat={Data} cmp={Component?.Name} {Extras} }}";
+    }
+
+    /// <summary>Sends a pending intent with extras filled in by the system.</summary>
+    public class IntentSender : Java.Lang.Object
+    {
+        readonly PendingIntent pendingIntent;
+
+        public IntentSender(PendingIntent pendingIntent) => this.pendingIntent = pendingIntent;
+
+        public void SendIntent(Intent fillIn)
+        {
+            foreach (var key in fillIn.Extras.Keys)
+                pendingIntent.Intent.PutExtra(key, fillIn.Extras.Get(key));
+            pendingIntent.Send();
+        }
     }
 
     public class ActivityNotFoundException : Java.Lang.Exception

@@ -34,6 +34,7 @@ namespace Android.OS
         public void Put(string key, Java.Lang.Object value) => values[key] = value;
         public Java.Lang.Object Get(string key) => values.TryGetValue(key, out var v) ? v : null;
         public bool ContainsKey(string key) => values.ContainsKey(key);
+        public IEnumerable<string> Keys => values.Keys;
         public override string ToString() => "Bundle[" + string.Join(", ", values) + "]";
     }
 }
@@ -123,7 +124,17 @@ namespace Android.OS
         /// <summary>What would have crashed the app: kept, so that whoever watches can tell.</summary>
         public System.Collections.Generic.List<System.Exception> UncaughtExceptions { get; } = new System.Collections.Generic.List<System.Exception>();
 
-        public void Post(Action action) => queue.Add(action);
+        /// <summary>Queues the work; after Quit nothing more runs.</summary>
+        public void Post(Action action)
+        {
+            try
+            {
+                queue.Add(action);
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
 
         /// <summary>Runs posted work on the calling thread until Quit.</summary>
         public void Loop()

@@ -92,6 +92,70 @@ namespace Android.Gms.Common.Apis
     }
 }
 
+namespace Android.Gms.Auth.Api.SignIn
+{
+    public class GoogleSignInAccount : Java.Lang.Object
+    {
+        public string IdToken { get; set; }
+        public string Id { get; set; }
+        public string DisplayName { get; set; }
+        public Android.Net.Uri PhotoUrl { get; set; }
+    }
+
+    public class GoogleSignInOptions
+    {
+        public string[] Scopes { get; private set; } = new string[0];
+
+        public class Builder
+        {
+            readonly GoogleSignInOptions options = new GoogleSignInOptions();
+
+            public Builder RequestIdToken(string serverClientId) => this;
+
+            public Builder RequestScopes(params string[] scopes)
+            {
+                options.Scopes = scopes;
+                return this;
+            }
+
+            public GoogleSignInOptions Build() => options;
+        }
+    }
+
+    public class GoogleSignInClient
+    {
+        public const string SignInAction = "com.google.android.gms.auth.GOOGLE_SIGN_IN";
+
+        public Intent SignInIntent => new Intent(SignInAction);
+
+        /// <summary>The account signed in before, without asking the user; null when none is.</summary>
+        public GoogleSignInAccount SilentSignIn() => GoogleSignIn.LastSignedInAccount;
+
+        public void SignOut() => GoogleSignIn.LastSignedInAccount = null;
+    }
+
+    /// <summary>
+    /// Google sign-in as the local test user, whose ID token the stand-in Hermes server accepts.
+    /// </summary>
+    public static class GoogleSignIn
+    {
+        public const string TestUserIdToken = "local-test-user-google-id-token";
+        const string ExtraAccount = "googleSignInAccount";
+
+        internal static GoogleSignInAccount LastSignedInAccount { get; set; }
+
+        public static GoogleSignInClient GetClient(Activity activity, GoogleSignInOptions options) => new GoogleSignInClient();
+
+        internal static Intent TestUserResult()
+        {
+            LastSignedInAccount = new GoogleSignInAccount { IdToken = TestUserIdToken, Id = "2002", DisplayName = "Local Test User" };
+            return new Intent().PutExtra(ExtraAccount, LastSignedInAccount);
+        }
+
+        public static GoogleSignInAccount GetSignedInAccountFromIntent(Intent data) => data?.Extras.Get(ExtraAccount) as GoogleSignInAccount;
+    }
+}
+
 namespace Plugin.CurrentActivity
 {
     public interface ICurrentActivity

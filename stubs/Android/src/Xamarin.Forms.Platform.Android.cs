@@ -30,7 +30,9 @@ using AViewGroup = Android.Views.ViewGroup;
 [assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.WebView), typeof(WebViewRenderer))]
 [assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.ScrollView), typeof(ScrollViewRenderer))]
 [assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.TableView), typeof(TableViewRenderer))]
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.NavigationPage), typeof(NavigationPageRenderer))]
 [assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.ListView), typeof(ListViewRenderer))]
+[assembly: Xamarin.Forms.ExportRenderer(typeof(FFImageLoading.Forms.CachedImage), typeof(FFImageLoading.Forms.Platform.CachedImageRenderer))]
 [assembly: Xamarin.Forms.ExportCell(typeof(Xamarin.Forms.TextCell), typeof(TextCellRenderer))]
 [assembly: Xamarin.Forms.ExportCell(typeof(Xamarin.Forms.SwitchCell), typeof(SwitchCellRenderer))]
 
@@ -589,25 +591,50 @@ namespace Xamarin.Forms.Platform.Android
                 Load();
         }
 
+        static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+
         /// <summary>Loads the source as the platform's web view would, raising Navigating, then Navigated.</summary>
         void Load()
         {
-            var controller = (IWebViewController)Element;
             switch (Element.Source)
             {
                 case UrlWebViewSource url:
-                    var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, url, url.Url);
-                    controller.SendNavigating(navigating);
-                    if (navigating.Cancel)
-                        return;
-                    Control.LoadUrl(url.Url);
-                    controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, url, url.Url, WebNavigationResult.Success));
+                    Navigate(url, url.Url).ContinueWith(t => { });
                     break;
                 case HtmlWebViewSource html:
                     Control.LoadDataWithBaseURL(html.BaseUrl, html.Html, "text/html", "UTF-8", null);
-                    controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, html, html.BaseUrl, WebNavigationResult.Success));
+                    ((IWebViewController)Element).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, html, html.BaseUrl, WebNavigationResult.Success));
                     break;
             }
+        }
+
+        /// <summary>Asks the page whether to go, loads the address, and follows its redirects.</summary>
+        async Task Navigate(WebViewSource source, string url)
+        {
+            var controller = (IWebViewController)Element;
+            var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, source, url);
+            controller.SendNavigating(navigating);
+            if (navigating.Cancel)
+                return;
+            Control.LoadUrl(url);
+            var result = WebNavigationResult.Failure;
+            try
+            {
+                using (var response = await Http.GetAsync(url))
+                {
+                    if ((int)response.StatusCode / 100 == 3 && response.Headers.Location != null)
+                    {
+                        var next = new Uri(new Uri(url), response.Headers.Location).ToString();
+                        Looper.MainLooper.Post(() => Navigate(new UrlWebViewSource { Url = next }, next).ContinueWith(t => { }));
+                        return;
+                    }
+                    result = response.IsSuccessStatusCode ? WebNavigationResult.Success : WebNavigationResult.Failure;
+                }
+            }
+            catch (HttpRequestException)
+            {
+            }
+            Looper.MainLooper.Post(() => controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, url, result)));
         }
     }
 
@@ -656,6 +683,89 @@ namespace Xamarin.Forms.Platform.Android
         public override void Dispose() => Dispose(true);
 
         protected override void Dispose(bool disposing) { }
+    }
+
+    /// <summary>A navigation page: the page pushed on top appears, the one below disappears.</summary>
+    public class NavigationPageRenderer : VisualElementRenderer<NavigationPage>
+    {
+        public NavigationPageRenderer(Context context) : base(context) { }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<NavigationPage> e)
+        {
+            base.OnElementChanged(e);
+            if (e.NewElement == null)
+                return;
+            var controller = (INavigationPageController)e.NewElement;
+            controller.PushRequested += (s, args) => Switch(controller.Peek(1), args.Page);
+            controller.PopRequested += (s, args) => Switch(args.Page, controller.Peek(0));
+            controller.PopToRootRequested += (s, args) => Switch(args.Page, e.NewElement.RootPage);
+        }
+
+        static void Switch(Page from, Page to)
+        {
+            from?.SendDisappearing();
+            if (to != null && to.Parent is NavigationPage navigationPage && navigationPage.CurrentPage == to)
+                to.SendAppearing();
+        }
+    }
+
+    /// <summary>
+    /// The modal pages shown over the main page: each gets its renderers when pushed, and appears
+    /// over the page below it.
+    /// </summary>
+    public class ModalNavigation : INavigation
+    {
+        readonly Context context;
+        readonly List<Page> modals = new List<Page>();
+
+        public ModalNavigation(Context context) => this.context = context;
+
+        public static void Attach(Page page, INavigation navigation)
+        {
+            var proxy = (NavigationProxy)typeof(NavigableElement).GetProperty("NavigationProxy", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+            proxy.Inner = navigation;
+        }
+
+        public IReadOnlyList<Page> ModalStack => modals.ToList();
+        public IReadOnlyList<Page> NavigationStack => new Page[0];
+
+        Page Top => modals.LastOrDefault() ?? Application.Current.MainPage;
+
+        public Task PushModalAsync(Page modal) => PushModalAsync(modal, true);
+
+        public Task PushModalAsync(Page modal, bool animated)
+        {
+            var below = Top;
+            modals.Add(modal);
+            Attach(modal, this);
+            Platform.Show(modal, context);
+            below?.SendDisappearing();
+            modal.SendAppearing();
+            return Task.CompletedTask;
+        }
+
+        public Task<Page> PopModalAsync() => PopModalAsync(true);
+
+        public Task<Page> PopModalAsync(bool animated)
+        {
+            var modal = modals.LastOrDefault();
+            if (modal == null)
+                return Task.FromResult<Page>(null);
+            modals.Remove(modal);
+            modal.SendDisappearing();
+            Platform.GetRenderer(modal)?.View.Attach(false);
+            Top?.SendAppearing();
+            return Task.FromResult(modal);
+        }
+
+        public void InsertPageBefore(Page page, Page before) => throw new InvalidOperationException("InsertPageBefore is for navigation pages");
+        public Task<Page> PopAsync() => throw new InvalidOperationException("PopAsync is for navigation pages");
+        public Task<Page> PopAsync(bool animated) => PopAsync();
+        public Task PopToRootAsync() => throw new InvalidOperationException("PopToRootAsync is for navigation pages");
+        public Task PopToRootAsync(bool animated) => PopToRootAsync();
+        public Task PushAsync(Page page) => throw new InvalidOperationException("PushAsync is for navigation pages");
+        public Task PushAsync(Page page, bool animated) => PushAsync(page);
+        public void RemovePage(Page page) => throw new InvalidOperationException("RemovePage is for navigation pages");
     }
 
     public class CellRenderer : IRegisterable
@@ -840,11 +950,20 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
             ShowMainPage();
         }
 
+        /// <summary>Shows the main page, with modal pages pushed over it, and lets it appear.</summary>
         void ShowMainPage()
         {
-            if (application.MainPage != null)
-                Platform.Show(application.MainPage, this);
+            var page = application.MainPage;
+            if (page == null)
+                return;
+            ModalNavigation = new ModalNavigation(this);
+            Xamarin.Forms.Platform.Android.ModalNavigation.Attach(page, ModalNavigation);
+            Platform.Show(page, this);
+            page.SendAppearing();
+            (page as NavigationPage)?.CurrentPage.SendAppearing();
         }
+
+        public ModalNavigation ModalNavigation { get; private set; }
 
         protected override void OnStart()
         {

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.OS;
+using Hermes.AndroidHost;
+using Hermes.Droid;
+using Hermes.Forms;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Hermes.Tests
+{
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture> { }
+
+    /// <summary>
+    /// The app, started as stubs/AndroidHost starts it, on a main thread of its own. It starts while
+    /// the server is down; what it shows then is kept, and the server comes up afterwards.
+    /// </summary>
+    public class AppFixture : IDisposable
+    {
+        public AndroidOS OS { get; }
+        public string AuthTokenWhileServerDown { get; }
+        public int UncaughtWhileServerDown { get; }
+        public bool CanChatWhileServerDown { get; }
+
+        public AppFixture()
+        {
+            Settings.ResetAccount();
+            Settings.GuestExternalToken = null;
+            TestEnvironment.StopServer();
+
+            new Thread(Looper.MainLooper.Loop) { IsBackground = true, Name = "main" }.Start();
+            OS = new AndroidOS(Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"), typeof(MainActivity).Assembly);
+            OS.Launch();
+            WaitUntil(() => Application.Current?.MainPage != null);
+            Thread.Sleep(2500);
+            AuthTokenWhileServerDown = Settings.AuthToken;
+            UncaughtWhileServerDown = Looper.MainLooper.UncaughtExceptions.Count;
+            CanChatWhileServerDown = OnMain(() => (bool)ChatPage.GetValue(ChatPage.CanChatProperty));
+
+            TestEnvironment.StartServer();
+        }
+
+        public App App => (App)Application.Current;
+        public ChatPage ChatPage => App.ChatPage;
+
+        /// <summary>Runs the function on the main thread and returns what it returns.</summary>
+        public T OnMain<T>(Func<T> function)
+        {
+            if (Looper.MainLooper.IsCurrentThread)
+                return function();
+            var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Looper.MainLooper.Post(() =>
+            {
+                try
+                {
+                    result.SetResult(function());
+                }
+                catch (Exception e)
+                {
+                    result.SetException(e);
+                }
+            });
+            return result.Task.WaitAsync(TimeSpan.FromSeconds(20)).GetAwaiter().GetResult();
+        }
+
+        public void OnMain(Action action) => OnMain(() => { action(); return true; });
+
+        /// <summary>Waits until the condition, checked on the main thread, holds.</summary>
+        public void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!(Looper.MainLooper.Thread != null && OnMain(condition)))
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("the app never got there");
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Every element under the given one.</summary>
+        public static IEnumerable<Element> Descendants(Element element)
+        {
+            foreach (var child in ((IElementController)element).LogicalChildren)
+            {
+                yield return child;
+                foreach (var descendant in Descendants(child))
+                    yield return descendant;
+            }
+        }
+
+        /// <summary>The texts that the chat shows, oldest first.</summary>
+        public List<string> ChatTexts() => OnMain(() =>
+            Descendants(ChatPage.GetChatView().ChatPanel).OfType<Label>().Where(l => l.IsVisible && !string.IsNullOrEmpty(l.Text)).Select(l => l.Text).ToList());
+
+        /// <summary>Taps the button that shows the text, as a user would.</summary>
+        public void Tap(Element root, string text) => OnMain(() =>
+        {
+            var button = Descendants(root).OfType<Button>().Last(b => b.Text == text);
+            ((IButtonController)button).SendClicked();
+        });
+
+        public void Dispose()
+        {
+            OS.Shutdown();
+        }
+    }
+}
