@@ -13,6 +13,8 @@ namespace Android.Views
 
     public enum LayerType { None = 0, Software = 1, Hardware = 2 }
 
+    public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+
     public enum MeasureSpecMode { Unspecified = 0, Exactly = 1073741824, AtMost = -2147483648 }
 
     public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3 }
@@ -134,6 +136,10 @@ namespace Android.Views
         public int MinimumHeight { get; private set; }
         public LayerType LayerType { get; private set; }
         public bool IsAttachedToWindow { get; private set; }
+        public ViewStates Visibility { get; set; }
+
+        /// <summary>Attached, and visible along with every parent.</summary>
+        public bool IsShown => IsAttachedToWindow && Visibility == ViewStates.Visible && (!(Parent is View parent) || parent.IsShown);
         public int InvalidateCount { get; private set; }
 
         public int ScrollX

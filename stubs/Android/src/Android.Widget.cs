@@ -44,7 +44,10 @@ namespace Android.Widget
                 var before = text;
                 text = value ?? string.Empty;
                 if (before != text)
+                {
                     TextChanged?.Invoke(this, new TextChangedEventArgs(text));
+                    Show();
+                }
             }
         }
 
@@ -66,6 +69,19 @@ namespace Android.Widget
         public event EventHandler<EditorActionEventArgs> EditorAction;
 
         public void SetText(string value, BufferType type) => Text = value;
+
+        protected override void OnAttachedToWindow()
+        {
+            base.OnAttachedToWindow();
+            Show();
+        }
+
+        /// <summary>What a text on screen reads, logged so that a reader of the log sees the screen.</summary>
+        void Show()
+        {
+            if (IsShown && !string.IsNullOrWhiteSpace(text))
+                Util.Log.Info("Screen", text);
+        }
 
         public void SetText(Java.Lang.ICharSequence value, BufferType type)
         {

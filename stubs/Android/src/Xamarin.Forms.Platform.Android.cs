@@ -378,6 +378,12 @@ namespace Xamarin.Forms.Platform.Android
             Element = (TElement)element;
             Platform.SetRenderer(element, this);
             Element.PropertyChanged += OnElementPropertyChanged;
+            Element.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == VisualElement.IsVisibleProperty.PropertyName)
+                    UpdateVisibility();
+            };
+            UpdateVisibility();
             OnElementChanged(new ElementChangedEventArgs<TElement>(old, Element));
             ElementChanged?.Invoke(this, new VisualElementChangedEventArgs(old, Element));
             ((IElementController)element).EffectControlProvider = this;
@@ -389,6 +395,8 @@ namespace Xamarin.Forms.Platform.Android
                     AddChildRenderer(child);
             }
         }
+
+        void UpdateVisibility() => Visibility = Element.IsVisible ? global::Android.Views.ViewStates.Visible : global::Android.Views.ViewStates.Gone;
 
         void OnChildAdded(object sender, ElementEventArgs e)
         {
