@@ -282,7 +282,14 @@ namespace Xamarin.Forms.Platform.Android
 
         public static IVisualElementRenderer GetRenderer(VisualElement element) => (IVisualElementRenderer)element.GetValue(RendererProperty);
 
-        public static void SetRenderer(VisualElement element, IVisualElementRenderer renderer) => element.SetValue(RendererProperty, renderer);
+        static readonly PropertyInfo IsPlatformEnabledProperty = typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+
+        /// <summary>Ties the renderer to the element; an element with a renderer is platform-enabled, so Forms lays it out.</summary>
+        public static void SetRenderer(VisualElement element, IVisualElementRenderer renderer)
+        {
+            element.SetValue(RendererProperty, renderer);
+            IsPlatformEnabledProperty.SetValue(element, renderer != null);
+        }
 
         /// <summary>The renderer that the registrations give for the element, or a plain one.</summary>
         public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
@@ -300,6 +307,8 @@ namespace Xamarin.Forms.Platform.Android
         {
             var renderer = GetRenderer(element) ?? CreateRendererWithContext(element, context);
             renderer.View.Attach(true);
+            if (element is Page page)
+                page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
             return renderer;
         }
     }
