@@ -70,6 +70,18 @@ namespace Hermes.Tests
 
         public void OnMain(Action action) => OnMain(() => { action(); return true; });
 
+        /// <summary>Waits until the condition, checked on the test's thread, holds.</summary>
+        public static void Eventually(Func<bool> condition, int seconds = 20)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("it never happened");
+                Thread.Sleep(100);
+            }
+        }
+
         /// <summary>Waits until the condition, checked on the main thread, holds.</summary>
         public void WaitUntil(Func<bool> condition, int seconds = 20)
         {
@@ -77,7 +89,7 @@ namespace Hermes.Tests
             while (!(Looper.MainLooper.Thread != null && OnMain(condition)))
             {
                 if (DateTime.UtcNow > deadline)
-                    throw new TimeoutException("the app never got there");
+                    throw new TimeoutException("the app never got there; the chat shows: " + string.Join(" | ", ChatTexts()));
                 Thread.Sleep(50);
             }
         }
@@ -103,6 +115,52 @@ namespace Hermes.Tests
             var button = Descendants(root).OfType<Button>().Last(b => b.Text == text);
             ((IButtonController)button).SendClicked();
         });
+
+        /// <summary>Taps the view, as a user's finger on its tap gestures would.</summary>
+        public void TapView(View view) => OnMain(() =>
+        {
+            foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+                tap.SendTapped(view);
+        });
+
+        /// <summary>Presses the view for a while through its renderer, as a finger would.</summary>
+        public void LongPress(View view) => OnMain(() =>
+        {
+            var renderer = Xamarin.Forms.Platform.Android.Platform.GetRenderer(view).View;
+            renderer.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Down, eventTime: 1000));
+            renderer.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Up, eventTime: 1700));
+        });
+
+        public T Find<T>(Element root, Func<T, bool> predicate = null) where T : Element =>
+            OnMain(() => Descendants(root).OfType<T>().LastOrDefault(e => predicate == null || predicate(e)));
+
+        /// <summary>
+        /// The first article that the tutorial brings: the user greets the bot, goes through the
+        /// introduction, and picks the finance suggestion.
+        /// </summary>
+        public ArticlePreviewBubble TutorialArticle()
+        {
+            var chat = OnMain(() => ChatPage.GetChatView());
+            WaitUntil(() => !string.IsNullOrEmpty(Settings.AuthToken) && ChatTexts().Contains(AppResources.TutorialBotHi));
+            foreach (var reply in new[] { AppResources.TutorialUserHi, AppResources.TutorialUserIntro1, AppResources.TutorialUserIntro2 })
+            {
+                if (Find<ArticlePreviewBubble>(chat, b => b.Item?.Article != null) != null)
+                    break;
+                WaitUntil(() => Find<Button>(chat, b => b.Text == reply) != null || ChatTexts().Contains(reply));
+                if (Find<Button>(chat, b => b.Text == reply) != null)
+                    Tap(chat, reply);
+            }
+            if (Find<ArticlePreviewBubble>(chat, b => b.Item?.Article != null) == null)
+            {
+                var panel = OnMain(() => ChatPage.GetControlPanel());
+                WaitUntil(() => panel.IsSuggestionButtonEnabled && panel.GetSuggestionButton().IsEnabled);
+                OnMain(() => ((IButtonController)panel.GetSuggestionButton()).SendClicked());
+                WaitUntil(() => Find<TopicSuggestionButton>(ChatPage, b => b.Topic == "finance") != null);
+                TapView(Find<TopicSuggestionButton>(ChatPage, b => b.Topic == "finance"));
+                WaitUntil(() => Find<ArticlePreviewBubble>(chat, b => b.Item?.Article != null) != null);
+            }
+            return Find<ArticlePreviewBubble>(chat, b => b.Item?.Article != null);
+        }
 
         public void Dispose()
         {

@@ -27,7 +27,9 @@ namespace Hermes.Tests
             app.WaitUntil(() => !string.IsNullOrEmpty(Settings.AuthToken) && app.ChatTexts().Contains(AppResources.TutorialBotHi));
             Assert.Equal("guest", Settings.ExternalTokenProvider);
 
-            app.Tap(app.ChatPage.GetChatView().ChatPanel, AppResources.TutorialUserHi);
+            var chat = app.OnMain(() => app.ChatPage.GetChatView());
+            if (app.Find<Xamarin.Forms.Button>(chat, b => b.Text == AppResources.TutorialUserHi) != null)
+                app.Tap(chat, AppResources.TutorialUserHi);
             app.WaitUntil(() => app.ChatTexts().Contains(AppResources.TutorialBotIntro1));
             var texts = app.ChatTexts();
             Assert.True(texts.IndexOf(AppResources.TutorialBotHi) < texts.IndexOf(AppResources.TutorialUserHi));

@@ -275,13 +275,22 @@ namespace Xamarin.Facebook.Login
 
 namespace Xamarin.Facebook.AppEvents
 {
+    /// <summary>Keeps the logged events, as the SDK's queue would before sending them.</summary>
     public class AppEventsLogger
     {
+        public static readonly List<string> LoggedEvents = new List<string>();
+
         public static AppEventsLogger NewLogger(Context context, string applicationId = null) => new AppEventsLogger();
 
-        public void LogEvent(string eventName) => Android.Util.Log.Info("AppEventsLogger", eventName);
+        public void LogEvent(string eventName) => LogEvent(eventName, null);
 
-        public void LogEvent(string eventName, Android.OS.Bundle parameters) => Android.Util.Log.Info("AppEventsLogger", eventName + " " + parameters);
+        public void LogEvent(string eventName, Android.OS.Bundle parameters)
+        {
+            var logged = parameters == null ? eventName : eventName + " " + parameters;
+            lock (LoggedEvents)
+                LoggedEvents.Add(logged);
+            Android.Util.Log.Info("AppEventsLogger", logged);
+        }
     }
 }
 

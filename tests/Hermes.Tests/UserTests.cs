@@ -1,0 +1,105 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Hermes.Forms;
+using ValtaNor.Xamarin.Forms;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace Hermes.Tests
+{
+    /// <summary>Jobs of the app, driven as a user would, on the app that AppFixture started.</summary>
+    [Collection("App")]
+    public class UserTests
+    {
+        readonly AppFixture app;
+
+        public UserTests(AppFixture app) => this.app = app;
+
+        [Fact]
+        public void ASuggestedTopicIsTrainedAndBringsItsArticle()
+        {
+            var bubble = app.TutorialArticle();
+            Assert.Equal("finance", app.OnMain(() => bubble.Item.Article.topic));
+            var texts = app.ChatTexts();
+            Assert.Contains("finance", texts);
+            Assert.Contains(AppResources.TutorialBotArticleFound, texts);
+        }
+
+        /// <summary>Long-presses the tutorial's article and picks the menu entry.</summary>
+        string PickInArticleMenu(string entry)
+        {
+            var bubble = app.TutorialArticle();
+            app.LongPress(app.Find<SimpleBotSpeechBubble>(bubble));
+            app.WaitUntil(() => Dialogs.Pending.Any(d => d.Title == AppResources.ArticleMoreMenuTitle));
+            Dialogs.Answer(entry);
+            return app.OnMain(() => bubble.Item.Article.url);
+        }
+
+        static Task<HermesArticle[]> ServerBookmarks()
+        {
+            var client = new HermesClient(HConstants.HermesServerAddress);
+            return TestEnvironment.Next<HermesArticle[]>(h => client.GetBookmarksSuccess += a => h(a), client.GetBookmarks);
+        }
+
+        [Fact]
+        public void TheArticleMenuBookmarksTheArticle()
+        {
+            var url = PickInArticleMenu(AppResources.AddBookmark);
+            AppFixture.Eventually(() => ServerBookmarks().Result.Any(a => a.url == url));
+            PickInArticleMenu(AppResources.RemoveBookmark);
+            AppFixture.Eventually(() => !ServerBookmarks().Result.Any(a => a.url == url));
+        }
+
+        [Fact]
+        public void TheArticleMenuOpensTheArticleInTheBrowser()
+        {
+            var url = PickInArticleMenu(AppResources.OpenInBrowser);
+            AppFixture.Eventually(() => { lock (AndroidSystem.OpenedUris) return AndroidSystem.OpenedUris.Contains(url); });
+        }
+
+        [Fact]
+        public void SharingReportsTheChosenApp()
+        {
+            var url = PickInArticleMenu(AppResources.Share);
+            AppFixture.Eventually(() => { lock (AndroidSystem.StartedActivities) return AndroidSystem.StartedActivities.Any(i => i.Action == Intent.ActionChooser); });
+            app.OnMain(() => AndroidSystem.ChooseInLastChooser(new ComponentName("com.twitter.android", "com.twitter.composer.ComposerActivity")));
+            lock (Xamarin.Facebook.AppEvents.AppEventsLogger.LoggedEvents)
+                Assert.Contains(Xamarin.Facebook.AppEvents.AppEventsLogger.LoggedEvents, e => e.StartsWith("Share To") && e.Contains("twitter") && e.Contains(url));
+        }
+
+        [Fact]
+        public void TheBookmarksPageListsTheBookmarks()
+        {
+            var url = PickInArticleMenu(AppResources.AddBookmark);
+            AppFixture.Eventually(() => ServerBookmarks().Result.Any(a => a.url == url));
+            var bookmarksButton = app.Find<TelralorIconButton>(app.ChatPage, b => b.IconKey == "miu_bookmark");
+            app.WaitUntil(() => bookmarksButton.IsEnabled);
+            app.OnMain(() => ((IButtonController)bookmarksButton).SendClicked());
+
+            var navigation = app.OnMain(() => (NavigationPage)app.App.MainPage);
+            app.WaitUntil(() => navigation.CurrentPage is BookmarksPage page
+                && app.Find<ListView>(page)?.ItemsSource.Cast<HermesArticle>().Any(a => a.url == url) == true);
+            app.OnMain(() => navigation.PopAsync());
+        }
+
+        [Fact]
+        public void TheDailyAlarmSendsANotification()
+        {
+            app.TutorialArticle();
+            app.OnMain(() => Settings.SendDailyNotifications = true);
+            Alarm alarm;
+            lock (AndroidSystem.Alarms)
+                alarm = AndroidSystem.Alarms.Single(a => a.Operation.Intent.Action == "send_notification");
+            Assert.Equal(Settings.NotificationScheduleHour, alarm.TriggerAt.Hour);
+
+            app.OnMain(() => AndroidSystem.FireDueAlarms(alarm.TriggerAt));
+            AppFixture.Eventually(() => { lock (AndroidSystem.Notifications) return AndroidSystem.Notifications.ContainsKey("article:100"); });
+            lock (AndroidSystem.Notifications)
+                Assert.Equal(string.Format(AppResources.PendingQueryNotification, "finance"), AndroidSystem.Notifications["article:100"].Text);
+        }
+    }
+}
