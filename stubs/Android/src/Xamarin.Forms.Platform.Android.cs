@@ -717,7 +717,7 @@ namespace Xamarin.Forms.Platform.Android
         protected override void Dispose(bool disposing) { }
     }
 
-    /// <summary>A navigation page: the page pushed on top appears, the one below disappears.</summary>
+    /// <summary>A navigation page: the page pushed on top appears, the one below disappears, and the other way on a pop.</summary>
     public class NavigationPageRenderer : VisualElementRenderer<NavigationPage>
     {
         public NavigationPageRenderer(Context context) : base(context) { }
@@ -727,17 +727,19 @@ namespace Xamarin.Forms.Platform.Android
             base.OnElementChanged(e);
             if (e.NewElement == null)
                 return;
-            var controller = (INavigationPageController)e.NewElement;
-            controller.PushRequested += (s, args) => Switch(controller.Peek(1), args.Page);
-            controller.PopRequested += (s, args) => Switch(args.Page, controller.Peek(0));
-            controller.PopToRootRequested += (s, args) => Switch(args.Page, e.NewElement.RootPage);
-        }
-
-        static void Switch(Page from, Page to)
-        {
-            from?.SendDisappearing();
-            if (to != null && to.Parent is NavigationPage navigationPage && navigationPage.CurrentPage == to)
-                to.SendAppearing();
+            var navigationPage = e.NewElement;
+            var controller = (INavigationPageController)navigationPage;
+            navigationPage.Pushed += (s, args) =>
+            {
+                controller.Peek(1)?.SendDisappearing();
+                args.Page.SendAppearing();
+            };
+            navigationPage.Popped += (s, args) =>
+            {
+                args.Page.SendDisappearing();
+                navigationPage.CurrentPage?.SendAppearing();
+            };
+            navigationPage.PoppedToRoot += (s, args) => navigationPage.CurrentPage?.SendAppearing();
         }
     }
 

@@ -1,0 +1,86 @@
+using System.Linq;
+using Android.App;
+using Hermes.Forms;
+using ValtaNor.Xamarin.Forms;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace Hermes.Tests
+{
+    /// <summary>Reading articles: the article page, reader mode, and a page that is gone.</summary>
+    [Collection("App")]
+    public class ArticleTests
+    {
+        readonly AppFixture app;
+
+        public ArticleTests(AppFixture app) => this.app = app;
+
+        NavigationPage Navigation => app.OnMain(() => (NavigationPage)app.App.MainPage);
+
+        /// <summary>An article of the topic, from the server, shown in the chat as a search result would be.</summary>
+        ArticlePreviewBubble ArticleInChat(string topic, string id = null)
+        {
+            app.TutorialArticle();
+            var client = new HermesClient(HConstants.HermesServerAddress);
+            var article = TestEnvironment.Next<HermesArticle[]>(h => client.GetArticlesSuccess += a => h(a), () => client.GetArticles(5, topic)).Result
+                .First(a => id == null || a.url.EndsWith("/" + id));
+            return (ArticlePreviewBubble)app.OnMain(() => app.ChatPage.AddArticlePreview(article)).Result;
+        }
+
+        /// <summary>Touches the article's bubble and waits for the article page.</summary>
+        ArticlePage Open(ArticlePreviewBubble bubble)
+        {
+            if (app.OnMain(() => Navigation.CurrentPage is ArticlePage))
+                Back();
+            app.Touch(app.Find<SimpleBotSpeechBubble>(bubble));
+            app.WaitUntil(() => Navigation.CurrentPage is ArticlePage);
+            return (ArticlePage)app.OnMain(() => Navigation.CurrentPage);
+        }
+
+        void Back()
+        {
+            app.OnMain(() => Navigation.PopAsync());
+            app.WaitUntil(() => Navigation.CurrentPage is ChatPage);
+        }
+
+        [Fact]
+        public void AnArticleOpensInTheArticlePageAndTheTutorialGoesOnAfter()
+        {
+            var bubble = app.TutorialArticle();
+            var url = app.OnMain(() => bubble.Item.Article.url);
+            var page = Open(bubble);
+            app.WaitUntil(() => AppFixture.Descendants(page).OfType<HermesWebView>().Any(w => (w.Source as UrlWebViewSource)?.Url == url));
+            Back();
+            app.WaitUntil(() => app.ChatTexts().Contains(AppResources.TutorialBotTrainMore));
+        }
+
+        [Fact]
+        public void ReaderModeFillsTheTemplateWithTheArticleAndTheSettings()
+        {
+            var bubble = ArticleInChat("travel");
+            var url = app.OnMain(() => bubble.Item.Article.url);
+            app.OnMain(() => { Settings.AutoReaderMode = true; Settings.ReaderModeDark = true; });
+            try
+            {
+                var page = Open(bubble);
+                app.WaitUntil(() => AppFixture.Descendants(page).OfType<HermesWebView>().Select(w => w.Source).OfType<HtmlWebViewSource>()
+                    .Any(s => s.Html.Contains(url) && s.Html.Contains("class=\"dark sans-serif\"") && !s.Html.Contains("[CONTENT_PLACEHOLDER]")));
+                Back();
+            }
+            finally
+            {
+                app.OnMain(() => { Settings.AutoReaderMode = false; Settings.ReaderModeDark = false; });
+            }
+        }
+
+        [Fact]
+        public void AnArticleWhosePageIsGoneIsReportedAndLeft()
+        {
+            Open(ArticleInChat("beauty", "en-28"));
+            AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.PageNotFoundDialogTitle));
+            Dialogs.Answer(AppResources.OK);
+            app.WaitUntil(() => Navigation.CurrentPage is ChatPage);
+        }
+    }
+}
