@@ -110,11 +110,14 @@ namespace Hermes.Tests
             Descendants(ChatPage.GetChatView().ChatPanel).OfType<Label>().Where(l => l.IsVisible && !string.IsNullOrEmpty(l.Text)).Select(l => l.Text).ToList());
 
         /// <summary>Taps the button that shows the text, as a user would.</summary>
-        public void Tap(Element root, string text) => OnMain(() =>
+        public void Tap(Element root, string text) => Click(OnMain(() => Descendants(root).OfType<Button>().Last(b => b.Text == text)));
+
+        /// <summary>Clicks the button; a finger is not back on it within 600 ms, the time in which the app ignores a second click.</summary>
+        public void Click(Button button)
         {
-            var button = Descendants(root).OfType<Button>().Last(b => b.Text == text);
-            ((IButtonController)button).SendClicked();
-        });
+            Thread.Sleep(650);
+            OnMain(() => ((IButtonController)button).SendClicked());
+        }
 
         /// <summary>Taps the view, as a user's finger on its tap gestures would.</summary>
         public void TapView(View view) => OnMain(() =>
@@ -171,7 +174,7 @@ namespace Hermes.Tests
             {
                 var panel = OnMain(() => ChatPage.GetControlPanel());
                 WaitUntil(() => panel.IsSuggestionButtonEnabled && panel.GetSuggestionButton().IsEnabled);
-                OnMain(() => ((IButtonController)panel.GetSuggestionButton()).SendClicked());
+                Click(OnMain(() => panel.GetSuggestionButton()));
                 WaitUntil(() => Find<TopicSuggestionButton>(ChatPage, b => b.Topic == "finance") != null);
                 TapView(Find<TopicSuggestionButton>(ChatPage, b => b.Topic == "finance"));
                 WaitUntil(() => Find<ArticlePreviewBubble>(chat, b => b.Item?.Article != null) != null);

@@ -78,7 +78,7 @@ namespace Hermes.Tests
             AppFixture.Eventually(() => ServerBookmarks().Result.Any(a => a.url == url));
             var bookmarksButton = app.Find<TelralorIconButton>(app.ChatPage, b => b.IconKey == "miu_bookmark");
             app.WaitUntil(() => bookmarksButton.IsEnabled);
-            app.OnMain(() => ((IButtonController)bookmarksButton).SendClicked());
+            app.Click(bookmarksButton);
 
             var navigation = app.OnMain(() => (NavigationPage)app.App.MainPage);
             app.WaitUntil(() => navigation.CurrentPage is BookmarksPage page

@@ -258,7 +258,7 @@ namespace Xamarin.Facebook.Login
         /// <summary>Signs in the local test user at once, as a user who accepts would.</summary>
         public void LogInWithReadPermissions(Activity activity, ICollection<string> permissions)
         {
-            Android.Util.Log.Info("LoginManager", "LogInWithReadPermissions " + string.Join(",", permissions));
+            Android.Util.Log.Info("LoginManager", "LogInWithReadPermissions " + string.Join(",", permissions ?? new string[0]));
             if (CancelNextLogIn)
             {
                 CancelNextLogIn = false;

@@ -1,0 +1,103 @@
+using System.Linq;
+using Hermes.Forms;
+using ValtaNor.Xamarin.Forms;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace Hermes.Tests
+{
+    /// <summary>The settings page: language, account connection and sign-out.</summary>
+    [Collection("App")]
+    public class SettingsTests
+    {
+        readonly AppFixture app;
+
+        public SettingsTests(AppFixture app) => this.app = app;
+
+        NavigationPage Navigation => app.OnMain(() => (NavigationPage)app.App.MainPage);
+
+        SettingsPage OpenSettings()
+        {
+            app.TutorialArticle();
+            if (!app.OnMain(() => Navigation.CurrentPage is SettingsPage))
+            {
+                var settingsButton = app.Find<TelralorIconButton>(app.ChatPage, b => b.IconKey == "ic_gear");
+                app.WaitUntil(() => settingsButton.IsEnabled && Navigation.CurrentPage is ChatPage);
+                app.Click(settingsButton);
+                app.WaitUntil(() => Navigation.CurrentPage is SettingsPage);
+            }
+            return (SettingsPage)app.OnMain(() => Navigation.CurrentPage);
+        }
+
+        void Close() => app.OnMain(() => Navigation.PopToRootAsync());
+
+        static Cell[] Cells(SettingsPage page) => AppFixture.Descendants(page).OfType<TableView>().Single().Root.SelectMany(section => section).ToArray();
+
+        /// <summary>Taps a row of the table, as the platform's table reports a touched row.</summary>
+        void TapRow(SettingsPage page, string text) => app.OnMain(() =>
+        {
+            var table = AppFixture.Descendants(page).OfType<TableView>().Single();
+            ((ITableViewController)table).Model.RowSelected(Cells(page).OfType<TextCell>().Single(c => c.Text == text));
+        });
+
+        void PickLanguage(SettingsPage page, string name)
+        {
+            TapRow(page, AppResources.LanguageCellTitle);
+            AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.LanguageDialogTitle));
+            Dialogs.Answer(name);
+        }
+
+        [Fact]
+        public void ChangingTheLanguageRetranslatesAndTellsTheServer()
+        {
+            var page = OpenSettings();
+            try
+            {
+                PickLanguage(page, "Français");
+                app.WaitUntil(() => app.ChatPage.Title == "Discussion" && Cells(page).OfType<TextCell>().Any(c => c.Text == "Langue"));
+                var client = new HermesClient(HConstants.HermesServerAddress);
+                AppFixture.Eventually(() => TestEnvironment.Next<string>(h => client.GetLanguageSuccess += l => h(l), client.GetLanguage).Result == "fr");
+            }
+            finally
+            {
+                PickLanguage(page, "English");
+                app.WaitUntil(() => app.ChatPage.Title == AppResources.ChatPageTitle && Settings.Language == "en");
+                Close();
+            }
+
+            app.OnMain(() => Settings.Language = "xx");
+            Assert.Equal("en", Settings.Language);
+        }
+
+        [Fact]
+        public void AGuestConnectsToFacebookThenSignsOutBackToTheGuest()
+        {
+            var page = OpenSettings();
+            try
+            {
+                var guestToken = Settings.GuestExternalToken;
+                var facebook = app.Find<BrandedButton>(page, b => b.LogoIcon == "ic_facebook")
+                    ?? app.OnMain(() => Cells(page).OfType<ViewCell>().SelectMany(c => AppFixture.Descendants(c.View)).OfType<BrandedButton>().First(b => b.LogoIcon == "ic_facebook"));
+
+                Xamarin.Facebook.Login.LoginManager.Instance.CancelNextLogIn = true;
+                app.TapView(facebook);
+                Assert.Equal("guest", Settings.ExternalTokenProvider);
+
+                app.TapView(facebook);
+                app.WaitUntil(() => Settings.ExternalTokenProvider == "facebook" && Settings.UserName == "Local Test User");
+
+                TapRow(page, AppResources.SignOut);
+                AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.SignOutDialogTitle));
+                Dialogs.Answer(AppResources.OK);
+                app.WaitUntil(() => Settings.ExternalTokenProvider == "guest" && !string.IsNullOrEmpty(Settings.AuthToken));
+                Assert.Equal(guestToken, Settings.ExternalToken);
+                Assert.Null(Xamarin.Facebook.AccessToken.CurrentAccessToken);
+            }
+            finally
+            {
+                Close();
+            }
+        }
+    }
+}
