@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Hermes.Forms;
 using ValtaNor.Xamarin.Forms;
 using Xamarin.Forms;
@@ -68,6 +69,72 @@ namespace Hermes.Tests
 
             app.OnMain(() => Settings.Language = "xx");
             Assert.Equal("en", Settings.Language);
+        }
+
+        static Task<string[]> ServerTopics()
+        {
+            var client = new HermesClient(HConstants.HermesServerAddress);
+            return TestEnvironment.Next<string[]>(h => client.GetTopicsSuccess += t => h(t), client.GetTopics);
+        }
+
+        T OpenFromSettings<T>(string cell) where T : Page
+        {
+            var settings = OpenSettings();
+            TapRow(settings, cell);
+            app.WaitUntil(() => Navigation.CurrentPage is T);
+            return (T)app.OnMain(() => Navigation.CurrentPage);
+        }
+
+        [Fact]
+        public void FacebookLinksImportTheChosenTopics()
+        {
+            try
+            {
+                var page = OpenFromSettings<ImportInterestsPage>(AppResources.ImportInterestsCellTitle);
+                app.TapView(app.Find<BrandedButton>(page, b => b.LogoIcon == "ic_facebook"));
+                app.WaitUntil(() => app.Find<TopicToggleButton>(page) != null, 30);
+
+                var topics = app.OnMain(() => AppFixture.Descendants(page).OfType<TopicToggleButton>().Select(b => b.Topic).OrderBy(t => t).ToArray());
+                Assert.Equal(new[] { "cinema", "food", "travel" }, topics);
+                var save = app.Find<TelralorButton>(page, b => b.Text == AppResources.Save);
+                Assert.False(app.OnMain(() => save.IsEnabled));
+
+                app.Click(app.Find<TopicToggleButton>(page, b => b.Topic == "cinema"));
+                app.WaitUntil(() => save.IsEnabled);
+                app.Click(save);
+                app.WaitUntil(() => AppFixture.Descendants(page).OfType<Label>().Any(l => l.Text == AppResources.TopicImportComplete));
+                Assert.Contains("cinema", ServerTopics().Result);
+                Assert.DoesNotContain("food", ServerTopics().Result);
+            }
+            finally
+            {
+                Close();
+            }
+        }
+
+        [Fact]
+        public void AnInterestIsRemovedAfterConfirmation()
+        {
+            try
+            {
+                app.TutorialArticle();
+                var client = new HermesClient(HConstants.HermesServerAddress);
+                TestEnvironment.Next<HermesTrainResponse>(h => client.TrainByInterestSuccess += (i, t, s, r) => h(r), () => client.TrainByInterest(string.Empty, "music", true)).Wait();
+                var music = ChatPage.GetTopicForDisplay("music");
+
+                var page = OpenFromSettings<ManageInterestsPage>(AppResources.ManageInterestsCellTitle);
+                app.WaitUntil(() => app.Find<ChatOptionButton>(page, b => b.Text == music) != null);
+                app.Click(app.Find<ChatOptionButton>(page, b => b.Text == music));
+                AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.DeleteTopicDialogTitle));
+                Dialogs.Answer(AppResources.OK);
+                AppFixture.Eventually(() => !ServerTopics().Result.Contains("music"));
+                app.WaitUntil(() => app.Find<ChatOptionButton>(page, b => b.Text == music) == null);
+                Assert.Contains("finance", ServerTopics().Result);
+            }
+            finally
+            {
+                Close();
+            }
         }
 
         [Fact]
