@@ -9,6 +9,8 @@ using Hermes.AndroidHost;
 using Hermes.Droid;
 using Hermes.Forms;
 using Xamarin.Forms;
+using ValtaNor.Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Hermes.Tests
@@ -181,6 +183,79 @@ namespace Hermes.Tests
             }
             return Find<ArticlePreviewBubble>(chat, b => b.Item?.Article != null);
         }
+
+        public NavigationPage Navigation => OnMain(() => (NavigationPage)App.MainPage);
+
+        /// <summary>The settings page, opened from the navigation bar's gear.</summary>
+        public SettingsPage OpenSettings()
+        {
+            TutorialArticle();
+            if (!OnMain(() => Navigation.CurrentPage is SettingsPage))
+            {
+                var settingsButton = Find<TelralorIconButton>(ChatPage, b => b.IconKey == "ic_gear");
+                WaitUntil(() => settingsButton.IsEnabled && Navigation.CurrentPage is ChatPage);
+                Click(settingsButton);
+                WaitUntil(() => Navigation.CurrentPage is SettingsPage);
+            }
+            return (SettingsPage)OnMain(() => Navigation.CurrentPage);
+        }
+
+        /// <summary>Back to the chat page.</summary>
+        public void Close()
+        {
+            OnMain(() => Navigation.PopToRootAsync());
+            WaitUntil(() => Navigation.CurrentPage is ChatPage);
+        }
+
+        public static Cell[] Cells(Page page) => Descendants(page).OfType<TableView>().Single().Root.SelectMany(section => section).ToArray();
+
+        /// <summary>Taps a row of the table, as the platform's table reports a touched row.</summary>
+        public void TapRow(Page page, string text) => OnMain(() =>
+        {
+            var table = Descendants(page).OfType<TableView>().Single();
+            ((ITableViewController)table).Model.RowSelected(Cells(page).OfType<TextCell>().Single(c => c.Text == text));
+        });
+
+        /// <summary>
+        /// Connects the guest to Facebook from the settings page, after one cancelled try, then
+        /// signs out back to the guest. Connecting by hand also ends the tutorial.
+        /// </summary>
+        public void ConnectFacebookThenSignOut(SettingsPage page)
+        {
+            var facebook = OnMain(() => Cells(page).OfType<ViewCell>().SelectMany(c => Descendants(c.View)).OfType<BrandedButton>().First(b => b.LogoIcon == "ic_facebook"));
+
+            Xamarin.Facebook.Login.LoginManager.Instance.CancelNextLogIn = true;
+            TapView(facebook);
+            Assert.Equal("guest", Settings.ExternalTokenProvider);
+
+            TapView(facebook);
+            WaitUntil(() => Settings.ExternalTokenProvider == "facebook" && Settings.UserName == "Local Test User");
+
+            TapRow(page, AppResources.SignOut);
+            Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.SignOutDialogTitle));
+            Dialogs.Answer(AppResources.OK);
+            WaitUntil(() => Settings.ExternalTokenProvider == "guest" && !string.IsNullOrEmpty(Settings.AuthToken));
+        }
+
+        /// <summary>The chat with the tutorial over, as after the user connected an account by hand.</summary>
+        public HermesChatView ChatAfterTutorial()
+        {
+            WaitUntil(() => !string.IsNullOrEmpty(Settings.AuthToken) && ChatTexts().Count > 0);
+            if (OnMain(() => Settings.CurrentScenarioStep) != -1)
+            {
+                ConnectFacebookThenSignOut(OpenSettings());
+                Close();
+            }
+            return OnMain(() => ChatPage.GetChatView());
+        }
+
+        /// <summary>Types the text in the entry and presses the keyboard's send key, through the entry's renderer.</summary>
+        public void Type(Entry entry, string text) => OnMain(() =>
+        {
+            var editText = ((Xamarin.Forms.Platform.Android.EntryRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(entry)).Control;
+            editText.Text = text;
+            editText.OnEditorAction(Android.Views.InputMethods.ImeAction.Send);
+        });
 
         public void Dispose()
         {

@@ -16,31 +16,15 @@ namespace Hermes.Tests
 
         public SettingsTests(AppFixture app) => this.app = app;
 
-        NavigationPage Navigation => app.OnMain(() => (NavigationPage)app.App.MainPage);
+        NavigationPage Navigation => app.Navigation;
 
-        SettingsPage OpenSettings()
-        {
-            app.TutorialArticle();
-            if (!app.OnMain(() => Navigation.CurrentPage is SettingsPage))
-            {
-                var settingsButton = app.Find<TelralorIconButton>(app.ChatPage, b => b.IconKey == "ic_gear");
-                app.WaitUntil(() => settingsButton.IsEnabled && Navigation.CurrentPage is ChatPage);
-                app.Click(settingsButton);
-                app.WaitUntil(() => Navigation.CurrentPage is SettingsPage);
-            }
-            return (SettingsPage)app.OnMain(() => Navigation.CurrentPage);
-        }
+        SettingsPage OpenSettings() => app.OpenSettings();
 
-        void Close() => app.OnMain(() => Navigation.PopToRootAsync());
+        void Close() => app.Close();
 
-        static Cell[] Cells(SettingsPage page) => AppFixture.Descendants(page).OfType<TableView>().Single().Root.SelectMany(section => section).ToArray();
+        static Cell[] Cells(SettingsPage page) => AppFixture.Cells(page);
 
-        /// <summary>Taps a row of the table, as the platform's table reports a touched row.</summary>
-        void TapRow(SettingsPage page, string text) => app.OnMain(() =>
-        {
-            var table = AppFixture.Descendants(page).OfType<TableView>().Single();
-            ((ITableViewController)table).Model.RowSelected(Cells(page).OfType<TextCell>().Single(c => c.Text == text));
-        });
+        void TapRow(SettingsPage page, string text) => app.TapRow(page, text);
 
         void PickLanguage(SettingsPage page, string name)
         {
@@ -144,20 +128,7 @@ namespace Hermes.Tests
             try
             {
                 var guestToken = Settings.GuestExternalToken;
-                var facebook = app.Find<BrandedButton>(page, b => b.LogoIcon == "ic_facebook")
-                    ?? app.OnMain(() => Cells(page).OfType<ViewCell>().SelectMany(c => AppFixture.Descendants(c.View)).OfType<BrandedButton>().First(b => b.LogoIcon == "ic_facebook"));
-
-                Xamarin.Facebook.Login.LoginManager.Instance.CancelNextLogIn = true;
-                app.TapView(facebook);
-                Assert.Equal("guest", Settings.ExternalTokenProvider);
-
-                app.TapView(facebook);
-                app.WaitUntil(() => Settings.ExternalTokenProvider == "facebook" && Settings.UserName == "Local Test User");
-
-                TapRow(page, AppResources.SignOut);
-                AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.SignOutDialogTitle));
-                Dialogs.Answer(AppResources.OK);
-                app.WaitUntil(() => Settings.ExternalTokenProvider == "guest" && !string.IsNullOrEmpty(Settings.AuthToken));
+                app.ConnectFacebookThenSignOut(page);
                 Assert.Equal(guestToken, Settings.ExternalToken);
                 Assert.Null(Xamarin.Facebook.AccessToken.CurrentAccessToken);
             }

@@ -1,0 +1,85 @@
+using System.Linq;
+using Hermes.Forms;
+using ValtaNor.Xamarin.Forms;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Hermes.Tests
+{
+    /// <summary>Free-text chat and the news feed, once the tutorial is over.</summary>
+    [Collection("App")]
+    public class ChatTests
+    {
+        readonly AppFixture app;
+
+        public ChatTests(AppFixture app) => this.app = app;
+
+        Entry OpenChatInput()
+        {
+            var chat = app.ChatAfterTutorial();
+            var panel = app.OnMain(() => app.ChatPage.GetControlPanel());
+            var entry = app.Find<ChatInputPanel>(panel).GetFreeInputEntry();
+            if (!app.OnMain(() => app.Find<ChatInputPanel>(panel).IsVisible))
+            {
+                var chatButton = app.OnMain(() => panel.GetChatButton());
+                app.WaitUntil(() => chatButton.IsEnabled);
+                app.Click(chatButton);
+                app.WaitUntil(() => app.Find<ChatInputPanel>(panel).IsVisible);
+            }
+            return entry;
+        }
+
+        static bool IsParagraphOf(string text, string resource) => resource.Split('\n').Contains(text);
+
+        [Fact]
+        public void AFreeTextSearchShowsAnArticleAndOffersItsTopic()
+        {
+            var chat = app.ChatAfterTutorial();
+            var before = app.OnMain(() => AppFixture.Descendants(chat).OfType<ArticlePreviewBubble>().Count());
+            app.Type(OpenChatInput(), "gadgets");
+            app.WaitUntil(() => app.ChatTexts().Any(t => IsParagraphOf(t, AppResources.ChatAddInterestProposal)));
+            var texts = app.ChatTexts();
+            Assert.Contains("gadgets", texts);
+            Assert.Contains(texts, t => IsParagraphOf(t, AppResources.SearchResult));
+            Assert.Equal("gadgets", app.OnMain(() => AppFixture.Descendants(chat).OfType<ArticlePreviewBubble>().Last().Item.Article.topic));
+            Assert.True(app.OnMain(() => AppFixture.Descendants(chat).OfType<ArticlePreviewBubble>().Count()) > before);
+            app.Tap(chat, AppResources.ChatReplyNotNow);
+            app.WaitUntil(() => app.ChatTexts().Last() is string last && IsParagraphOf(last, AppResources.NegativeReplyAcknowledgement));
+        }
+
+        [Fact]
+        public void KoreanTextWhileInEnglishAsksToSwitchFirst()
+        {
+            var chat = app.ChatAfterTutorial();
+            app.Type(OpenChatInput(), "영화");
+            app.WaitUntil(() => app.ChatTexts().Any(t => IsParagraphOf(t, AppResources.KoreanLanguageSwitchProposal)));
+            app.Tap(chat, AppResources.KoreanLanguageSwitchProposalReplyNo);
+            Assert.Equal("en", Settings.Language);
+        }
+
+        [Fact]
+        public void TheFeedShowsArticlesOfTheUsersTopicsAndSwitchesBack()
+        {
+            var chat = app.ChatAfterTutorial();
+            var panel = app.OnMain(() => app.ChatPage.GetControlPanel());
+            try
+            {
+                var feedButton = app.OnMain(() => panel.GetShowNewsfeedButton());
+                app.WaitUntil(() => feedButton.IsEnabled && feedButton.IsVisible);
+                app.Click(feedButton);
+                var client = new HermesClient(HConstants.HermesServerAddress);
+                var topics = TestEnvironment.Next<string[]>(h => client.GetTopicsSuccess += t => h(t), client.GetTopics).Result;
+                app.WaitUntil(() => Settings.IsHomeViewNewsfeed && app.Find<NewsfeedArticleView>(app.ChatPage, v => v.Item?.Article != null) != null, 30);
+                Assert.All(app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.topic).ToList()),
+                    topic => Assert.Contains(topic, topics));
+            }
+            finally
+            {
+                var chatButton = app.OnMain(() => panel.GetShowBotButton());
+                app.WaitUntil(() => chatButton.IsEnabled && chatButton.IsVisible);
+                app.Click(chatButton);
+                app.WaitUntil(() => !Settings.IsHomeViewNewsfeed);
+            }
+        }
+    }
+}
