@@ -97,6 +97,23 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public void TwitterSignInThroughItsPageImportsTheTimelinesTopics()
+        {
+            try
+            {
+                var page = OpenFromSettings<ImportInterestsPage>(AppResources.ImportInterestsCellTitle);
+                app.TapView(app.Find<BrandedButton>(page, b => b.LogoIcon == "ic_twitter"));
+                var expected = new[] { "automotive", "gaming", "science" };
+                app.WaitUntil(() => AppFixture.Descendants(page).OfType<TopicToggleButton>().Select(b => b.Topic).OrderBy(t => t).SequenceEqual(expected), 30);
+                Assert.Empty(app.OnMain(() => app.App.MainPage.Navigation.ModalStack));
+            }
+            finally
+            {
+                Close();
+            }
+        }
+
+        [Fact]
         public void AnInterestIsRemovedAfterConfirmation()
         {
             try
