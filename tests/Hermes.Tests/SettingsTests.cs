@@ -76,10 +76,8 @@ namespace Hermes.Tests
             {
                 var page = OpenFromSettings<ImportInterestsPage>(AppResources.ImportInterestsCellTitle);
                 app.TapView(app.Find<BrandedButton>(page, b => b.LogoIcon == "ic_facebook"));
-                app.WaitUntil(() => app.Find<TopicToggleButton>(page) != null, 30);
-
-                var topics = app.OnMain(() => AppFixture.Descendants(page).OfType<TopicToggleButton>().Select(b => b.Topic).OrderBy(t => t).ToArray());
-                Assert.Equal(new[] { "cinema", "food", "travel" }, topics);
+                var expected = new[] { "cinema", "food", "travel" };
+                app.WaitUntil(() => AppFixture.Descendants(page).OfType<TopicToggleButton>().Select(b => b.Topic).OrderBy(t => t).SequenceEqual(expected), 30);
                 var save = app.Find<TelralorButton>(page, b => b.Text == AppResources.Save);
                 Assert.False(app.OnMain(() => save.IsEnabled));
 
