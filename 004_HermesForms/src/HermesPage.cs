@@ -44,30 +44,20 @@ namespace Hermes.Forms
     /// A page shown modally, with toolbar items on the left (iOS). It follows the language
     /// setting while it is shown.
     /// </summary>
-    public class ModalPage : ContentPage
+    public class ModalPage : HermesPage
     {
         public IList<ToolbarItem> LeftToolbarItems { get; } = new List<ToolbarItem>();
-
-        protected virtual void OnLanguageChange(string oldValue = null, string newValue = null)
-        {
-        }
 
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            Settings.Changed += OnSettingsChanged;
+            Setup();
         }
 
         protected override void OnDisappearing()
         {
-            Settings.Changed -= OnSettingsChanged;
+            Clean();
             base.OnDisappearing();
-        }
-
-        void OnSettingsChanged(string key, object oldValue, object newValue)
-        {
-            if (key == Settings.LanguageKey)
-                OnLanguageChange(oldValue as string, newValue as string);
         }
     }
 }

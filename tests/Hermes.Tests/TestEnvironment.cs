@@ -9,9 +9,20 @@ using Hermes.Droid;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Hermes.Tests.AppCollectionLast", "Hermes.Tests")]
 
 namespace Hermes.Tests
 {
+    /// <summary>
+    /// The app's collection runs last: once started, the app keeps its clients running in the
+    /// process and would share the settings with the tests of the clients.
+    /// </summary>
+    public class AppCollectionLast : ITestCollectionOrderer
+    {
+        public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+            System.Linq.Enumerable.OrderBy(collections, c => c.DisplayName == "App" ? 1 : 0);
+    }
+
     /// <summary>
     /// Before any test: a home folder of its own, the stand-in server on a free loopback port, the
     /// settings that point the app at it, and the application created as Android would.
