@@ -62,6 +62,9 @@ namespace Hermes.Tests
         {
             var chat = app.ChatAfterTutorial();
             var panel = app.OnMain(() => app.ChatPage.GetControlPanel());
+            var trainer = new HermesClient(HConstants.HermesServerAddress);
+            foreach (var topic in new[] { "travel", "science", "health" })
+                TestEnvironment.Next<HermesTrainResponse>(h => trainer.TrainByInterestSuccess += (i, t, s, r) => h(r), () => trainer.TrainByInterest(string.Empty, topic, true)).Wait();
             try
             {
                 var feedButton = app.OnMain(() => panel.GetShowNewsfeedButton());
@@ -72,6 +75,18 @@ namespace Hermes.Tests
                 app.WaitUntil(() => Settings.IsHomeViewNewsfeed && app.Find<NewsfeedArticleView>(app.ChatPage, v => v.Item?.Article != null) != null, 30);
                 Assert.All(app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.topic).ToList()),
                     topic => Assert.Contains(topic, topics));
+
+                // Pulling the feed down asks for the next page, which replaces the list. A pull while
+                // a page is on its way is ignored, so the user pulls again.
+                var pull = app.Find<Refractored.XamForms.PullToRefresh.PullToRefreshLayout>(app.ChatPage);
+                var first = app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.url).ToList());
+                AppFixture.Eventually(() =>
+                {
+                    app.OnMain(() => { pull.IsRefreshing = true; pull.RefreshCommand.Execute(null); });
+                    System.Threading.Thread.Sleep(1000);
+                    var shown = app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.url).ToList());
+                    return !app.OnMain(() => pull.IsRefreshing) && shown.Any() && !shown.Intersect(first).Any();
+                });
             }
             finally
             {

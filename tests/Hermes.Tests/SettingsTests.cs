@@ -137,6 +137,27 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public void AGuestConnectsToGoogleThroughItsSignInScreen()
+        {
+            var page = OpenSettings();
+            try
+            {
+                var google = app.OnMain(() => Cells(page).OfType<ViewCell>().SelectMany(c => AppFixture.Descendants(c.View)).OfType<BrandedButton>().First(b => b.LogoImageSource != null));
+                app.TapView(google);
+                app.WaitUntil(() => Settings.ExternalTokenProvider == "google" && Settings.UserName == "Local Test User");
+
+                TapRow(page, AppResources.SignOut);
+                AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.SignOutDialogTitle));
+                Dialogs.Answer(AppResources.OK);
+                app.WaitUntil(() => Settings.ExternalTokenProvider == "guest");
+            }
+            finally
+            {
+                Close();
+            }
+        }
+
+        [Fact]
         public void AGuestConnectsToFacebookThenSignsOutBackToTheGuest()
         {
             var page = OpenSettings();
