@@ -22,6 +22,7 @@ namespace Hermes.Droid
 
         private readonly ICallbackManager FacebookCallbackManager = CallbackManagerFactory.Create();
         private GoogleCallbackHandler GoogleCallback;
+        private App App;
 
         /// <summary>
         /// What every entry point of the app needs before it runs the shared code: the logger, the
@@ -57,7 +58,15 @@ namespace Hermes.Droid
         {
             base.OnCreate(savedInstanceState);
             InitGlobals(this);
-            LoadApplication(new App(false));
+            App = new App(false);
+            LoadApplication(App);
+        }
+
+        /// <summary>Back in front, from the launcher or a notification: the chat catches up with new history and a pending query.</summary>
+        protected override void OnRestart()
+        {
+            base.OnRestart();
+            App.Init();
         }
 
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)

@@ -86,11 +86,16 @@ namespace Hermes.Tests
             app.OnMain(() => navigation.PopAsync());
         }
 
-        [Fact]
-        public void TheDailyAlarmSendsANotification()
+        /// <summary>Turns the daily notification on, lets its alarm go off, and returns the notification.</summary>
+        Notification DailyNotification()
         {
             app.TutorialArticle();
-            app.OnMain(() => Settings.SendDailyNotifications = true);
+            app.OnMain(() =>
+            {
+                lock (AndroidSystem.Notifications)
+                    AndroidSystem.Notifications.Clear();
+                Settings.SendDailyNotifications = true;
+            });
             Alarm alarm;
             lock (AndroidSystem.Alarms)
                 alarm = AndroidSystem.Alarms.Single(a => a.Operation.Intent.Action == "send_notification");
@@ -99,7 +104,26 @@ namespace Hermes.Tests
             app.OnMain(() => AndroidSystem.FireDueAlarms(alarm.TriggerAt));
             AppFixture.Eventually(() => { lock (AndroidSystem.Notifications) return AndroidSystem.Notifications.ContainsKey("article:100"); });
             lock (AndroidSystem.Notifications)
-                Assert.Equal(string.Format(AppResources.PendingQueryNotification, "finance"), AndroidSystem.Notifications["article:100"].Text);
+                return AndroidSystem.Notifications["article:100"];
+        }
+
+        [Fact]
+        public void TheDailyAlarmSendsANotification()
+        {
+            var notification = DailyNotification();
+            Assert.Equal(string.Format(AppResources.PendingQueryNotification, Settings.NotificationPendingQuery), notification.Text);
+        }
+
+        [Fact]
+        public void OpeningTheAppFromTheNotificationAsksThePendingQuery()
+        {
+            var notification = DailyNotification();
+            var query = Settings.NotificationPendingQuery;
+            Assert.False(string.IsNullOrEmpty(query));
+            app.OS.Leave();
+            app.OnMain(() => notification.ContentIntent.Send());
+            app.WaitUntil(() => app.ChatTexts().Contains(string.Format(AppResources.PendingQueryTrainIntro, query)));
+            Assert.True(string.IsNullOrEmpty(Settings.NotificationPendingQuery));
         }
     }
 }

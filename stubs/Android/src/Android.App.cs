@@ -52,6 +52,8 @@ namespace Android.App
         public Window Window { get; } = new Window();
         public Intent Intent { get; set; }
         public bool IsFinishing { get; private set; }
+        /// <summary>Stopped: no longer visible, until it is restarted.</summary>
+        public bool IsStopped { get; private set; }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
@@ -79,11 +81,20 @@ namespace Android.App
 
         /// <summary>What the OS calls, in the order of the activity lifecycle.</summary>
         public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
-        public void PerformStart() => OnStart();
+        public void PerformStart()
+        {
+            IsStopped = false;
+            OnStart();
+        }
+
         public void PerformRestart() => OnRestart();
         public void PerformResume() => OnResume();
         public void PerformPause() => OnPause();
-        public void PerformStop() => OnStop();
+        public void PerformStop()
+        {
+            IsStopped = true;
+            OnStop();
+        }
         public void PerformDestroy() => OnDestroy();
         public void PerformNewIntent(Intent intent) => OnNewIntent(intent);
         public void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);

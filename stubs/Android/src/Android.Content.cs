@@ -42,6 +42,21 @@ namespace Android.Content
             lock (AndroidSystem.StartedActivities)
                 AndroidSystem.StartedActivities.Add(intent);
             Util.Log.Info("ActivityManager", "START " + intent);
+            // The app's own single-top activity is brought back with the intent.
+            var current = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity;
+            if (current != null && intent.Component == current.GetType())
+            {
+                OS.Looper.MainLooper.Post(() =>
+                {
+                    current.PerformNewIntent(intent);
+                    if (current.IsStopped)
+                    {
+                        current.PerformRestart();
+                        current.PerformStart();
+                        current.PerformResume();
+                    }
+                });
+            }
         }
 
         /// <summary>Delivers the intent to every declared receiver whose type it names or whose filter takes its action.</summary>
