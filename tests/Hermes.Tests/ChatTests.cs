@@ -48,6 +48,27 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public void AThirdLikeAfterThreeDaysAsksForARatingInTheStore()
+        {
+            var chat = app.ChatAfterTutorial();
+            app.Type(OpenChatInput(), "music");
+            app.WaitUntil(() => app.ChatTexts().Any(t => IsParagraphOf(t, AppResources.ChatAddInterestProposal)) && app.Find<ArticlePreviewBubble>(chat, b => b.Item?.Article?.topic == "music") != null);
+            app.Tap(chat, AppResources.ChatReplyNotNow);
+            app.OnMain(() =>
+            {
+                Settings.FirstAppLaunchTime = System.DateTime.Now.AddDays(-4);
+                Settings.LastStoreFeedbackRequestTime = System.DateTime.MinValue;
+                Settings.ArticleLikeCount = 2;
+            });
+
+            var bubble = app.Find<ArticlePreviewBubble>(chat, b => b.Item?.Article?.topic == "music");
+            app.Click(app.Find<TelralorIconButton>(bubble, b => b.IconKey == "miu_heart_outline"));
+            app.WaitUntil(() => app.ChatTexts().Any(t => IsParagraphOf(t, AppResources.ChatSendFeedbackProposal)));
+            app.Tap(chat, AppResources.ChatReplyAgree);
+            AppFixture.Eventually(() => { lock (Android.App.AndroidSystem.OpenedUris) return Android.App.AndroidSystem.OpenedUris.Any(u => u.Contains("play.google.com/store/apps/details?id=")); });
+        }
+
+        [Fact]
         public void KoreanTextWhileInEnglishAsksToSwitchFirst()
         {
             var chat = app.ChatAfterTutorial();
