@@ -2,6 +2,7 @@ using System.Linq;
 using Hermes.Forms;
 using ValtaNor.Xamarin.Forms;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Hermes.Tests
@@ -30,6 +31,56 @@ namespace Hermes.Tests
         }
 
         static bool IsParagraphOf(string text, string resource) => resource.Split('\n').Contains(text);
+
+        void ShowFeed()
+        {
+            var feedButton = app.OnMain(() => app.ChatPage.GetControlPanel().GetShowNewsfeedButton());
+            app.WaitUntil(() => feedButton.IsEnabled && feedButton.IsVisible);
+            app.Click(feedButton);
+            app.WaitUntil(() => Settings.IsHomeViewNewsfeed);
+        }
+
+        void ShowChat()
+        {
+            var chatButton = app.OnMain(() => app.ChatPage.GetControlPanel().GetShowBotButton());
+            app.WaitUntil(() => chatButton.IsEnabled && chatButton.IsVisible);
+            app.Click(chatButton);
+            app.WaitUntil(() => !Settings.IsHomeViewNewsfeed);
+        }
+
+        [Fact]
+        public void ATopicIsRemovedFromItsFeedCard()
+        {
+            app.ChatAfterTutorial();
+            var trainer = new HermesClient(HConstants.HermesServerAddress);
+            TestEnvironment.Next<HermesTrainResponse>(h => trainer.TrainByInterestSuccess += (i, t, s, r) => h(r), () => trainer.TrainByInterest(string.Empty, "fitness", true)).Wait();
+            ShowFeed();
+            try
+            {
+                var pull = app.Find<Refractored.XamForms.PullToRefresh.PullToRefreshLayout>(app.ChatPage);
+                AppFixture.Eventually(() =>
+                {
+                    app.OnMain(() => { pull.IsRefreshing = true; pull.RefreshCommand.Execute(null); });
+                    System.Threading.Thread.Sleep(1000);
+                    return app.Find<NewsfeedArticleView>(app.ChatPage, v => v.Item?.Article?.topic == "fitness") != null;
+                });
+                // A card shows its topic once its picture has loaded.
+                RoundedContentView TopicTag() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article?.topic == "fitness")
+                    .SelectMany(AppFixture.Descendants).OfType<RoundedContentView>().FirstOrDefault(v => v.GestureRecognizers.Count > 0 && v.IsVisible);
+                app.WaitUntil(() => TopicTag() != null);
+                app.TapView(app.OnMain(TopicTag));
+                AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.TopicMoreMenuTitle));
+                Dialogs.Answer(AppResources.RemoveTopic);
+                AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.DeleteTopicDialogTitle));
+                Dialogs.Answer(AppResources.OK);
+                app.WaitUntil(() => app.Find<NewsfeedArticleView>(app.ChatPage, v => v.Item?.Article?.topic == "fitness") == null);
+                AppFixture.Eventually(() => !TestEnvironment.Next<string[]>(h => trainer.GetTopicsSuccess += t => h(t), trainer.GetTopics).Result.Contains("fitness"));
+            }
+            finally
+            {
+                ShowChat();
+            }
+        }
 
         [Fact]
         public void AFreeTextSearchShowsAnArticleAndOffersItsTopic()
