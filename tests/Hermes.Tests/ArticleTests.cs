@@ -1,5 +1,6 @@
 using System.Linq;
 using Android.App;
+using Hermes.Droid;
 using Hermes.Forms;
 using ValtaNor.Xamarin.Forms;
 using Xamarin.Forms;
@@ -53,6 +54,31 @@ namespace Hermes.Tests
             app.WaitUntil(() => AppFixture.Descendants(page).OfType<HermesWebView>().Any(w => (w.Source as UrlWebViewSource)?.Url == url));
             Back();
             app.WaitUntil(() => app.ChatTexts().Contains(AppResources.TutorialBotTrainMore));
+        }
+
+        [Fact]
+        public void ALongPressOnALinkInThePageOffersToCopyIt()
+        {
+            var page = Open(ArticleInChat("science"));
+            try
+            {
+                var webView = app.OnMain(() => AppFixture.Descendants(page).OfType<HermesWebView>().First(w => w.Source is UrlWebViewSource));
+                var native = app.OnMain(() => ((HermesWebViewRenderer)Platform.GetRenderer(webView)).Control);
+                const string link = "https://news.example/related";
+                app.OnMain(() =>
+                {
+                    native.LastHitTestResult = new Android.Webkit.WebView.HitTestResult(Android.Webkit.HitTestResult.SrcAnchor, link);
+                    native.ShowContextMenu();
+                });
+                AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == link));
+                Dialogs.Answer(AppResources.CopyLink);
+                var clipboard = (Android.Content.ClipboardManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.ClipboardService);
+                AppFixture.Eventually(() => clipboard.PrimaryClip?.ToString() == link);
+            }
+            finally
+            {
+                Back();
+            }
         }
 
         [Fact]

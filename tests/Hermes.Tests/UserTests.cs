@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Hermes.Forms;
+using ValtaNor.Xamarin.Droid;
 using ValtaNor.Xamarin.Forms;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -27,6 +28,16 @@ namespace Hermes.Tests
             var texts = app.ChatTexts();
             Assert.Contains("finance", texts);
             Assert.Contains(AppResources.TutorialBotArticleFound, texts);
+        }
+
+        [Fact]
+        public void SuggestionIconsAreTheAppsTintedDrawables()
+        {
+            app.TutorialArticle();
+            var image = app.Find<TelralorVectorImage>(app.Find<TopicSuggestionButton>(app.ChatPage, b => b.Topic == "finance"));
+            var native = app.OnMain(() => ((TelralorVectorImageRenderer)Platform.GetRenderer(image)).Control);
+            Assert.Equal(Hermes.Droid.Resource.Drawable.ic_topic_finance, native.ImageResource);
+            Assert.NotNull(native.ColorFilter);
         }
 
         /// <summary>Long-presses the tutorial's article and picks the menu entry.</summary>

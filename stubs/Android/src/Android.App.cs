@@ -51,7 +51,6 @@ namespace Android.App
     {
         public Window Window { get; } = new Window();
         public Intent Intent { get; set; }
-        public bool IsFinishing { get; private set; }
         /// <summary>Stopped: no longer visible, until it is restarted.</summary>
         public bool IsStopped { get; private set; }
 
@@ -64,8 +63,6 @@ namespace Android.App
         protected virtual void OnDestroy() { }
         protected virtual void OnNewIntent(Intent intent) { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
-
-        public virtual void Finish() => IsFinishing = true;
 
         /// <summary>Google's sign-in screen answers at once, as the local test user who signs in; other activities are only started.</summary>
         public void StartActivityForResult(Intent intent, int requestCode)
@@ -105,9 +102,6 @@ namespace Android.App
     public class Window
     {
         public Views.View DecorView { get; } = new Views.View(null);
-        public Views.WindowManagerFlags Flags { get; private set; }
-        public void AddFlags(Views.WindowManagerFlags flags) => Flags |= flags;
-        public void ClearFlags(Views.WindowManagerFlags flags) => Flags &= ~flags;
     }
 
     public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }

@@ -241,11 +241,28 @@ namespace Android.Content.Res
 
         public Util.DisplayMetrics DisplayMetrics { get; } = new Util.DisplayMetrics();
 
-        /// <summary>Resource ids by type and name, as the app's generated Resource class declares them.</summary>
-        public static readonly Dictionary<string, int> Identifiers = new Dictionary<string, int>();
-
-        public int GetIdentifier(string name, string defType, string defPackage) =>
-            Identifiers.TryGetValue(defType + "/" + name, out var id) ? id : 0;
+        /// <summary>The id that the app's generated Resource class gives the name, as R does; 0 for an unknown name.</summary>
+        public int GetIdentifier(string name, string defType, string defPackage)
+        {
+            var kind = char.ToUpperInvariant(defType[0]) + defType.Substring(1);
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            {
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (System.Reflection.ReflectionTypeLoadException e)
+                {
+                    types = e.Types.Where(t => t != null).ToArray();
+                }
+                var field = types.Where(t => t.Name == kind && t.DeclaringType?.Name == "Resource")
+                    .Select(t => t.GetField(name)).FirstOrDefault(f => f != null);
+                if (field != null)
+                    return (int)field.GetValue(null);
+            }
+            return 0;
+        }
     }
 
     public class ColorStateList : Java.Lang.Object

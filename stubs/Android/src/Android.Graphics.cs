@@ -25,8 +25,6 @@ namespace Android.Graphics
 
         public static implicit operator int(Color color) => color.argb;
 
-        public static Color ParseColor(string colorString) => new Color(Convert.ToInt32(colorString.TrimStart('#').PadLeft(8, 'F'), 16));
-
         public override string ToString() => $"#{argb:X8}";
     }
 
@@ -90,9 +88,6 @@ namespace Android.Graphics
     {
         public enum Style { Fill = 0, Stroke = 1, FillAndStroke = 2 }
 
-        public Paint() { }
-        public Paint(PaintFlags flags) => AntiAlias = flags.HasFlag(PaintFlags.AntiAlias);
-
         public bool AntiAlias { get; set; }
         public float StrokeWidth { get; set; }
         public Color Color { get; set; }
@@ -111,9 +106,6 @@ namespace Android.Graphics
         }
     }
 
-    [Flags]
-    public enum PaintFlags { AntiAlias = 1 }
-
     public class Path : Java.Lang.Object
     {
         public enum Direction { Cw = 0, Ccw = 1 }
@@ -128,14 +120,11 @@ namespace Android.Graphics
 
     public class Canvas : Java.Lang.Object
     {
-        public int Width { get; set; }
-        public int Height { get; set; }
         public int Save() => 1;
         public bool ClipPath(Path path) => true;
         public void Restore() { }
         public void DrawPath(Path path, Paint paint) { }
         public void DrawCircle(float cx, float cy, float radius, Paint paint) { }
-        public void DrawRect(RectF rect, Paint paint) { }
         public void DrawRoundRect(RectF rect, float rx, float ry, Paint paint) { }
         public void DrawArc(RectF oval, float startAngle, float sweepAngle, bool useCenter, Paint paint) { }
         public void DrawOval(RectF oval, Paint paint) { }

@@ -27,9 +27,6 @@ namespace Android.Views
     [Flags]
     public enum SystemUiFlags { Visible = 0, LowProfile = 1, HideNavigation = 2, Fullscreen = 4, Immersive = 2048 }
 
-    [Flags]
-    public enum WindowManagerFlags { Fullscreen = 1024, KeepScreenOn = 128 }
-
     public class MotionEvent : Java.Lang.Object
     {
         public MotionEvent(MotionEventActions action, float x = 0, float y = 0, long eventTime = -1)
@@ -194,7 +191,6 @@ namespace Android.Views
         protected virtual void OnLayout(bool changed, int l, int t, int r, int b) { }
 
         public void Invalidate() => InvalidateCount++;
-        public void RequestLayout() { }
         public void SetLayerType(LayerType layerType, Paint paint) => LayerType = layerType;
         public void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
         public void SetMinimumWidth(int minWidth) => MinimumWidth = minWidth;
@@ -289,7 +285,6 @@ namespace Android.Views
         public class MarginLayoutParams : LayoutParams
         {
             public MarginLayoutParams(int width, int height) : base(width, height) { }
-            public int MarginStart { get; set; }
             public int MarginEnd { get; set; }
         }
 

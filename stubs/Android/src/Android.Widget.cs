@@ -51,7 +51,6 @@ namespace Android.Widget
             }
         }
 
-        public Java.Lang.ICharSequence TextFormatted { get; private set; }
         public float TextSize { get; set; } = 14;
         public Typeface Typeface { get; set; } = Typeface.Default;
         public ColorStateList TextColors { get; private set; } = new ColorStateList(new[] { new int[0] }, new[] { Color.Black.ToArgb() });
@@ -83,11 +82,7 @@ namespace Android.Widget
                 Util.Log.Info("Screen", text);
         }
 
-        public void SetText(Java.Lang.ICharSequence value, BufferType type)
-        {
-            TextFormatted = value;
-            Text = value?.ToString();
-        }
+        public void SetText(Java.Lang.ICharSequence value, BufferType type) => Text = value?.ToString();
 
         public void SetTextSize(Util.ComplexUnitType unit, float size) => TextSize = unit == Util.ComplexUnitType.Px ? size : size * Resources.DisplayMetrics.Density;
         public void SetTextColor(ColorStateList colors) => TextColors = colors;
@@ -162,10 +157,8 @@ namespace Android.Widget
 
         public int ImageResource { get; private set; }
         public ColorFilter ColorFilter { get; private set; }
-        public Bitmap ImageBitmap { get; private set; }
 
         public void SetImageResource(int resId) => ImageResource = resId;
-        public void SetImageBitmap(Bitmap bitmap) => ImageBitmap = bitmap;
         public void SetColorFilter(Color color) => ColorFilter = new PorterDuffColorFilter(color, PorterDuff.Mode.SrcAtop);
         public void SetColorFilter(ColorFilter filter) => ColorFilter = filter;
     }
@@ -225,13 +218,11 @@ namespace Android.Widget
         public Spinner(Context context, SpinnerMode mode) : base(context) { }
 
         public ISpinnerAdapter Adapter { get; set; }
-        public int SelectedItemPosition { get; private set; }
 
         public event EventHandler<ItemSelectedEventArgs> ItemSelected;
 
         public void SetSelection(int position)
         {
-            SelectedItemPosition = position;
             ItemSelected?.Invoke(this, new ItemSelectedEventArgs(position));
         }
     }

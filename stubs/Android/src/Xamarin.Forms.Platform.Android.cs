@@ -333,7 +333,6 @@ namespace Xamarin.Forms.Platform.Android
         public static global::Android.Graphics.Color ToAndroid(this Color color) =>
             color.IsDefault ? global::Android.Graphics.Color.Black : new global::Android.Graphics.Color((byte)(color.R * 255), (byte)(color.G * 255), (byte)(color.B * 255), (byte)(color.A * 255));
 
-        public static Color ToColor(this global::Android.Graphics.Color color) => Color.FromRgba(color.R, color.G, color.B, color.A);
     }
 
     public static class ContextExtensions
