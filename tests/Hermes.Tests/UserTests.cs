@@ -31,6 +31,30 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public void TheDebugPageEditsASettingAndReschedulesTheAlarm()
+        {
+            app.TutorialArticle();
+            var navigation = app.Navigation;
+            var page = app.OnMain(() => new DebugPage(app.ChatPage.AccountConnector));
+            app.OnMain(() => navigation.PushAsync(page));
+            try
+            {
+                app.OnMain(() => Settings.SendDailyNotifications = true);
+                var hourLine = app.OnMain(() => AppFixture.Descendants(page).OfType<StackLayout>()
+                    .First(l => l.Children.OfType<Label>().Any(t => t.Text == "notification_schedule_hour")));
+                app.Type(app.Find<Entry>(hourLine), "9");
+                Assert.Equal(9, Settings.NotificationScheduleHour);
+                lock (AndroidSystem.Alarms)
+                    Assert.Equal(9, AndroidSystem.Alarms.Single(a => a.Operation.Intent.Action == "send_notification").TriggerAt.Hour);
+            }
+            finally
+            {
+                app.OnMain(() => Settings.NotificationScheduleHour = 6);
+                app.Close();
+            }
+        }
+
+        [Fact]
         public void SuggestionIconsAreTheAppsTintedDrawables()
         {
             app.TutorialArticle();

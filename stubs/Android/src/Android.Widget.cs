@@ -94,11 +94,19 @@ namespace Android.Widget
         public void SetMinWidth(int minWidth) => MinWidth = minWidth;
         public void SetMinHeight(int minHeight) => MinHeight = minHeight;
 
-        /// <summary>What the keyboard's action key sends.</summary>
+        /// <summary>The action of a view that nobody listens to, as the widget itself would take it.</summary>
+        internal Action<Android.Views.InputMethods.ImeAction> DefaultEditorAction;
+
+        /// <summary>What the keyboard's action key sends: to the listener if there is one, as on Android where a listener replaces the default.</summary>
         public bool OnEditorAction(Android.Views.InputMethods.ImeAction actionId, KeyEvent e = null)
         {
+            if (EditorAction == null)
+            {
+                DefaultEditorAction?.Invoke(actionId);
+                return DefaultEditorAction != null;
+            }
             var args = new EditorActionEventArgs(false, actionId, e);
-            EditorAction?.Invoke(this, args);
+            EditorAction(this, args);
             return args.Handled;
         }
 

@@ -549,6 +549,7 @@ namespace Xamarin.Forms.Platform.Android
             {
                 SetNativeControl(new global::Android.Widget.EditText(Context));
                 Control.TextChanged += (s, args) => ((IElementController)Element).SetValueFromRenderer(Entry.TextProperty, args.Text);
+                Control.DefaultEditorAction = action => ((IEntryController)Element).SendCompleted();
             }
             Control.Text = Element.Text;
         }
