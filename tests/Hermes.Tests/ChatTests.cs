@@ -120,6 +120,28 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public void BackInTheAppTheBotAsksThePendingQueryAtMostOnceADay()
+        {
+            app.ChatAfterTutorial();
+            app.OnMain(() =>
+            {
+                Settings.NotificationPendingQuery = null;
+                Settings.LastPendingQueryCheckTime = System.DateTime.UtcNow.AddDays(-2);
+            });
+            int Intros() => app.ChatTexts().Count(t => t.StartsWith(AppResources.PendingQueryTrainIntro.Split('{')[0]));
+            var before = app.OnMain(Intros);
+
+            app.OS.Leave();
+            app.OS.Return();
+            app.WaitUntil(() => Intros() == before + 1);
+
+            app.OS.Leave();
+            app.OS.Return();
+            System.Threading.Thread.Sleep(1500);
+            Assert.Equal(before + 1, app.OnMain(Intros));
+        }
+
+        [Fact]
         public void KoreanTextWhileInEnglishAsksToSwitchFirst()
         {
             var chat = app.ChatAfterTutorial();

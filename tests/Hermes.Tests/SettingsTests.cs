@@ -137,6 +137,28 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public void TurningOnTheExternalBrowserTurnsOffAutoReaderMode()
+        {
+            var page = OpenSettings();
+            app.OnMain(() => Settings.AutoReaderMode = true);
+            var cell = app.OnMain(() => Cells(page).OfType<SwitchCell>().Single(c => c.Text == AppResources.UseExternalBrowser));
+            var table = app.OnMain(() => (TableViewRenderer)Platform.GetRenderer(AppFixture.Descendants(page).OfType<TableView>().Single()));
+            var row = app.OnMain(() => Enumerable.Range(0, table.Control.ChildCount).Select(table.Control.GetChildAt).OfType<SwitchCellView>().Single(v => v.Cell == cell));
+            try
+            {
+                app.OnMain(() => row.Switch.Checked = true);
+                Assert.True(Settings.UseExternalBrowser);
+                Assert.False(Settings.AutoReaderMode);
+            }
+            finally
+            {
+                app.OnMain(() => row.Switch.Checked = false);
+                Assert.False(Settings.UseExternalBrowser);
+                Close();
+            }
+        }
+
+        [Fact]
         public void AGuestConnectsToGoogleThroughItsSignInScreen()
         {
             var page = OpenSettings();
