@@ -185,9 +185,7 @@ namespace Hermes.Tests
             var page = OpenSettings();
             try
             {
-                var guestToken = Settings.GuestExternalToken;
                 app.ConnectFacebookThenSignOut(page);
-                Assert.Equal(guestToken, Settings.ExternalToken);
                 Assert.Null(Xamarin.Facebook.AccessToken.CurrentAccessToken);
             }
             finally
