@@ -17,7 +17,7 @@ namespace Hermes.Tests
 
         public ArticleTests(AppFixture app) => this.app = app;
 
-        NavigationPage Navigation => app.OnMain(() => (NavigationPage)app.App.MainPage);
+        NavigationPage Navigation => app.Navigation;
 
         /// <summary>An article of the topic, from the server, shown in the chat as a search result would be.</summary>
         ArticlePreviewBubble ArticleInChat(string topic, string id = null)

@@ -52,8 +52,8 @@ namespace Hermes.Tests
         public void ATopicIsRemovedFromItsFeedCard()
         {
             app.ChatAfterTutorial();
+            TestEnvironment.Train("fitness");
             var trainer = new HermesClient(HConstants.HermesServerAddress);
-            TestEnvironment.Next<HermesTrainResponse>(h => trainer.TrainByInterestSuccess += (i, t, s, r) => h(r), () => trainer.TrainByInterest(string.Empty, "fitness", true)).Wait();
             ShowFeed();
             try
             {
@@ -156,9 +156,8 @@ namespace Hermes.Tests
         {
             var chat = app.ChatAfterTutorial();
             var panel = app.OnMain(() => app.ChatPage.GetControlPanel());
-            var trainer = new HermesClient(HConstants.HermesServerAddress);
             foreach (var topic in new[] { "travel", "science", "health" })
-                TestEnvironment.Next<HermesTrainResponse>(h => trainer.TrainByInterestSuccess += (i, t, s, r) => h(r), () => trainer.TrainByInterest(string.Empty, topic, true)).Wait();
+                TestEnvironment.Train(topic);
             try
             {
                 var feedButton = app.OnMain(() => panel.GetShowNewsfeedButton());

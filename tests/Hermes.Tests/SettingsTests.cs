@@ -117,8 +117,7 @@ namespace Hermes.Tests
             try
             {
                 app.TutorialArticle();
-                var client = new HermesClient(HConstants.HermesServerAddress);
-                TestEnvironment.Next<HermesTrainResponse>(h => client.TrainByInterestSuccess += (i, t, s, r) => h(r), () => client.TrainByInterest(string.Empty, "music", true)).Wait();
+                TestEnvironment.Train("music");
                 var music = ChatPage.GetTopicForDisplay("music");
 
                 var page = OpenFromSettings<ManageInterestsPage>(AppResources.ManageInterestsCellTitle);

@@ -75,6 +75,13 @@ namespace Hermes.Tests
             return port;
         }
 
+        /// <summary>Adds the topic to the signed-in user's interests, through the app's own client.</summary>
+        public static void Train(string topic)
+        {
+            var client = new Hermes.Forms.HermesClient(Hermes.Forms.HConstants.HermesServerAddress);
+            Next<Hermes.Forms.HermesTrainResponse>(h => client.TrainByInterestSuccess += (i, t, s, r) => h(r), () => client.TrainByInterest(string.Empty, topic, true)).Wait();
+        }
+
         /// <summary>Runs the action and waits for the value that the subscribed event hands over.</summary>
         public static async Task<T> Next<T>(Action<Action<T>> subscribe, Func<Task> act, int timeoutSeconds = 15)
         {
