@@ -7,7 +7,8 @@ namespace Hermes.Droid
 {
     /// <summary>
     /// The daily alarm that sends the "send_notification" broadcast to HermesBroadcastReceiver at
-    /// Settings.NotificationScheduleHour:NotificationScheduleMinute, plus a random jitter.
+    /// Settings.NotificationScheduleHour:NotificationScheduleMinute, plus a random jitter, while
+    /// Settings.SendDailyNotifications is on.
     /// </summary>
     public class NotificationsHelper : INotificationsHelper
     {
@@ -22,12 +23,22 @@ namespace Hermes.Droid
 
         public void StopNotifications()
         {
-            var context = Application.Context;
+            Cancel(Application.Context);
+        }
+
+        private static void Cancel(Context context)
+        {
             ((AlarmManager)context.GetSystemService(Context.AlarmService)).Cancel(GetPendingIntent(context));
         }
 
+        /// <summary>Sets the alarm while the daily notifications are on; cancels it while they are off.</summary>
         public static void Schedule(Context context)
         {
+            if (!Settings.SendDailyNotifications)
+            {
+                Cancel(context);
+                return;
+            }
             var now = DateTime.Now;
             var next = now.Date.AddHours(Settings.NotificationScheduleHour).AddMinutes(Settings.NotificationScheduleMinute)
                 .AddMinutes(Random.Next(Math.Max(1, Settings.NotificationScheduleJitterMinutes)));

@@ -157,7 +157,8 @@ namespace Hermes.Forms
         ArticleItem FetchArticleItem(HermesArticle selectedArticle)
         {
             // Lookup order is loaded items first, then chat history, so an item already on screen
-            // keeps its like and bookmark state.
+            // keeps its like state. Every article on this page is bookmarked, whatever the item
+            // last saw.
             ArticleItem article = LoadedArticleItems.FirstOrDefault(i => i.Article.Equals(selectedArticle));
             if (article == null)
             {
@@ -174,6 +175,7 @@ namespace Hermes.Forms
                     IsBookmarked = true
                 };
             }
+            article.IsBookmarked = true;
             return article;
         }
         void OnBookmarkList(HermesArticle[] articles)

@@ -148,6 +148,8 @@ namespace Hermes.Forms
             // is still cleared so later history checks run.
             if (maxId <= 0)
             {
+                // With no history, the first row that the chat shows is row 1.
+                OldestRestoredId = 1;
                 FirstRestore = false;
                 return new List<ChatHistoryRow>();
             }
@@ -208,7 +210,7 @@ namespace Hermes.Forms
 
             FirstRestore = false;
 
-            for (var i = ChatPanel.Children.Count - previousViewCount; i > 0; i--)
+            for (var i = ChatPanel.Children.Count - previousViewCount - 1; i >= 0; i--)
             {
                 ChatPanel.Children[i].FadeIn();
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ValtaNor.Core;
 using Xamarin.Forms;
 
 namespace ValtaNor.Xamarin.Forms
@@ -9,6 +10,8 @@ namespace ValtaNor.Xamarin.Forms
     /// </summary>
     public class BaseDebugPage : ContentPage
     {
+        static readonly string Tag = Log.CreateLogTag(typeof(BaseDebugPage));
+
         readonly StackLayout lines = new StackLayout { Padding = new Thickness(10), Spacing = 10 };
 
         public BaseDebugPage()
@@ -32,12 +35,25 @@ namespace ValtaNor.Xamarin.Forms
             Add(row);
         }
 
-        /// <summary>An editable text line; read-only when onChange is null.</summary>
+        /// <summary>
+        /// An editable text line; read-only when onChange is null. A value that onChange refuses
+        /// by throwing changes nothing.
+        /// </summary>
         public void AddLine(string key, string value, Action<string> onChange)
         {
             var entry = new Entry { Text = value, IsReadOnly = onChange == null };
             if (onChange != null)
-                entry.Completed += (s, e) => onChange(entry.Text);
+                entry.Completed += (s, e) =>
+                {
+                    try
+                    {
+                        onChange(entry.Text);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Warn(Tag, $"{key} keeps its value: {ex.Message}");
+                    }
+                };
             Add(new StackLayout { Children = { new Label { Text = key, FontAttributes = FontAttributes.Bold }, entry } });
         }
 

@@ -97,7 +97,10 @@ namespace ValtaNor.Xamarin.Forms
 
         public int GetChildCount() => ChatPanel.Children.Count;
 
-        /// <summary>Removes up to count of the oldest children; returns how many went.</summary>
+        /// <summary>
+        /// Removes up to count of the oldest children; returns how many history rows went: one a
+        /// bubble of a bot panel, none the options on show, one any other view.
+        /// </summary>
         public int RemoveOldChildren(int count)
         {
             var removed = ChatPanel.Children.Take(count).ToList();
@@ -105,7 +108,7 @@ namespace ValtaNor.Xamarin.Forms
                 ChatPanel.Children.Remove(child);
             if (removed.Contains(CurrentBotSpeechPanel))
                 ResetCurrentBotSpeechPanel();
-            return removed.Count;
+            return removed.Sum(child => child is SimpleBotSpeechPanel panel ? panel.Children.Count : child == optionsView ? 0 : 1);
         }
 
         public void AddHeader(View view) => content.Children.Insert(content.Children.IndexOf(ChatPanel), view);

@@ -50,13 +50,32 @@ namespace Hermes.AndroidHost
             {
                 Application = (Application)Activator.CreateInstance(ComponentType(application), IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
                 Application.OnCreate();
-                Activity = (Activity)Activator.CreateInstance(ComponentType(launcher));
-                CrossCurrentActivity.Current.Activity = Activity;
-                Activity.PerformCreate(null);
-                Activity.PerformStart();
-                Activity.PerformResume();
+                StartActivity(ComponentType(launcher));
             });
             alarmClock = new Timer(_ => Looper.MainLooper.Post(() => AndroidSystem.FireDueAlarms(DateTime.Now)), null, 1000, 1000);
+        }
+
+        void StartActivity(Type type)
+        {
+            Activity = (Activity)Activator.CreateInstance(type);
+            CrossCurrentActivity.Current.Activity = Activity;
+            Activity.PerformCreate(null);
+            Activity.PerformStart();
+            Activity.PerformResume();
+        }
+
+        /// <summary>
+        /// The user backs out of the app, which destroys the activity, then starts it again from
+        /// the launcher: a new activity is created in the same process.
+        /// </summary>
+        public void Relaunch()
+        {
+            Leave();
+            Looper.MainLooper.Post(() =>
+            {
+                Activity.PerformDestroy();
+                StartActivity(Activity.GetType());
+            });
         }
 
         /// <summary>The user leaves the app: the activity is paused and stopped.</summary>

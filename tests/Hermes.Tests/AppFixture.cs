@@ -18,12 +18,19 @@ namespace Hermes.Tests
     [CollectionDefinition("App")]
     public class AppCollection : ICollectionFixture<AppFixture> { }
 
+    /// <summary>Tests that start the app again or fill its chat history: they run after the others, on the same app.</summary>
+    [CollectionDefinition("App history")]
+    public class AppHistoryCollection : ICollectionFixture<AppFixture> { }
+
     /// <summary>
-    /// The app, started as stubs/AndroidHost starts it, on a main thread of its own. It starts while
-    /// the server is down; what it shows then is kept, and the server comes up afterwards.
+    /// The app, started as stubs/AndroidHost starts it, on a main thread of its own, once for both
+    /// collections. It starts while the server is down; what it shows then is kept, and the server
+    /// comes up afterwards.
     /// </summary>
-    public class AppFixture : IDisposable
+    public class AppFixture
     {
+        static AppFixture started;
+
         public AndroidOS OS { get; }
         public string AuthTokenWhileServerDown { get; }
         public int UncaughtWhileServerDown { get; }
@@ -31,6 +38,12 @@ namespace Hermes.Tests
 
         public AppFixture()
         {
+            if (started != null)
+            {
+                (OS, AuthTokenWhileServerDown, UncaughtWhileServerDown, CanChatWhileServerDown) = (started.OS, started.AuthTokenWhileServerDown, started.UncaughtWhileServerDown, started.CanChatWhileServerDown);
+                return;
+            }
+            started = this;
             Settings.ResetAccount();
             Settings.GuestExternalToken = null;
             TestEnvironment.StopServer();
@@ -209,6 +222,14 @@ namespace Hermes.Tests
 
         public static Cell[] Cells(Page page) => Descendants(page).OfType<TableView>().Single().Root.SelectMany(section => section).ToArray();
 
+        /// <summary>The native switch of the table's switch cell that shows the text.</summary>
+        public Android.Widget.CompoundButton Switch(Page page, string text) => OnMain(() =>
+        {
+            var cell = Cells(page).OfType<SwitchCell>().Single(c => c.Text == text);
+            var table = ((TableViewRenderer)Xamarin.Forms.Platform.Android.Platform.GetRenderer(Descendants(page).OfType<TableView>().Single())).Control;
+            return Enumerable.Range(0, table.ChildCount).Select(table.GetChildAt).OfType<SwitchCellView>().Single(v => v.Cell == cell).Switch;
+        });
+
         /// <summary>Taps a row of the table, as the platform's table reports a touched row.</summary>
         public void TapRow(Page page, string text) => OnMain(() =>
         {
@@ -256,10 +277,5 @@ namespace Hermes.Tests
             editText.Text = text;
             editText.OnEditorAction(Android.Views.InputMethods.ImeAction.Send);
         });
-
-        public void Dispose()
-        {
-            OS.Shutdown();
-        }
     }
 }

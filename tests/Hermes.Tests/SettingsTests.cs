@@ -140,18 +140,16 @@ namespace Hermes.Tests
         {
             var page = OpenSettings();
             app.OnMain(() => Settings.AutoReaderMode = true);
-            var cell = app.OnMain(() => Cells(page).OfType<SwitchCell>().Single(c => c.Text == AppResources.UseExternalBrowser));
-            var table = app.OnMain(() => (TableViewRenderer)Platform.GetRenderer(AppFixture.Descendants(page).OfType<TableView>().Single()));
-            var row = app.OnMain(() => Enumerable.Range(0, table.Control.ChildCount).Select(table.Control.GetChildAt).OfType<SwitchCellView>().Single(v => v.Cell == cell));
+            var toggle = app.Switch(page, AppResources.UseExternalBrowser);
             try
             {
-                app.OnMain(() => row.Switch.Checked = true);
+                app.OnMain(() => toggle.Checked = true);
                 Assert.True(Settings.UseExternalBrowser);
                 Assert.False(Settings.AutoReaderMode);
             }
             finally
             {
-                app.OnMain(() => row.Switch.Checked = false);
+                app.OnMain(() => toggle.Checked = false);
                 Assert.False(Settings.UseExternalBrowser);
                 Close();
             }

@@ -14,13 +14,21 @@ using Xunit;
 namespace Hermes.Tests
 {
     /// <summary>
-    /// The app's collection runs last: once started, the app keeps its clients running in the
-    /// process and would share the settings with the tests of the clients.
+    /// The app's collections run last: once started, the app keeps its clients running in the
+    /// process and would share the settings with the tests of the clients. Its history tests come
+    /// after the others, which read the chat from its first start.
     /// </summary>
     public class AppCollectionLast : ITestCollectionOrderer
     {
         public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
-            System.Linq.Enumerable.OrderBy(collections, c => c.DisplayName == "App" ? 1 : 0);
+            System.Linq.Enumerable.OrderBy(collections, c => c.DisplayName == "App" ? 1 : c.DisplayName == "App history" ? 2 : 0);
+    }
+
+    /// <summary>Runs a class's tests in the order of their names.</summary>
+    public class ByName : Xunit.Sdk.ITestCaseOrderer
+    {
+        public System.Collections.Generic.IEnumerable<T> OrderTestCases<T>(System.Collections.Generic.IEnumerable<T> testCases) where T : Xunit.Abstractions.ITestCase =>
+            System.Linq.Enumerable.OrderBy(testCases, t => t.TestMethod.Method.Name, StringComparer.Ordinal);
     }
 
     /// <summary>

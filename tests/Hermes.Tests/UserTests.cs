@@ -31,7 +31,7 @@ namespace Hermes.Tests
         }
 
         [Fact]
-        public void TheDebugPageEditsASettingAndReschedulesTheAlarm()
+        public void TheDebugPageEditsASettingRefusesANonNumberAndReschedulesTheAlarm()
         {
             app.TutorialArticle();
             var navigation = app.Navigation;
@@ -42,6 +42,9 @@ namespace Hermes.Tests
                 app.OnMain(() => Settings.SendDailyNotifications = true);
                 var hourLine = app.OnMain(() => AppFixture.Descendants(page).OfType<StackLayout>()
                     .First(l => l.Children.OfType<Label>().Any(t => t.Text == "notification_schedule_hour")));
+                var hour = Settings.NotificationScheduleHour;
+                app.Type(app.Find<Entry>(hourLine), "abc");
+                Assert.Equal(hour, Settings.NotificationScheduleHour);
                 app.Type(app.Find<Entry>(hourLine), "9");
                 Assert.Equal(9, Settings.NotificationScheduleHour);
                 lock (AndroidSystem.Alarms)
@@ -106,19 +109,31 @@ namespace Hermes.Tests
                 Assert.Contains(Xamarin.Facebook.AppEvents.AppEventsLogger.LoggedEvents, e => e.StartsWith("Share To") && e.Contains("twitter") && e.Contains(url));
         }
 
+        /// <summary>
+        /// An article of the chat, bookmarked elsewhere (as from a feed card), is listed on the
+        /// bookmarks page, and its menu there removes the bookmark.
+        /// </summary>
         [Fact]
-        public void TheBookmarksPageListsTheBookmarks()
+        public void TheBookmarksPageListsTheBookmarksAndRemovesOne()
         {
-            var url = PickInArticleMenu(AppResources.AddBookmark);
-            AppFixture.Eventually(() => ServerBookmarks().Result.Any(a => a.url == url));
+            var bubble = app.TutorialArticle();
+            var article = app.OnMain(() => bubble.Item.Article);
+            var client = new HermesClient(HConstants.HermesServerAddress);
+            TestEnvironment.Next<HermesArticle>(h => client.AddBookmarkSuccess += a => h(a), () => client.AddBookmark(article)).Wait();
             var bookmarksButton = app.Find<TelralorIconButton>(app.ChatPage, b => b.IconKey == "miu_bookmark");
             app.WaitUntil(() => bookmarksButton.IsEnabled);
             app.Click(bookmarksButton);
 
-            var navigation = app.OnMain(() => (NavigationPage)app.App.MainPage);
-            app.WaitUntil(() => navigation.CurrentPage is BookmarksPage page
-                && app.Find<ListView>(page)?.ItemsSource.Cast<HermesArticle>().Any(a => a.url == url) == true);
-            app.OnMain(() => navigation.PopAsync());
+            var navigation = app.Navigation;
+            BookmarkViewCell Cell() => navigation.CurrentPage is BookmarksPage page
+                ? ((ITemplatedItemsView<Cell>)app.Find<ListView>(page)).TemplatedItems.OfType<BookmarkViewCell>().FirstOrDefault(c => ((HermesArticle)c.BindingContext).url == article.url)
+                : null;
+            app.WaitUntil(() => Cell() != null);
+            app.LongPress(app.OnMain(() => Cell().View));
+            app.WaitUntil(() => Dialogs.Pending.Any(d => d.Title == AppResources.BookmarkMoreMenuTitle));
+            Dialogs.Answer(AppResources.RemoveBookmark);
+            AppFixture.Eventually(() => !ServerBookmarks().Result.Any(a => a.url == article.url));
+            app.Close();
         }
 
         /// <summary>Turns the daily notification on, lets its alarm go off, and returns the notification.</summary>
@@ -147,6 +162,27 @@ namespace Hermes.Tests
         {
             var notification = DailyNotification();
             Assert.Equal(string.Format(AppResources.PendingQueryNotification, Settings.NotificationPendingQuery), notification.Text);
+        }
+
+        [Fact]
+        public void TheSwitchOffCancelsTheDailyAlarmAndABootSetsNone()
+        {
+            var page = app.OpenSettings();
+            var toggle = app.Switch(page, AppResources.SendDailyNotifications);
+            bool Scheduled() { lock (AndroidSystem.Alarms) return AndroidSystem.Alarms.Any(a => a.Operation.Intent.Action == "send_notification"); }
+            try
+            {
+                app.OnMain(() => toggle.Checked = true);
+                Assert.True(Scheduled());
+                app.OnMain(() => toggle.Checked = false);
+                Assert.False(Scheduled());
+                app.OnMain(() => new Hermes.Droid.HermesBroadcastReceiver().OnReceive(Android.App.Application.Context, new Intent(Intent.ActionBootCompleted)));
+                Assert.False(Scheduled());
+            }
+            finally
+            {
+                app.Close();
+            }
         }
 
         [Fact]
