@@ -20,12 +20,13 @@ namespace Hermes.Tests
         NavigationPage Navigation => app.Navigation;
 
         /// <summary>An article of the topic, from the server, shown in the chat as a search result would be.</summary>
-        ArticlePreviewBubble ArticleInChat(string topic, string id = null)
+        ArticlePreviewBubble ArticleInChat(string topic, string id = null, string favIconUrl = null)
         {
             app.TutorialArticle();
             var client = new HermesClient(HConstants.HermesServerAddress);
             var article = TestEnvironment.Next<HermesArticle[]>(h => client.GetArticlesSuccess += a => h(a), () => client.GetArticles(5, topic)).Result
                 .First(a => id == null || a.url.EndsWith("/" + id));
+            article.favIconUrl = favIconUrl ?? article.favIconUrl;
             return (ArticlePreviewBubble)app.OnMain(() => app.ChatPage.AddArticlePreview(article)).Result;
         }
 
@@ -98,6 +99,15 @@ namespace Hermes.Tests
             {
                 app.OnMain(() => { Settings.AutoReaderMode = false; Settings.ReaderModeDark = false; });
             }
+        }
+
+        [Fact]
+        public void AFaviconThatFailsToLoadIsHiddenInItsBubble()
+        {
+            var favicon = TestEnvironment.ServerAddress + "/no-such-favicon.png";
+            var bubble = ArticleInChat("fashion", favIconUrl: favicon);
+            app.WaitUntil(() => bubble.Item.Article.favIconUrl == null
+                && !AppFixture.Descendants(bubble).OfType<Image>().Single(i => (i.Source as UriImageSource)?.Uri.ToString() == favicon).IsVisible);
         }
 
         [Fact]

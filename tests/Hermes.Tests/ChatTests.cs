@@ -123,6 +123,7 @@ namespace Hermes.Tests
         public void BackInTheAppTheBotAsksThePendingQueryAtMostOnceADay()
         {
             app.ChatAfterTutorial();
+            TestEnvironment.Train("IT");
             app.OnMain(() =>
             {
                 Settings.NotificationPendingQuery = null;
@@ -135,6 +136,7 @@ namespace Hermes.Tests
             app.OS.Return();
             app.WaitUntil(() => Intros() == before + 1);
 
+            TestEnvironment.Train("IT");
             app.OS.Leave();
             app.OS.Return();
             System.Threading.Thread.Sleep(1500);

@@ -101,6 +101,15 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public async Task FacebookGivesTheGrantedPermissionsAndTheFriendsWhoUseTheApp()
+        {
+            var facebook = new FacebookClient { AccessToken = Xamarin.Facebook.AccessToken.TestUserToken };
+            var permissions = await Next<FacebookPermission[]>(h => facebook.GetPermissionsSuccess += p => h(p), facebook.GetPermissions);
+            Assert.Contains(permissions, p => p.permission == "user_posts" && p.status == "granted");
+            Assert.Empty(await Next<FacebookProfile[]>(h => facebook.GetFriendsSuccess += f => h(f), facebook.GetFriends));
+        }
+
+        [Fact]
         public async Task FacebookPostedLinksCoverEveryPage()
         {
             var facebook = new FacebookClient { AccessToken = Xamarin.Facebook.AccessToken.TestUserToken };

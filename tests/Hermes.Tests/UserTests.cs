@@ -23,8 +23,8 @@ namespace Hermes.Tests
         [Fact]
         public void ASuggestedTopicIsTrainedAndBringsItsArticle()
         {
-            var bubble = app.TutorialArticle();
-            Assert.Equal("finance", app.OnMain(() => bubble.Item.Article.topic));
+            app.TutorialArticle();
+            Assert.Equal("finance", app.OnMain(() => AppFixture.Descendants(app.ChatPage.GetChatView()).OfType<ArticlePreviewBubble>().First(b => b.Item?.Article != null).Item.Article.topic));
             var texts = app.ChatTexts();
             Assert.Contains("finance", texts);
             Assert.Contains(AppResources.TutorialBotArticleFound, texts);
@@ -158,10 +158,17 @@ namespace Hermes.Tests
         }
 
         [Fact]
-        public void TheDailyAlarmSendsANotification()
+        public void WithNoPendingQueryTheDailyAlarmAddsAnArticleToTheChatAndNotifiesIt()
         {
+            app.TutorialArticle();
+            // Asked for, the pending query is gone.
+            var client = new HermesClient(HConstants.HermesServerAddress);
+            TestEnvironment.Next<string>(h => client.GetPendingQuerySuccess += q => h(q), client.GetPendingQuery).Wait();
+            app.OS.Leave();
             var notification = DailyNotification();
-            Assert.Equal(string.Format(AppResources.PendingQueryNotification, Settings.NotificationPendingQuery), notification.Text);
+            Assert.True(Settings.HasUnviewedNotificationArticle);
+            app.OnMain(() => notification.ContentIntent.Send());
+            app.WaitUntil(() => app.ChatTexts().Contains(notification.Title));
         }
 
         [Fact]
@@ -188,9 +195,12 @@ namespace Hermes.Tests
         [Fact]
         public void OpeningTheAppFromTheNotificationAsksThePendingQuery()
         {
+            app.TutorialArticle();
+            TestEnvironment.Train("IT");
             var notification = DailyNotification();
             var query = Settings.NotificationPendingQuery;
-            Assert.False(string.IsNullOrEmpty(query));
+            Assert.Equal("IT", query);
+            Assert.Equal(string.Format(AppResources.PendingQueryNotification, query), notification.Text);
             app.OS.Leave();
             app.OnMain(() => notification.ContentIntent.Send());
             app.WaitUntil(() => app.ChatTexts().Contains(string.Format(AppResources.PendingQueryTrainIntro, query)));

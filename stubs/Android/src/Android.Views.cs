@@ -134,6 +134,7 @@ namespace Android.Views
         public LayerType LayerType { get; private set; }
         public bool IsAttachedToWindow { get; private set; }
         public ViewStates Visibility { get; set; }
+        public bool Enabled { get; set; } = true;
 
         /// <summary>Attached, and visible along with every parent.</summary>
         public bool IsShown => IsAttachedToWindow && Visibility == ViewStates.Visible && (!(Parent is View parent) || parent.IsShown);
@@ -206,12 +207,15 @@ namespace Android.Views
 
         public void SetOnTouchListener(IOnTouchListener listener) => touchListener = listener;
 
-        /// <summary>A touch as the system delivers it: the listener, then Touch, then OnTouchEvent.</summary>
+        /// <summary>
+        /// A touch as the system delivers it: the listener, then Touch, while the view is enabled;
+        /// then OnTouchEvent.
+        /// </summary>
         public virtual bool DispatchTouchEvent(MotionEvent e)
         {
-            if (touchListener != null && touchListener.OnTouch(this, e))
+            if (Enabled && touchListener != null && touchListener.OnTouch(this, e))
                 return true;
-            if (Touch != null)
+            if (Enabled && Touch != null)
             {
                 var args = new TouchEventArgs(true, e);
                 Touch(this, args);

@@ -165,8 +165,10 @@ namespace Android.Widget
 
         public int ImageResource { get; private set; }
         public ColorFilter ColorFilter { get; private set; }
+        public Bitmap ImageBitmap { get; private set; }
 
         public void SetImageResource(int resId) => ImageResource = resId;
+        public void SetImageBitmap(Bitmap bitmap) => ImageBitmap = bitmap;
         public void SetColorFilter(Color color) => ColorFilter = new PorterDuffColorFilter(color, PorterDuff.Mode.SrcAtop);
         public void SetColorFilter(ColorFilter filter) => ColorFilter = filter;
     }

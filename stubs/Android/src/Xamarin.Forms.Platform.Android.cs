@@ -405,9 +405,12 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (e.PropertyName == VisualElement.IsVisibleProperty.PropertyName)
                     UpdateVisibility();
+                else if (e.PropertyName == VisualElement.IsEnabledProperty.PropertyName)
+                    UpdateEnabled();
             };
             UpdateVisibility();
             OnElementChanged(new ElementChangedEventArgs<TElement>(old, Element));
+            UpdateEnabled();
             ElementChanged?.Invoke(this, new VisualElementChangedEventArgs(old, Element));
             ((IElementController)element).EffectControlProvider = this;
             if (AutoPackage)
@@ -420,6 +423,14 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         void UpdateVisibility() => Visibility = Element.IsVisible ? global::Android.Views.ViewStates.Visible : global::Android.Views.ViewStates.Gone;
+
+        /// <summary>The view, and its native control, take touches only while the element is enabled.</summary>
+        void UpdateEnabled()
+        {
+            Enabled = Element.IsEnabled;
+            if ((this as IControlled)?.NativeControl is AView control)
+                control.Enabled = Element.IsEnabled;
+        }
 
         void OnChildAdded(object sender, ElementEventArgs e)
         {
@@ -548,7 +559,14 @@ namespace Xamarin.Forms.Platform.Android
             if (Control == null && e.NewElement != null)
             {
                 SetNativeControl(new global::Android.Widget.EditText(Context));
-                Control.TextChanged += (s, args) => ((IElementController)Element).SetValueFromRenderer(Entry.TextProperty, args.Text);
+                Control.TextChanged += (s, args) =>
+                {
+                    // The text is kept within MaxLength, as the platform's length filter does.
+                    if (Element.MaxLength >= 0 && args.Text.Length > Element.MaxLength)
+                        Control.Text = args.Text.Substring(0, Element.MaxLength);
+                    else
+                        ((IElementController)Element).SetValueFromRenderer(Entry.TextProperty, args.Text);
+                };
                 Control.DefaultEditorAction = action => ((IEntryController)Element).SendCompleted();
             }
             Control.Text = Element.Text;
@@ -599,6 +617,23 @@ namespace Xamarin.Forms.Platform.Android
             base.OnElementChanged(e);
             if (Control == null && e.NewElement != null)
                 SetNativeControl(new global::Android.Widget.ImageView(Context));
+            Load();
+        }
+
+        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            base.OnElementPropertyChanged(sender, e);
+            if (e.PropertyName == Image.SourceProperty.PropertyName)
+                Load();
+        }
+
+        /// <summary>Loads the source through the handler registered for its type, as the platform does.</summary>
+        async void Load()
+        {
+            var source = Element?.Source;
+            var handler = source == null ? null : Registrar.Registered.GetHandlerForObject<IImageSourceHandler>(source);
+            if (handler != null)
+                Control.SetImageBitmap(await handler.LoadImageAsync(source, Context));
         }
     }
 
@@ -969,6 +1004,7 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
         Application application;
+        bool started;
 
         public static int TabLayoutResource { get; set; }
         public static int ToolbarResource { get; set; }
@@ -999,10 +1035,13 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
 
         public ModalNavigation ModalNavigation { get; private set; }
 
+        /// <summary>The application starts once, after the activity is created; a return resumes it.</summary>
         protected override void OnStart()
         {
             base.OnStart();
-            application?.SendStart();
+            if (!started)
+                application?.SendStart();
+            started = true;
         }
 
         protected override void OnResume()
