@@ -6,15 +6,10 @@ namespace ValtaNor.Xamarin.Droid
 	public static class DependencyServiceLoader
 	{
 		/// <summary>
-		/// Registers the library's platform services with DependencyService.
+		/// Does nothing; calling it from platform startup is harmless and registers no services.
 		/// </summary>
 		public static void Init()
 		{
-			DependencyService.Register<ValtaNor.Xamarin.Forms.IEmojiRendering, EmojiRendering>();
-			DependencyService.Register<ValtaNor.Xamarin.Forms.IScreen, Screen>();
-			DependencyService.Register<ValtaNor.Xamarin.Forms.ITextRendering, TextRendering>();
-			DependencyService.Register<ValtaNor.Xamarin.Forms.IStore, Store>();
-			DependencyService.Register<ValtaNor.Xamarin.Forms.IFacebookLogin, FacebookLogin>();
 		}
 	}
 }

@@ -4,20 +4,20 @@ using Android.Runtime;
 
 namespace ValtaNor.Xamarin.Droid
 {
-    /// <summary>
-    /// The library's application class: registers the library's platform services when the
-    /// application is created.
-    /// </summary>
-    public class TelralorApplication : Application
-    {
-        public TelralorApplication(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
+	/// <summary>
+	/// The library's application class: runs DependencyServiceLoader.Init when the application is
+	/// created.
+	/// </summary>
+	public class TelralorApplication : Application
+	{
+		public TelralorApplication(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
+		{
+		}
 
-        public override void OnCreate()
-        {
-            base.OnCreate();
-            DependencyServiceLoader.Init();
-        }
-    }
+		public override void OnCreate()
+		{
+			base.OnCreate();
+			DependencyServiceLoader.Init();
+		}
+	}
 }

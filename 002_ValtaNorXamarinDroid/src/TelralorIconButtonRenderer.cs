@@ -106,7 +106,7 @@ namespace ValtaNor.Xamarin.Droid
 			if (icon != null)
 			{
 				Control.Text = string.Format("{0}", icon.Character);
-				Control.Typeface = Iconize.FindModuleOf(icon).ToTypeface(Context);
+				Control.Typeface = icon.FindModuleOf().ToTypeface(Context);
 			}
 
 			Control.TextChanged += OnControlTextChanged;

@@ -41,6 +41,10 @@ namespace Hermes.Droid
             TelralorIconCollection.Icons = HermesIconCollection.Icons;
             Iconize.SetModule(new TelralorIconModule());
 
+            DependencyService.Register<IEmojiRendering, EmojiRendering>();
+            DependencyService.Register<IScreen, Screen>();
+            DependencyService.Register<IStore, Store>();
+            DependencyService.Register<IFacebookLogin, FacebookLogin>();
             DependencyService.Register<ILocalize, LocalizeWithSettings>();
             DependencyService.Register<ICryptography, Cryptography>();
             DependencyService.Register<IDebugService, DebugService>();

@@ -183,7 +183,7 @@ namespace Hermes.Forms
             Device.BeginInvokeOnMainThread(() =>
             {
                 BookmarkedArticles.Clear();
-                foreach (var article in articles ?? new HermesArticle[0])
+                foreach (var article in articles)
                 {
                     BookmarkedArticles.Add(article);
                 }

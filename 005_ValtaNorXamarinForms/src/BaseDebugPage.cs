@@ -12,16 +12,16 @@ namespace ValtaNor.Xamarin.Forms
     {
         static readonly string Tag = Log.CreateLogTag(typeof(BaseDebugPage));
 
-        readonly StackLayout lines = new StackLayout { Padding = new Thickness(10), Spacing = 10 };
+        readonly StackLayout Lines = new StackLayout { Padding = new Thickness(10), Spacing = 10 };
 
         public BaseDebugPage()
         {
-            Content = new ScrollView { Content = lines };
+            Content = new ScrollView { Content = Lines };
         }
 
-        public void Clear() => lines.Children.Clear();
+        public void Clear() => Lines.Children.Clear();
 
-        public void Add(View view) => lines.Children.Add(view);
+        public void Add(View view) => Lines.Children.Add(view);
 
         public void AddActionLine(string title, Dictionary<string, EventHandler> actions)
         {

@@ -14,8 +14,8 @@ namespace ValtaNor.Xamarin.Forms
     {
         static readonly Random Random = new Random();
 
-        readonly StackLayout content;
-        View optionsView;
+        readonly StackLayout ContentLayout;
+        View OptionsView;
 
         public StackLayout ChatPanel { get; } = new StackLayout { Spacing = 10 };
 
@@ -32,8 +32,8 @@ namespace ValtaNor.Xamarin.Forms
         public ChatView()
         {
             ChatPanel.Margin = new Thickness(10, 0);
-            content = new StackLayout { Spacing = 0, Children = { ChatPanel } };
-            Content = content;
+            ContentLayout = new StackLayout { Spacing = 0, Children = { ChatPanel } };
+            Content = ContentLayout;
         }
 
         /// <summary>One paragraph of a resource text that holds several, picked at random.</summary>
@@ -108,12 +108,12 @@ namespace ValtaNor.Xamarin.Forms
                 ChatPanel.Children.Remove(child);
             if (removed.Contains(CurrentBotSpeechPanel))
                 ResetCurrentBotSpeechPanel();
-            return removed.Sum(child => child is SimpleBotSpeechPanel panel ? panel.Children.Count : child == optionsView ? 0 : 1);
+            return removed.Sum(child => child is SimpleBotSpeechPanel panel ? panel.Children.Count : child == OptionsView ? 0 : 1);
         }
 
-        public void AddHeader(View view) => content.Children.Insert(content.Children.IndexOf(ChatPanel), view);
+        public void AddHeader(View view) => ContentLayout.Children.Insert(ContentLayout.Children.IndexOf(ChatPanel), view);
 
-        public void AddFooter(View view) => content.Children.Add(view);
+        public void AddFooter(View view) => ContentLayout.Children.Add(view);
 
         /// <summary>
         /// Shows the options as buttons. Picking one removes them, says its text as the user's,
@@ -127,7 +127,7 @@ namespace ValtaNor.Xamarin.Forms
                 var button = new ChatOptionButton { Text = option.Text, Tint = TelralorColors.ControlTint };
                 button.ClickedCustom += (s, e) =>
                 {
-                    if (optionsView == null || !((Layout<View>)optionsView).Children.Contains(button))
+                    if (OptionsView == null || !((Layout<View>)OptionsView).Children.Contains(button))
                         return;
                     RemoveOptions();
                     AddUserSpeech(option.Text);
@@ -139,7 +139,7 @@ namespace ValtaNor.Xamarin.Forms
             var layout = new WrapLayout { ChildrenAlignment = LayoutAlignment.End, HorizontalSpacing = 8, VerticalSpacing = 8, HorizontalOptions = LayoutOptions.Fill };
             foreach (var button in buttons)
                 layout.Children.Add(button);
-            optionsView = layout;
+            OptionsView = layout;
             AddView(layout, false);
             OptionsDisplayed?.Invoke();
             await ScrollToBottom();
@@ -149,7 +149,7 @@ namespace ValtaNor.Xamarin.Forms
         /// <summary>Withdraws the options on show: the user says CancelSpeech instead.</summary>
         public void CancelUserAction()
         {
-            if (optionsView == null)
+            if (OptionsView == null)
                 return;
             RemoveOptions();
             AddUserSpeech(CancelSpeech);
@@ -158,14 +158,14 @@ namespace ValtaNor.Xamarin.Forms
 
         void RemoveOptions()
         {
-            if (optionsView != null)
-                ChatPanel.Children.Remove(optionsView);
-            optionsView = null;
+            if (OptionsView != null)
+                ChatPanel.Children.Remove(OptionsView);
+            OptionsView = null;
         }
 
         public Task ScrollToBottom()
         {
-            return ScrollToAsync(0, Math.Max(0, content.Height - Height), true);
+            return ScrollToAsync(0, Math.Max(0, ContentLayout.Height - Height), true);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace ValtaNor.Xamarin.Forms
 
         public event EventHandler ClickedCustom;
 
-        DateTime lastClick = DateTime.MinValue;
+        DateTime LastClick = DateTime.MinValue;
 
         public TelralorButton()
         {
@@ -31,9 +31,9 @@ namespace ValtaNor.Xamarin.Forms
         public void OnClicked()
         {
             var now = DateTime.UtcNow;
-            if ((now - lastClick).TotalMilliseconds < Constants.MinimumDelayBetweenClickMillis)
+            if ((now - LastClick).TotalMilliseconds < Constants.MinimumDelayBetweenClickMillis)
                 return;
-            lastClick = now;
+            LastClick = now;
             ClickedCustom?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -202,10 +202,6 @@ namespace ValtaNor.Xamarin.Forms
 
         public static string GetPlaceholderSource(BindableObject view) => (string)view.GetValue(PlaceholderSourceProperty);
 
-        public static void SetPlaceholderSource(BindableObject view, string value) => view.SetValue(PlaceholderSourceProperty, value);
-
         public static Color GetPlaceholderColor(BindableObject view) => (Color)view.GetValue(PlaceholderColorProperty);
-
-        public static void SetPlaceholderColor(BindableObject view, Color value) => view.SetValue(PlaceholderColorProperty, value);
     }
 }

@@ -11,7 +11,6 @@ namespace ValtaNor.Xamarin.Forms
     {
         CultureInfo GetCurrentCultureInfo();
         bool Is24HourFormat();
-        void SetLocale(CultureInfo ci);
     }
 
     public interface IStore
@@ -22,13 +21,11 @@ namespace ValtaNor.Xamarin.Forms
 
     public interface IScreen
     {
-        double GetPixelDensity();
         double GetDisplayScreenWidth();
     }
 
     public interface ITextRendering
     {
-        Size MeasureTextSize(string text, double width, double fontSize, string fontName = null);
     }
 
     public interface IEmojiRendering
@@ -54,14 +51,11 @@ namespace ValtaNor.Xamarin.Forms
     }
 
     /// <summary>
-    /// A bubble that a bot speech panel shows: the panel sets its margin and fades its text in.
+    /// A bubble that a bot speech panel shows: the panel fades its text in.
     /// </summary>
     public interface IBotSpeechBubble
     {
         View GetView();
-        void RegisterContentChangedListener(EventHandler handler);
-        void SetMargin(Thickness margin);
-        void SetText(string s);
         void SetTextOpacity(double opacity);
         void TextFadeTo(double opacity);
     }

@@ -37,9 +37,7 @@ namespace ValtaNor.Xamarin.Forms
     /// <summary>The library's own texts, from TelralorResources.resx.</summary>
     public class TelralorResources
     {
-        static ResourceManager resourceManager;
-
-        public static ResourceManager ResourceManager => resourceManager ?? (resourceManager = new ResourceManager("ValtaNor.Xamarin.Forms.TelralorResources", typeof(TelralorResources).Assembly));
+        public static ResourceManager ResourceManager { get; } = new ResourceManager("ValtaNor.Xamarin.Forms.TelralorResources", typeof(TelralorResources).Assembly);
 
         public static CultureInfo Culture { get; set; }
 

@@ -92,49 +92,49 @@ namespace ValtaNor.Xamarin.Forms
     /// </summary>
     public class BrandedButton : RoundedContentView
     {
-        readonly TelralorIconLabel logoIcon = new TelralorIconLabel { VerticalOptions = LayoutOptions.Center, IsVisible = false, TextColor = Color.White };
-        readonly Image logoImage = new Image { VerticalOptions = LayoutOptions.Center, IsVisible = false, WidthRequest = 24, HeightRequest = 24 };
-        readonly Label label = new Label { VerticalOptions = LayoutOptions.Center, TextColor = Color.White };
-        readonly StackLayout layout;
+        readonly TelralorIconLabel LogoIconLabel = new TelralorIconLabel { VerticalOptions = LayoutOptions.Center, IsVisible = false, TextColor = Color.White };
+        readonly Image LogoImage = new Image { VerticalOptions = LayoutOptions.Center, IsVisible = false, WidthRequest = 24, HeightRequest = 24 };
+        readonly Label TextLabel = new Label { VerticalOptions = LayoutOptions.Center, TextColor = Color.White };
+        readonly StackLayout ContentLayout;
 
         public BrandedButton()
         {
             CornerRadius = 5;
             Padding = new Thickness(10);
-            layout = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.Center, Spacing = 10, Children = { logoIcon, logoImage, label } };
-            Content = layout;
+            ContentLayout = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.Center, Spacing = 10, Children = { LogoIconLabel, LogoImage, TextLabel } };
+            Content = ContentLayout;
         }
 
-        public string Text { get => label.Text; set => label.Text = value; }
-        public Color TextColor { get => label.TextColor; set => label.TextColor = value; }
+        public string Text { get => TextLabel.Text; set => TextLabel.Text = value; }
+        public Color TextColor { get => TextLabel.TextColor; set => TextLabel.TextColor = value; }
         public Color BrandColor { get => BackgroundColor; set => BackgroundColor = value; }
-        public Color LogoColor { get => logoIcon.TextColor; set => logoIcon.TextColor = value; }
-        public double LogoFontSize { get => logoIcon.FontSize; set => logoIcon.FontSize = value; }
-        public LayoutOptions ContentHorizontalAlignment { get => layout.HorizontalOptions; set => layout.HorizontalOptions = value; }
+        public Color LogoColor { get => LogoIconLabel.TextColor; set => LogoIconLabel.TextColor = value; }
+        public double LogoFontSize { get => LogoIconLabel.FontSize; set => LogoIconLabel.FontSize = value; }
+        public LayoutOptions ContentHorizontalAlignment { get => ContentLayout.HorizontalOptions; set => ContentLayout.HorizontalOptions = value; }
 
         public Thickness LogoMargin
         {
-            get => logoIcon.Margin;
-            set => logoIcon.Margin = logoImage.Margin = value;
+            get => LogoIconLabel.Margin;
+            set => LogoIconLabel.Margin = LogoImage.Margin = value;
         }
 
         public string LogoIcon
         {
-            get => logoIcon.Text;
+            get => LogoIconLabel.Text;
             set
             {
-                logoIcon.Text = value;
-                logoIcon.IsVisible = value != null;
+                LogoIconLabel.Text = value;
+                LogoIconLabel.IsVisible = value != null;
             }
         }
 
         public ImageSource LogoImageSource
         {
-            get => logoImage.Source;
+            get => LogoImage.Source;
             set
             {
-                logoImage.Source = value;
-                logoImage.IsVisible = value != null;
+                LogoImage.Source = value;
+                LogoImage.IsVisible = value != null;
             }
         }
     }
@@ -226,24 +226,22 @@ namespace ValtaNor.Xamarin.Forms
     /// </summary>
     public class SimpleBotSpeechBubble : RoundedContentView, IBotSpeechBubble
     {
-        readonly TelralorLabel label = new TelralorLabel { Margin = new Thickness(10, 8) };
+        readonly TelralorLabel TextLabel = new TelralorLabel { Margin = new Thickness(10, 8) };
 
         public SimpleBotSpeechBubble()
         {
             BackgroundColor = TelralorColors.BotSpeechBubbleBackground;
             CornerRadius = 15;
             HorizontalOptions = LayoutOptions.Start;
-            label.TextColor = TelralorColors.StrongDarkTextColor;
-            Content = label;
+            TextLabel.TextColor = TelralorColors.StrongDarkTextColor;
+            Content = TextLabel;
         }
 
-        protected virtual TelralorLabel GetLabel() => label;
+        protected virtual TelralorLabel GetLabel() => TextLabel;
 
         public View GetView() => this;
 
         public void SetText(string s) => GetLabel().RenderableText = s;
-
-        public void SetMargin(Thickness margin) => Margin = margin;
 
         public void SetTextOpacity(double opacity) => GetLabel().Opacity = opacity;
 

@@ -21,7 +21,6 @@ namespace Hermes.AndroidHost
         readonly XElement application;
         Timer alarmClock;
 
-        public Application Application { get; private set; }
         public Activity Activity { get; private set; }
 
         public AndroidOS(string manifestPath, Assembly appAssembly)
@@ -48,8 +47,7 @@ namespace Hermes.AndroidHost
             var launcher = application.Elements("activity").First(a => a.Descendants("action").Any(x => (string)x.Attribute(AndroidNs + "name") == "android.intent.action.MAIN"));
             Looper.MainLooper.Post(() =>
             {
-                Application = (Application)Activator.CreateInstance(ComponentType(application), IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
-                Application.OnCreate();
+                ((Application)Activator.CreateInstance(ComponentType(application), IntPtr.Zero, JniHandleOwnership.DoNotTransfer)).OnCreate();
                 StartActivity(ComponentType(launcher));
             });
             alarmClock = new Timer(_ => Looper.MainLooper.Post(() => AndroidSystem.FireDueAlarms(DateTime.Now)), null, 1000, 1000);

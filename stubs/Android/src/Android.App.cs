@@ -31,7 +31,6 @@ namespace Android.App
     {
         public IntentFilterAttribute(string[] actions) => Actions = actions;
         public string[] Actions { get; }
-        public string[] Categories { get; set; }
     }
 
     public class Application : ContextWrapper
@@ -61,7 +60,6 @@ namespace Android.App
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
         protected virtual void OnDestroy() { }
-        protected virtual void OnNewIntent(Intent intent) { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
 
         /// <summary>Google's sign-in screen answers at once, as the local test user who signs in; other activities are only started.</summary>
@@ -93,39 +91,25 @@ namespace Android.App
             OnStop();
         }
         public void PerformDestroy() => OnDestroy();
-        public void PerformNewIntent(Intent intent) => OnNewIntent(intent);
-        public void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
     }
 
-    public enum Result { Canceled = 0, Ok = -1 }
+    public enum Result { Ok = -1 }
 
     public class Window
     {
         public Views.View DecorView { get; } = new Views.View(null);
     }
 
-    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
+    public enum NotificationImportance { Default = 3 }
 
     public class NotificationChannel : Java.Lang.Object
     {
-        public NotificationChannel(string id, string name, NotificationImportance importance)
-        {
-            Id = id;
-            Name = name;
-            Importance = importance;
-        }
-
-        public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
+        public NotificationChannel(string id, string name, NotificationImportance importance) { }
     }
 
     public class NotificationManager : Java.Lang.Object
     {
-        public void CreateNotificationChannel(NotificationChannel channel)
-        {
-            AndroidSystem.Channels[channel.Id] = channel;
-        }
+        public void CreateNotificationChannel(NotificationChannel channel) { }
     }
 
     public class Notification : Java.Lang.Object
@@ -133,15 +117,13 @@ namespace Android.App
         public string ChannelId { get; set; }
         public string Title { get; set; }
         public string Text { get; set; }
-        public int SmallIcon { get; set; }
-        public bool AutoCancel { get; set; }
         public PendingIntent ContentIntent { get; set; }
 
         public override string ToString() => $"Notification[channel={ChannelId}, title={Title}, text={Text}]";
     }
 
     [Flags]
-    public enum PendingIntentFlags { UpdateCurrent = 134217728, CancelCurrent = 268435456, NoCreate = 536870912, Immutable = 67108864 }
+    public enum PendingIntentFlags { UpdateCurrent = 134217728 }
 
     /// <summary>An intent that the system sends later on the app's behalf.</summary>
     public class PendingIntent : Java.Lang.Object
@@ -171,7 +153,7 @@ namespace Android.App
         public override string ToString() => $"PendingIntent[{Intent}]";
     }
 
-    public enum AlarmType { RtcWakeup = 0, Rtc = 1, ElapsedRealtimeWakeup = 2, ElapsedRealtime = 3 }
+    public enum AlarmType { RtcWakeup = 0 }
 
     public class AlarmManager : Java.Lang.Object
     {
@@ -210,12 +192,10 @@ namespace Android.App
     /// </summary>
     public static class AndroidSystem
     {
-        public static readonly Dictionary<string, NotificationChannel> Channels = new Dictionary<string, NotificationChannel>();
         public static readonly Dictionary<string, Notification> Notifications = new Dictionary<string, Notification>();
         public static readonly List<Alarm> Alarms = new List<Alarm>();
         public static readonly List<Intent> StartedActivities = new List<Intent>();
         public static readonly List<string> OpenedUris = new List<string>();
-        public static readonly List<Intent> Broadcasts = new List<Intent>();
 
         /// <summary>The receivers that the manifest declares, by type.</summary>
         public static readonly List<Type> Receivers = new List<Type>();

@@ -23,7 +23,6 @@ namespace Android.Content
 
         public virtual Res.Resources Resources => Res.Resources.System;
         public virtual string PackageName => "com.telralor.hermes";
-        public virtual Context ApplicationContext => Application.Context;
 
         public Java.Lang.Object GetSystemService(string name) => Services.TryGetValue(name, out var service) ? service : null;
 
@@ -48,7 +47,6 @@ namespace Android.Content
             {
                 OS.Looper.MainLooper.Post(() =>
                 {
-                    current.PerformNewIntent(intent);
                     if (current.IsStopped)
                     {
                         current.PerformRestart();
@@ -62,8 +60,6 @@ namespace Android.Content
         /// <summary>Delivers the intent to every declared receiver whose type it names or whose filter takes its action.</summary>
         public virtual void SendBroadcast(Intent intent)
         {
-            lock (AndroidSystem.Broadcasts)
-                AndroidSystem.Broadcasts.Add(intent);
             Util.Log.Info("ActivityManager", "broadcast " + intent);
             foreach (var type in AndroidSystem.Receivers.ToList())
             {
@@ -79,7 +75,7 @@ namespace Android.Content
     }
 
     [Flags]
-    public enum ActivityFlags { NewTask = 268435456, ClearTop = 67108864, SingleTop = 536870912 }
+    public enum ActivityFlags { NewTask = 268435456 }
 
     public class Intent : Java.Lang.Object
     {
@@ -193,20 +189,14 @@ namespace Android.Content
     public class BroadcastReceiverAttribute : Attribute
     {
         public bool Enabled { get; set; } = true;
-        public bool Exported { get; set; }
     }
 
     /// <summary>An app component, as the share chooser reports the chosen one.</summary>
     public class ComponentName : Java.Lang.Object
     {
-        public ComponentName(string packageName, string className)
-        {
-            PackageName = packageName;
-            ClassName = className;
-        }
+        public ComponentName(string packageName, string className) => PackageName = packageName;
 
         public string PackageName { get; }
-        public string ClassName { get; }
     }
 
     public class ClipData : Java.Lang.Object
@@ -230,7 +220,7 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges { Orientation = 128, ScreenSize = 1024, Locale = 4 }
 
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2 }
+    public enum LaunchMode { SingleTop = 1 }
 }
 
 namespace Android.Content.Res
@@ -275,8 +265,6 @@ namespace Android.Content.Res
             this.states = states;
             this.colors = colors;
         }
-
-        public int DefaultColor => colors.Length > 0 ? colors[0] : 0;
 
         /// <summary>The colour of the first state set that the given states satisfy.</summary>
         public int GetColorForState(int[] stateSet, int defaultColor)

@@ -28,18 +28,17 @@ namespace Android.Graphics
         public override string ToString() => $"#{argb:X8}";
     }
 
-    public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2 }
+    public enum TypefaceStyle { Normal = 0 }
 
     public class Typeface : Java.Lang.Object
     {
-        public string FamilyName { get; private set; }
-        public static Typeface Default { get; } = new Typeface { FamilyName = "sans-serif" };
-        public static Typeface Create(string familyName, TypefaceStyle style) => new Typeface { FamilyName = familyName };
+        public static Typeface Default { get; } = new Typeface();
+        public static Typeface Create(string familyName, TypefaceStyle style) => new Typeface();
     }
 
     public static class PorterDuff
     {
-        public enum Mode { SrcIn = 5, SrcAtop = 9, Multiply = 13 }
+        public enum Mode { SrcIn = 5, SrcAtop = 9 }
     }
 
     public class ColorFilter : Java.Lang.Object
@@ -86,15 +85,13 @@ namespace Android.Graphics
 
     public class Paint : Java.Lang.Object
     {
-        public enum Style { Fill = 0, Stroke = 1, FillAndStroke = 2 }
+        public enum Style { Fill = 0, Stroke = 1 }
 
         public bool AntiAlias { get; set; }
         public float StrokeWidth { get; set; }
         public Color Color { get; set; }
         public float TextSize { get; set; } = 12;
-        public Style CurrentStyle { get; private set; }
-
-        public void SetStyle(Style style) => CurrentStyle = style;
+        public void SetStyle(Style style) { }
 
         /// <summary>An estimate: each character half the text size wide, the text size high.</summary>
         public void GetTextBounds(string text, int start, int end, Rect bounds)
@@ -158,16 +155,13 @@ namespace Android.Graphics.Drawables
         public ShapeDrawable(Shapes.Shape shape) => Shape = shape;
         public Shapes.Shape Shape { get; }
         public Paint Paint { get; } = new Paint();
-        public int IntrinsicWidth { get; private set; }
-        public int IntrinsicHeight { get; private set; }
-        public void SetIntrinsicWidth(int width) => IntrinsicWidth = width;
-        public void SetIntrinsicHeight(int height) => IntrinsicHeight = height;
+        public void SetIntrinsicWidth(int width) { }
+        public void SetIntrinsicHeight(int height) { }
     }
 
     public class LayerDrawable : Drawable
     {
-        public LayerDrawable(Drawable[] layers) => Layers = layers;
-        public Drawable[] Layers { get; }
+        public LayerDrawable(Drawable[] layers) { }
         public void SetLayerInset(int index, int l, int t, int r, int b) { }
     }
 }
@@ -180,11 +174,6 @@ namespace Android.Graphics.Drawables.Shapes
 
     public class RoundRectShape : Shape
     {
-        public RoundRectShape(float[] outerRadii, RectF inset, float[] innerRadii)
-        {
-            OuterRadii = outerRadii;
-        }
-
-        public float[] OuterRadii { get; }
+        public RoundRectShape(float[] outerRadii, RectF inset, float[] innerRadii) { }
     }
 }

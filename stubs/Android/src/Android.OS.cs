@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Android.Runtime
 {
-    public enum JniHandleOwnership { DoNotTransfer, TransferLocalRef, TransferGlobalRef }
+    public enum JniHandleOwnership { DoNotTransfer }
 
     [AttributeUsage(AttributeTargets.All)]
     public class PreserveAttribute : Attribute
@@ -16,7 +16,7 @@ namespace Android.Runtime
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { Kitkat = 19, Lollipop = 21, LollipopMr1 = 22, M = 23, N = 24, O = 26 }
+    public enum BuildVersionCodes { Lollipop = 21, LollipopMr1 = 22, M = 23, O = 26 }
 
     public static class Build
     {
@@ -43,7 +43,7 @@ namespace Android.Util
 {
     public interface IAttributeSet { }
 
-    public enum ComplexUnitType { Px = 0, Dip = 1, Sp = 2 }
+    public enum ComplexUnitType { Px = 0, Dip = 1 }
 
     public class DisplayMetrics
     {

@@ -1,6 +1,6 @@
 // Stand-in for Mono.Android's Android.Views: a View keeps what is set on it (size, scroll, padding,
 // listeners) and draws nothing; a ViewGroup keeps its children. Touches reach a view only when whoever
-// plays the user calls DispatchTouchEvent, PerformClick or PerformLongClick.
+// plays the user calls DispatchTouchEvent.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -11,21 +11,21 @@ namespace Android.Views
 {
     public interface IViewParent { }
 
-    public enum LayerType { None = 0, Software = 1, Hardware = 2 }
+    public enum LayerType { Software = 1 }
 
-    public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+    public enum ViewStates { Visible = 0, Gone = 8 }
 
-    public enum MeasureSpecMode { Unspecified = 0, Exactly = 1073741824, AtMost = -2147483648 }
+    public enum MeasureSpecMode { Unspecified = 0, AtMost = -2147483648 }
 
-    public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3 }
+    public enum MotionEventActions { Down = 0, Up = 1, Cancel = 3 }
 
-    public enum Keycode { Enter = 66, Back = 4 }
+    public enum Keycode { Enter = 66 }
 
     [Flags]
     public enum StatusBarVisibility { Visible = 0, Hidden = 4 }
 
     [Flags]
-    public enum SystemUiFlags { Visible = 0, LowProfile = 1, HideNavigation = 2, Fullscreen = 4, Immersive = 2048 }
+    public enum SystemUiFlags { LowProfile = 1, HideNavigation = 2, Fullscreen = 4, Immersive = 2048 }
 
     public class MotionEvent : Java.Lang.Object
     {
@@ -42,8 +42,6 @@ namespace Android.Views
         public long EventTime { get; }
         public float X { get; }
         public float Y { get; }
-        public float RawX => X;
-        public float RawY => Y;
     }
 
     public class KeyEvent : Java.Lang.Object
@@ -89,18 +87,14 @@ namespace Android.Views
 
         public class ScrollChangeEventArgs : EventArgs
         {
-            public ScrollChangeEventArgs(int scrollX, int scrollY, int oldScrollX, int oldScrollY)
+            public ScrollChangeEventArgs(int scrollX, int scrollY)
             {
                 ScrollX = scrollX;
                 ScrollY = scrollY;
-                OldScrollX = oldScrollX;
-                OldScrollY = oldScrollY;
             }
 
             public int ScrollX { get; }
             public int ScrollY { get; }
-            public int OldScrollX { get; }
-            public int OldScrollY { get; }
         }
 
         IOnTouchListener touchListener;
@@ -110,15 +104,12 @@ namespace Android.Views
         public virtual Content.Res.Resources Resources => Content.Res.Resources.System;
         public IViewParent Parent { get; internal set; }
         public Java.Lang.Object Tag { get; set; }
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-        public int Left { get; private set; }
-        public int Top { get; private set; }
+        public int Width { get; }
+        public int Height { get; }
         public int MeasuredWidth { get; private set; }
         public int MeasuredHeight { get; private set; }
         public float ScaleX { get; set; } = 1;
         public float ScaleY { get; set; } = 1;
-        public float Alpha { get; set; } = 1;
         public bool HorizontalScrollBarEnabled { get; set; } = true;
         public bool VerticalScrollBarEnabled { get; set; } = true;
         public bool LongClickable { get; set; }
@@ -138,7 +129,6 @@ namespace Android.Views
 
         /// <summary>Attached, and visible along with every parent.</summary>
         public bool IsShown => IsAttachedToWindow && Visibility == ViewStates.Visible && (!(Parent is View parent) || parent.IsShown);
-        public int InvalidateCount { get; private set; }
 
         public int ScrollX
         {
@@ -163,7 +153,7 @@ namespace Android.Views
             scrollX = x;
             scrollY = y;
             if (oldX != x || oldY != y)
-                ScrollChange?.Invoke(this, new ScrollChangeEventArgs(x, y, oldX, oldY));
+                ScrollChange?.Invoke(this, new ScrollChangeEventArgs(x, y));
         }
 
         public void Measure(int widthMeasureSpec, int heightMeasureSpec) => OnMeasure(widthMeasureSpec, heightMeasureSpec);
@@ -180,18 +170,7 @@ namespace Android.Views
             MeasuredHeight = height;
         }
 
-        public void PerformLayout(int l, int t, int r, int b)
-        {
-            Left = l;
-            Top = t;
-            Width = r - l;
-            Height = b - t;
-            OnLayout(true, l, t, r, b);
-        }
-
-        protected virtual void OnLayout(bool changed, int l, int t, int r, int b) { }
-
-        public void Invalidate() => InvalidateCount++;
+        public void Invalidate() { }
         public void SetLayerType(LayerType layerType, Paint paint) => LayerType = layerType;
         public void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
         public void SetMinimumWidth(int minWidth) => MinimumWidth = minWidth;
@@ -226,19 +205,6 @@ namespace Android.Views
         }
 
         public virtual bool OnTouchEvent(MotionEvent e) => false;
-
-        public bool PerformClick()
-        {
-            Click?.Invoke(this, EventArgs.Empty);
-            return Click != null;
-        }
-
-        public bool PerformLongClick()
-        {
-            var args = new LongClickEventArgs();
-            LongClick?.Invoke(this, args);
-            return LongClick != null && args.Handled;
-        }
 
         protected virtual void OnCreateContextMenu(IContextMenu menu) { }
 
@@ -411,5 +377,5 @@ namespace Android.Views
 
 namespace Android.Views.InputMethods
 {
-    public enum ImeAction { ImeNull = 0, Go = 2, Search = 3, Send = 4, Next = 5, Done = 6 }
+    public enum ImeAction { ImeNull = 0, Go = 2, Search = 3, Send = 4, Done = 6 }
 }

@@ -7,7 +7,7 @@ using Android.Runtime;
 
 namespace Android.Webkit
 {
-    public enum HitTestResult { Unknown = 0, Anchor = 1, Phone = 2, Geo = 3, Email = 4, Image = 5, SrcAnchor = 7, SrcImageAnchor = 8, EditText = 9 }
+    public enum HitTestResult { Unknown = 0, Image = 5, SrcAnchor = 7, SrcImageAnchor = 8 }
 
     public interface IValueCallback
     {

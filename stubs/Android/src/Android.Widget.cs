@@ -10,13 +10,13 @@ using Android.Views;
 
 namespace Android.Widget
 {
-    public enum Orientation { Horizontal = 0, Vertical = 1 }
+    public enum Orientation { Vertical = 1 }
 
-    public enum SpinnerMode { Dialog = 0, Dropdown = 1 }
+    public enum SpinnerMode { Dropdown = 1 }
 
     public class TextView : View
     {
-        public enum BufferType { Normal = 0, Spannable = 1, Editable = 2 }
+        public enum BufferType { Normal = 0, Spannable = 1 }
 
         public class EditorActionEventArgs : EventArgs
         {
@@ -55,7 +55,6 @@ namespace Android.Widget
         public Typeface Typeface { get; set; } = Typeface.Default;
         public ColorStateList TextColors { get; private set; } = new ColorStateList(new[] { new int[0] }, new[] { Color.Black.ToArgb() });
         public int LinkTextColor { get; private set; }
-        public int HintTextColor { get; private set; }
         public int MaxLines { get; private set; } = int.MaxValue;
         public bool AllCaps { get; private set; }
         public TextUtils.TruncateAt Ellipsize { get; set; }
@@ -88,7 +87,7 @@ namespace Android.Widget
         public void SetTextColor(ColorStateList colors) => TextColors = colors;
         public void SetTextColor(Color color) => TextColors = new ColorStateList(new[] { new int[0] }, new[] { color.ToArgb() });
         public void SetLinkTextColor(Color color) => LinkTextColor = color;
-        public void SetHintTextColor(Color color) => HintTextColor = color;
+        public void SetHintTextColor(Color color) { }
         public void SetMaxLines(int maxLines) => MaxLines = maxLines;
         public void SetAllCaps(bool allCaps) => AllCaps = allCaps;
         public void SetMinWidth(int minWidth) => MinWidth = minWidth;
@@ -142,7 +141,6 @@ namespace Android.Widget
 
         public CompoundButton(Context context) : base(context) { }
 
-        public ColorStateList ButtonTintList { get; set; }
 
         public bool Checked
         {
@@ -165,10 +163,8 @@ namespace Android.Widget
 
         public int ImageResource { get; private set; }
         public ColorFilter ColorFilter { get; private set; }
-        public Bitmap ImageBitmap { get; private set; }
 
         public void SetImageResource(int resId) => ImageResource = resId;
-        public void SetImageBitmap(Bitmap bitmap) => ImageBitmap = bitmap;
         public void SetColorFilter(Color color) => ColorFilter = new PorterDuffColorFilter(color, PorterDuff.Mode.SrcAtop);
         public void SetColorFilter(ColorFilter filter) => ColorFilter = filter;
     }
@@ -240,14 +236,14 @@ namespace Android.Widget
 
 namespace Android.Text
 {
-    public enum BreakStrategy { Simple = 0, HighQuality = 1, Balanced = 2 }
+    public enum BreakStrategy { HighQuality = 1 }
 
     [Flags]
-    public enum FromHtmlOptions { ModeLegacy = 0, ModeCompact = 63 }
+    public enum FromHtmlOptions { ModeCompact = 63 }
 
     public static class TextUtils
     {
-        public enum TruncateAt { Start, Middle, End, Marquee }
+        public enum TruncateAt { End }
     }
 
     public class TextChangedEventArgs : EventArgs

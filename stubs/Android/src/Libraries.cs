@@ -22,8 +22,8 @@ namespace Android.Support.V4.App
             public Builder SetContentIntent(PendingIntent intent) { notification.ContentIntent = intent; return this; }
             public Builder SetContentText(string text) { notification.Text = text; return this; }
             public Builder SetContentTitle(string title) { notification.Title = title; return this; }
-            public Builder SetSmallIcon(int icon) { notification.SmallIcon = icon; return this; }
-            public Builder SetAutoCancel(bool autoCancel) { notification.AutoCancel = autoCancel; return this; }
+            public Builder SetSmallIcon(int icon) => this;
+            public Builder SetAutoCancel(bool autoCancel) => this;
             public Notification Build() => notification;
         }
     }
@@ -68,7 +68,7 @@ namespace Android.Support.V4.Widget
 {
     public static class CompoundButtonCompat
     {
-        public static void SetButtonTintList(Android.Widget.CompoundButton button, Android.Content.Res.ColorStateList tint) => button.ButtonTintList = tint;
+        public static void SetButtonTintList(Android.Widget.CompoundButton button, Android.Content.Res.ColorStateList tint) { }
     }
 }
 
@@ -104,19 +104,13 @@ namespace Android.Gms.Auth.Api.SignIn
 
     public class GoogleSignInOptions
     {
-        public string[] Scopes { get; private set; } = new string[0];
-
         public class Builder
         {
             readonly GoogleSignInOptions options = new GoogleSignInOptions();
 
             public Builder RequestIdToken(string serverClientId) => this;
 
-            public Builder RequestScopes(params string[] scopes)
-            {
-                options.Scopes = scopes;
-                return this;
-            }
+            public Builder RequestScopes(params string[] scopes) => this;
 
             public GoogleSignInOptions Build() => options;
         }

@@ -633,7 +633,7 @@ namespace Xamarin.Forms.Platform.Android
             var source = Element?.Source;
             var handler = source == null ? null : Registrar.Registered.GetHandlerForObject<IImageSourceHandler>(source);
             if (handler != null)
-                Control.SetImageBitmap(await handler.LoadImageAsync(source, Context));
+                await handler.LoadImageAsync(source, Context);
         }
     }
 
@@ -889,11 +889,10 @@ namespace Xamarin.Forms.Platform.Android
         public Cell Cell { get; }
         public string MainText { get => mainText.Text; set => mainText.Text = value; }
         public string DetailText { get => detailText.Text; set => detailText.Text = value; }
-        public Color DefaultMainTextColor { get; private set; }
 
         public void SetMainTextColor(Color color) => mainText.SetTextColor(color.ToAndroid());
 
-        public void SetDefaultMainTextColor(Color defaultColor) => DefaultMainTextColor = defaultColor;
+        public void SetDefaultMainTextColor(Color defaultColor) { }
     }
 
     public class SwitchCellView : BaseCellView
@@ -1006,8 +1005,6 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
         Application application;
         bool started;
 
-        public static int TabLayoutResource { get; set; }
-        public static int ToolbarResource { get; set; }
 
         protected void LoadApplication(Application application)
         {

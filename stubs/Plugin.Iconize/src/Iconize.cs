@@ -35,7 +35,6 @@ namespace Plugin.Iconize
     public interface IIconModule
     {
         string FontFamily { get; }
-        string FontName { get; }
         string FontPath { get; }
         IEnumerable<IIcon> Characters { get; }
         IIcon GetIcon(string key);
@@ -44,14 +43,12 @@ namespace Plugin.Iconize
     public class IconModule : IIconModule
     {
         public string FontFamily { get; }
-        public string FontName { get; }
         public string FontPath { get; }
         public IEnumerable<IIcon> Characters { get; }
 
         public IconModule(string fontFamily, string fontName, string fontPath, IEnumerable<IIcon> characters)
         {
             FontFamily = fontFamily;
-            FontName = fontName;
             FontPath = fontPath;
             Characters = characters;
         }
@@ -89,7 +86,7 @@ namespace Plugin.Iconize
                 return Modules.Select(m => m.GetIcon(key)).FirstOrDefault(i => i != null);
         }
 
-        public static IIconModule FindModuleOf(IIcon icon)
+        public static IIconModule FindModuleOf(this IIcon icon)
         {
             lock (Modules)
                 return Modules.FirstOrDefault(m => m.Characters.Contains(icon));
