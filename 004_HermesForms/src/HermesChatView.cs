@@ -435,7 +435,8 @@ namespace Hermes.Forms
         public override void AddToChat(View v, bool replay)
         {
             // When more than 50 children are shown, the oldest 20 are removed; OldestRestoredId
-            // moves forward by the number removed, so scrolling to the top reloads them.
+            // moves forward by the number of history rows they held, so scrolling to the top
+            // reloads them.
             if (!replay && GetChildCount() > 50)
             {
                 var removedElementsCount = RemoveOldChildren(20);

@@ -1,6 +1,6 @@
 // Stand-in for Mono.Android's Android.App and Android.Content: the application and activity, intents,
 // broadcast receivers, notifications and alarms. What the app hands to the system (started activities,
-// opened URIs, notifications, alarms, broadcasts) is kept in AndroidSystem and logged.
+// opened URIs, notifications, alarms) is kept in AndroidSystem and logged; broadcasts are logged.
 using System;
 using System.Collections.Generic;
 using System.Linq;
