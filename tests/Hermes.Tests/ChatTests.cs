@@ -158,7 +158,9 @@ namespace Hermes.Tests
         {
             var chat = app.ChatAfterTutorial();
             var panel = app.OnMain(() => app.ChatPage.GetControlPanel());
-            foreach (var topic in new[] { "travel", "science", "health" })
+            // Topics with articles enough for more than two pages: a page shorter than 10 ends the
+            // feed, and the pulls with it, and the feed may fetch a second page as it shows the first.
+            foreach (var topic in new[] { "travel", "science", "health", "gaming", "automotive" })
                 TestEnvironment.Train(topic);
             try
             {
