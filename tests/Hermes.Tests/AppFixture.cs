@@ -141,21 +141,21 @@ namespace Hermes.Tests
                 tap.SendTapped(view);
         });
 
+        /// <summary>Touches the view briefly through its renderer, as a finger would.</summary>
+        public void Touch(View view) => Touch(OnMain(() => Xamarin.Forms.Platform.Android.Platform.GetRenderer(view).View));
+
         /// <summary>
-        /// Touches the view briefly through its renderer, as a finger would; a finger is not back
-        /// within 600 ms, the time in which a second tap counts as a double tap.
+        /// Touches the native view briefly, as a finger would; a finger is not back within 600 ms,
+        /// the time in which a second tap counts as a double tap.
         /// </summary>
-        public void Touch(View view)
+        public void Touch(Android.Views.View native)
         {
             Thread.Sleep(650);
-            OnMain(() => TouchNow(view));
-        }
-
-        static void TouchNow(View view)
-        {
-            var renderer = Xamarin.Forms.Platform.Android.Platform.GetRenderer(view).View;
-            renderer.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Down, eventTime: 1000));
-            renderer.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Up, eventTime: 1050));
+            OnMain(() =>
+            {
+                native.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Down, eventTime: 1000));
+                native.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Up, eventTime: 1050));
+            });
         }
 
         /// <summary>Presses the view for a while through its renderer, as a finger would.</summary>

@@ -81,12 +81,7 @@ namespace Hermes.Tests
                 var save = app.Find<TelralorButton>(page, b => b.Text == AppResources.Save);
                 Assert.False(app.OnMain(() => save.IsEnabled));
                 // A finger on the disabled Save does nothing.
-                var native = app.OnMain(() => ((ButtonRenderer)Platform.GetRenderer(save)).Control);
-                app.OnMain(() =>
-                {
-                    native.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Down, eventTime: 1000));
-                    native.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Up, eventTime: 1050));
-                });
+                app.Touch(app.OnMain(() => ((ButtonRenderer)Platform.GetRenderer(save)).Control));
                 System.Threading.Thread.Sleep(1000);
                 Assert.DoesNotContain(app.OnMain(() => AppFixture.Descendants(page).OfType<Label>().Select(l => l.Text).ToList()), t => t == AppResources.TopicImportComplete);
 
