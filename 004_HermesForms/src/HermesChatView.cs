@@ -189,6 +189,9 @@ namespace Hermes.Forms
                     // before the next one.
                     await Task.Delay(10);
                 }
+                // The last replayed panel is the oldest, at the top; the next bot speech starts a
+                // panel at the bottom.
+                ResetCurrentBotSpeechPanel();
                 if (FirstRestore)
                 {
                     // The list is reversed here, so this picks the newest article among the
@@ -198,7 +201,6 @@ namespace Hermes.Forms
                     {
                         LastDisplayedArticleItemId = firstArticle.Id;
                     }
-                    ResetCurrentBotSpeechPanel();
                 }
             }
             else

@@ -10,7 +10,7 @@ namespace Hermes.Tests
 {
     /// <summary>
     /// The chat history: trimmed while the chat grows and restored on scrolling up, in the app's
-    /// first session, then restored at the next start.
+    /// first session, then restored at the next start and again on scrolling up.
     /// </summary>
     [Collection("App history")]
     [TestCaseOrderer("Hermes.Tests.ByName", "Hermes.Tests")]
@@ -19,6 +19,24 @@ namespace Hermes.Tests
         readonly AppFixture app;
 
         public HistoryTests(AppFixture app) => this.app = app;
+
+        static int Rows() => HistoryDatabase.Instance.GetChatHistoryMaxId().Result;
+
+        /// <summary>Whatever the bot was saying is said and stored first.</summary>
+        void WaitForQuietChat(HermesChatView chat) => AppFixture.Eventually(() =>
+        {
+            var rows = Rows();
+            Thread.Sleep(1000);
+            return Rows() == rows && !app.OnMain(() => chat.WaitingForBotSpeechCompletion);
+        });
+
+        /// <summary>Each text is stored before the next is said, so the rows keep the order of the chat.</summary>
+        void Say(Func<Task> say)
+        {
+            var rows = Rows();
+            app.OnMain(say).Wait();
+            AppFixture.Eventually(() => Rows() > rows);
+        }
 
         [Fact]
         public void TheNextStartRestoresTheChatAndTheChatWorks()
@@ -36,22 +54,8 @@ namespace Hermes.Tests
         public void ScrollingUpAfterTheOldestViewsWereTrimmedBringsBackEveryRow()
         {
             var chat = app.ChatAfterTutorial();
-            int Rows() => HistoryDatabase.Instance.GetChatHistoryMaxId().Result;
-            // Whatever the bot was saying is said and stored first.
-            AppFixture.Eventually(() =>
-            {
-                var rows = Rows();
-                Thread.Sleep(1000);
-                return Rows() == rows && !app.OnMain(() => chat.WaitingForBotSpeechCompletion);
-            });
+            WaitForQuietChat(chat);
             var said = new List<string>();
-            // Each text is stored before the next is said, so the rows keep the order of the chat.
-            void Say(Func<Task> say)
-            {
-                var rows = Rows();
-                app.OnMain(say).Wait();
-                AppFixture.Eventually(() => Rows() > rows);
-            }
             for (var turn = 0; turn < 30; turn++)
             {
                 foreach (var text in new[] { $"bot {turn} a", $"bot {turn} b" })
@@ -71,6 +75,29 @@ namespace Hermes.Tests
             app.WaitUntil(() => said.IndexOf(Shown()[0]) == Math.Max(0, trimmed - 20));
             var shown = Shown();
             Assert.Equal(said.Skip(said.IndexOf(shown[0])), shown);
+        }
+
+        [Fact]
+        public void TheBotsNextWordsAfterTheNextStartAndAScrollUpGoToTheBottom()
+        {
+            var chat = app.ChatAfterTutorial();
+            WaitForQuietChat(chat);
+            // Two pages of the bot's words: the start restores the newer, scrolling up the older.
+            var said = Enumerable.Range(0, 40).Select(i => $"page {i}").ToList();
+            foreach (var text in said)
+                Say(() => chat.AddBotSpeech(text));
+            var firstPage = app.ChatPage;
+            app.OS.Relaunch();
+            app.WaitUntil(() => app.ChatPage != firstPage && app.ChatPage.CanChat && app.ChatTexts().Contains(said[39]));
+            chat = app.OnMain(() => app.ChatPage.GetChatView());
+            WaitForQuietChat(chat);
+            Assert.DoesNotContain(said[19], app.ChatTexts());
+
+            app.OnMain(() => chat.ScrollToAsync(0, 0, false));
+            app.WaitUntil(() => app.ChatTexts().Contains(said[0]));
+            WaitForQuietChat(chat);
+            Say(() => chat.AddBotSpeech("after the restore"));
+            Assert.Equal("after the restore", app.ChatTexts().Last());
         }
     }
 }
