@@ -38,14 +38,20 @@ namespace Hermes.Tests
             AppFixture.Eventually(() => Rows() > rows);
         }
 
+        /// <summary>Starts the app again; returns its new chat once the chat works and shows the text again.</summary>
+        HermesChatView Relaunch(string shown)
+        {
+            var firstPage = app.ChatPage;
+            app.OS.Relaunch();
+            app.WaitUntil(() => app.ChatPage != firstPage && app.ChatPage.CanChat && app.ChatTexts().Contains(shown));
+            return app.OnMain(() => app.ChatPage.GetChatView());
+        }
+
         [Fact]
         public void TheNextStartRestoresTheChatAndTheChatWorks()
         {
             app.ChatAfterTutorial();
-            var last = app.ChatTexts().Last();
-            var firstPage = app.ChatPage;
-            app.OS.Relaunch();
-            app.WaitUntil(() => app.ChatPage != firstPage && app.ChatPage.CanChat && app.ChatTexts().Contains(last));
+            Relaunch(app.ChatTexts().Last());
             var panel = app.OnMain(() => app.ChatPage.GetControlPanel());
             app.WaitUntil(() => panel.GetChatButton().IsEnabled);
         }
@@ -86,10 +92,7 @@ namespace Hermes.Tests
             var said = Enumerable.Range(0, 40).Select(i => $"page {i}").ToList();
             foreach (var text in said)
                 Say(() => chat.AddBotSpeech(text));
-            var firstPage = app.ChatPage;
-            app.OS.Relaunch();
-            app.WaitUntil(() => app.ChatPage != firstPage && app.ChatPage.CanChat && app.ChatTexts().Contains(said[39]));
-            chat = app.OnMain(() => app.ChatPage.GetChatView());
+            chat = Relaunch(said[39]);
             WaitForQuietChat(chat);
             Assert.DoesNotContain(said[19], app.ChatTexts());
 
