@@ -124,9 +124,12 @@ namespace ValtaNor.Xamarin.Droid
 					case MotionEventActions.Up:
 						element?.SendReleased();
 						telralorButton?.OnReleased();
-						// OnClicked fires on every Up, including an Up outside the button bounds.
-						// A Cancel releases without clicking.
-						telralorButton?.OnClicked();
+						// OnClicked fires only on an Up inside the button bounds; a finger lifted
+						// outside, like a Cancel, releases without clicking.
+						if (e.GetX() >= 0 && e.GetX() < v.Width && e.GetY() >= 0 && e.GetY() < v.Height)
+						{
+							telralorButton?.OnClicked();
+						}
 						break;
 					case MotionEventActions.Cancel:
 						telralorButton?.OnReleased();

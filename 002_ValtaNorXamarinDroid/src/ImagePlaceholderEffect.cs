@@ -16,17 +16,11 @@ namespace ValtaNor.Xamarin.Droid
             try
             {
                 // The handler is added only for TelralorCircleImage elements carrying a
-                // PlaceholderEffect. It is never removed, because OnDetached is empty.
+                // PlaceholderEffect, and removed in OnDetached.
                 var effect = (PlaceholderEffect)Element.Effects.FirstOrDefault(e => e is PlaceholderEffect);
                 if(effect != null && Element is TelralorCircleImage image)
                 {
-                    image.PropertyChanged += (sender, e) =>
-                    {
-                        if(e.PropertyName == nameof(TelralorCircleImage.Source))
-                        {
-                            UpdatePlaceholder();
-                        }
-                    };
+                    image.PropertyChanged += OnImagePropertyChanged;
                     this.UpdatePlaceholder();
                 }
             }
@@ -37,6 +31,14 @@ namespace ValtaNor.Xamarin.Droid
         }
 
         private static readonly string Tag = Log.CreateLogTag(typeof(ImagePlaceholderEffect));
+
+        private void OnImagePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if(e.PropertyName == nameof(TelralorCircleImage.Source))
+            {
+                UpdatePlaceholder();
+            }
+        }
         
         private void UpdatePlaceholder()
         {
@@ -70,6 +72,7 @@ namespace ValtaNor.Xamarin.Droid
 
         protected override void OnDetached()
         {
+            Element.PropertyChanged -= OnImagePropertyChanged;
         }
     }
 }

@@ -22,6 +22,8 @@ namespace ValtaNor.Xamarin.Droid
 		{
 			base.OnElementChanged(e);
 			if (Element == null) { return; }
+            // Removed first, so a renderer reused for another element listens once.
+            Control.EditorAction -= OnControlEditorAction;
             Control.EditorAction += OnControlEditorAction;
 
             /* Fix Android before Lollipop having too transparent placeholder text on grey background */
@@ -44,8 +46,8 @@ namespace ValtaNor.Xamarin.Droid
         {
             ImeAction actionId = e.ActionId;
             // ImeNull with Enter covers hardware keyboards and IMEs that send no action id.
-            // e.Event can be null for other ImeNull cases.
-            if (actionId == ImeAction.Done || actionId == ImeAction.Go || actionId == ImeAction.Search || actionId == ImeAction.Send || (actionId == ImeAction.ImeNull && e.Event.KeyCode == Android.Views.Keycode.Enter))
+            // e.Event can be null for other ImeNull cases, which complete nothing.
+            if (actionId == ImeAction.Done || actionId == ImeAction.Go || actionId == ImeAction.Search || actionId == ImeAction.Send || (actionId == ImeAction.ImeNull && e.Event?.KeyCode == Android.Views.Keycode.Enter))
             {
                 // The cast assumes every Entry using this renderer is a TelralorEntry.
                 if (((TelralorEntry)this.Element).EnterUnfocus)

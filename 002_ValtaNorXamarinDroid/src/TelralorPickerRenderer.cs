@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Android.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -32,6 +33,17 @@ namespace ValtaNor.Xamarin.Droid
 				SetNativeControl(CreateNativeControl());
 				Control.ItemSelected += OnControlItemSelected;
 			}
+			else
+			{
+				UpdateItems();
+			}
+
+			// The spinner follows later changes to Items, of this element only.
+			if (e.OldElement != null)
+			{
+				((INotifyCollectionChanged)e.OldElement.Items).CollectionChanged -= OnItemsCollectionChanged;
+			}
+			((INotifyCollectionChanged)Element.Items).CollectionChanged += OnItemsCollectionChanged;
 
 			// Colour and size are applied to the spinner's first child view, which may not exist
 			// yet, so these calls can be no-ops until a selection occurs.
@@ -49,6 +61,10 @@ namespace ValtaNor.Xamarin.Droid
 			if (Control != null)
 			{
 				Control.ItemSelected -= OnControlItemSelected;
+			}
+			if (Element != null)
+			{
+				((INotifyCollectionChanged)Element.Items).CollectionChanged -= OnItemsCollectionChanged;
 			}
 			base.Dispose(disposing);
 		}
@@ -74,10 +90,29 @@ namespace ValtaNor.Xamarin.Droid
 		protected override AndroidPicker CreateNativeControl()
 		{
 			var spinner = new AndroidPicker(Context, Android.Widget.SpinnerMode.Dropdown);
-			// The adapter is filled from Items once at creation; later changes to Items are not
-			// reflected here.
-			spinner.Adapter = new Android.Widget.ArrayAdapter(Context, global::Android.Resource.Layout.SimpleSpinnerItem, System.Linq.Enumerable.ToArray(Element.Items));
+			// The adapter is filled from Items at creation, and again by UpdateItems when they change.
+			spinner.Adapter = CreateAdapter();
 			return spinner;
+		}
+
+		private Android.Widget.ArrayAdapter CreateAdapter()
+		{
+			return new Android.Widget.ArrayAdapter(Context, global::Android.Resource.Layout.SimpleSpinnerItem, System.Linq.Enumerable.ToArray(Element.Items));
+		}
+
+		/// <summary>
+		/// A new adapter leaves the spinner on its first item, so the element's selection is set
+		/// again.
+		/// </summary>
+		private void UpdateItems()
+		{
+			Control.Adapter = CreateAdapter();
+			UpdateSpinnerSelection();
+		}
+
+		private void OnItemsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+		{
+			UpdateItems();
 		}
 
 		public override SizeRequest GetDesiredSize(int widthConstraint, int heightConstraint)

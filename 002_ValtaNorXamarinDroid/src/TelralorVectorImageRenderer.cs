@@ -50,11 +50,14 @@ namespace ValtaNor.Xamarin.Droid
             Control.SetImageResource(id);
 
             var tint = formElement.Tint;
-            // The tint is applied only when set; an earlier filter stays if Tint goes back to
-            // Default.
+            // The tint is applied only when set; a Tint back to Default clears an earlier filter.
             if (tint != Color.Default)
             {
                 Control.SetColorFilter(tint.ToAndroid());
+            }
+            else
+            {
+                Control.SetColorFilter(null);
             }
         }
     }

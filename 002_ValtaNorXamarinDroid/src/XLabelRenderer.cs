@@ -16,8 +16,12 @@ namespace ValtaNor.Xamarin.Droid
         public override SizeRequest GetDesiredSize(int widthConstraint, int heightConstraint)
         {
             // Element.Text is copied into the native view before each measurement, so the size is
-            // computed from the current text.
-            UpdateText();
+            // computed from the current text. A label of formatted text keeps the spans the base
+            // renderer set.
+            if (Element.FormattedText == null)
+            {
+                UpdateText();
+            }
 
             return base.GetDesiredSize(widthConstraint, heightConstraint);
         }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Hermes.Tests
 {
-    /// <summary>The rules of ValtaNor.Xamarin.Forms that the app's jobs rest on, on the app's main thread.</summary>
+    /// <summary>The rules of ValtaNor.Xamarin.Forms and its Android renderers that the app's jobs rest on, on the app's main thread.</summary>
     [Collection("App")]
     public class LibraryTests
     {
@@ -86,6 +86,60 @@ namespace Hermes.Tests
             Dialogs.Answer("Cancel");
             sheet.Wait(TimeSpan.FromSeconds(5));
             Assert.Equal(new[] { "open" }, ran);
+        }
+
+        /// <summary>The native view of the control, which the app shows through its registered renderer.</summary>
+        TNative Native<TNative>(VisualElement control) where TNative : Android.Views.View => app.OnMain(() =>
+        {
+            var renderer = Platform.Show(control, Xamarin.Forms.Forms.Context);
+            return (TNative)((dynamic)renderer).Control;
+        });
+
+        [Fact]
+        public void AnEntryCompletesOnItsKeyAndAButtonClicksOnlyWhereTheFingerIsLifted()
+        {
+            var entry = app.OnMain(() => new TelralorEntry());
+            var completed = 0;
+            entry.Completed += (s, e) => completed++;
+            var editText = Native<Android.Widget.EditText>(entry);
+            // A keyboard may send an action with no key event; only the Enter key completes.
+            app.OnMain(() => editText.OnEditorAction(Android.Views.InputMethods.ImeAction.ImeNull));
+            app.OnMain(() => editText.OnEditorAction(Android.Views.InputMethods.ImeAction.ImeNull, new Android.Views.KeyEvent(Android.Views.Keycode.Enter)));
+            Assert.Equal(1, completed);
+
+            var button = app.OnMain(() => new TelralorButton { Text = "Save" });
+            var clicks = 0;
+            button.ClickedCustom += (s, e) => clicks++;
+            var native = Native<Android.Widget.Button>(button);
+            void Press(float upX) => app.OnMain(() =>
+            {
+                native.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Down, 50, 20));
+                native.DispatchTouchEvent(new Android.Views.MotionEvent(Android.Views.MotionEventActions.Up, upX, 20));
+            });
+            app.OnMain(() => { native.Right = 100; native.Bottom = 40; });
+            Press(150);
+            Assert.Equal(0, clicks);
+            Press(50);
+            Assert.Equal(1, clicks);
+        }
+
+        [Fact]
+        public void FormattedTextAndLaterPickerItemsReachTheNativeViews()
+        {
+            var label = app.OnMain(() => new Label { FormattedText = new FormattedString { Spans = { new Span { Text = "Daily " }, new Span { Text = "news" } } } });
+            var textView = Native<Android.Widget.TextView>(label);
+            app.OnMain(() => Platform.GetRenderer(label).GetDesiredSize(1000, 1000));
+            Assert.Equal("Daily news", app.OnMain(() => textView.Text));
+
+            var picker = app.OnMain(() => new TelralorPicker());
+            var spinner = Native<Android.Widget.Spinner>(picker);
+            app.OnMain(() =>
+            {
+                picker.Items.Add("07:00");
+                picker.Items.Add("08:00");
+                picker.SelectedIndex = 1;
+            });
+            Assert.Equal(new[] { "07:00", "08:00" }, app.OnMain(() => ((Android.Widget.ArrayAdapter)spinner.Adapter).Items.Cast<string>().ToArray()));
         }
 
         [Fact]

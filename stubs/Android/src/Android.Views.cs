@@ -32,16 +32,19 @@ namespace Android.Views
         public MotionEvent(MotionEventActions action, float x = 0, float y = 0, long eventTime = -1)
         {
             Action = action;
-            X = x;
-            Y = y;
+            this.x = x;
+            this.y = y;
             EventTime = eventTime >= 0 ? eventTime : Environment.TickCount;
         }
+
+        readonly float x, y;
 
         public MotionEventActions Action { get; }
         /// <summary>Milliseconds, on the same clock for every event.</summary>
         public long EventTime { get; }
-        public float X { get; }
-        public float Y { get; }
+        /// <summary>Where the finger is, relative to the view that gets the event.</summary>
+        public float GetX() => x;
+        public float GetY() => y;
     }
 
     public class KeyEvent : Java.Lang.Object
@@ -104,8 +107,11 @@ namespace Android.Views
         public virtual Content.Res.Resources Resources => Content.Res.Resources.System;
         public IViewParent Parent { get; internal set; }
         public Java.Lang.Object Tag { get; set; }
-        public int Width { get; }
-        public int Height { get; }
+        /// <summary>The view's edges in its parent, whose left and top edges it keeps.</summary>
+        public int Right { get; set; }
+        public int Bottom { get; set; }
+        public int Width => Right;
+        public int Height => Bottom;
         public int MeasuredWidth { get; private set; }
         public int MeasuredHeight { get; private set; }
         public float ScaleX { get; set; } = 1;

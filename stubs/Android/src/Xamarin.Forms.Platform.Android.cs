@@ -538,13 +538,14 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             base.OnElementPropertyChanged(sender, e);
-            if (e.PropertyName == Label.TextProperty.PropertyName || e.PropertyName == Label.FontSizeProperty.PropertyName)
+            if (e.PropertyName == Label.TextProperty.PropertyName || e.PropertyName == Label.FormattedTextProperty.PropertyName || e.PropertyName == Label.FontSizeProperty.PropertyName)
                 UpdateText();
         }
 
+        /// <summary>The text, or the formatted text's spans as their plain text.</summary>
         void UpdateText()
         {
-            Control.Text = Element.Text;
+            Control.Text = Element.FormattedText?.ToString() ?? Element.Text;
             Control.TextSize = Context.ToPixels(Element.FontSize);
         }
     }
