@@ -242,7 +242,7 @@ namespace Hermes.Forms
                         {
                             Log.Warn(Tag, $"GET not found with url={url}");
 
-                            Item.DeleteOnServer();
+                            item.DeleteOnServer();
 
                             await DisplayAlert(AppResources.PageNotFoundDialogTitle,
                                 AppResources.PageNotFoundDialogMessage, AppResources.OK);
@@ -251,7 +251,7 @@ namespace Hermes.Forms
                         }
                     }
                 }
-                catch (InvalidCastException e)
+                catch (HttpRequestException e)
                 {
                     Log.Warn(Tag, $"Failed to check page exists with url={url}, exception={e}");
                 }

@@ -268,6 +268,8 @@ namespace Hermes.Forms
 				Authenticate();
 			} else {
 				Log.Warn(Tag, $"OnConnectGuestUserFailed with statusCode={statusCode}");
+				// The unsaved external details are dropped, so the guest stays signed in as saved.
+				LoadConnectionDetails();
 				FinalizeSignIn();
 			}
 		}

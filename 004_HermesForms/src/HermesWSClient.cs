@@ -103,6 +103,7 @@ namespace Hermes.Forms
 			else
 			{
 				Log.Error(Tag, "Failed to connect because HermesClient is null");
+				Connecting = false;
 			}
 		}
 
@@ -124,7 +125,12 @@ namespace Hermes.Forms
 			}
 
 			Log.Debug(Tag, "Disconnect");
+			// The handlers go first, so the close doesn't reach OnConnectionDispose's reconnect;
+			// the next message connects again.
+			RemoveHandlers();
 			Connection.Close();
+			Connection = null;
+			Connecting = false;
 		}
 
 		private void AddHandlers()

@@ -185,8 +185,8 @@ namespace Hermes.Forms
 
             Reset();
 
-            // The server is asked only once per page instance. Its answer may resume a running
-            // import or show a finished one.
+            // The server is asked once per page instance, and again after the page left a running
+            // import. Its answer may resume a running import or show a finished one.
             if (!IsInitialStateChecked)
             {
                 IsInitialStateChecked = true;
@@ -197,8 +197,12 @@ namespace Hermes.Forms
         protected override void OnDisappearing()
         {
             // Stops the polling timer, whose callback keeps running only while IsImporting is
-            // true.
-            IsImporting = false;
+            // true. A running import is asked for again when the page appears, which resumes it.
+            if (IsImporting)
+            {
+                IsInitialStateChecked = false;
+            }
+            SetImporting(isImporting: false);
 
             HermesClient.TopicImportStartSuccess -= OnTopicImportStarted;
             HermesClient.TopicImportStateSuccess -= OnTopicImportState;

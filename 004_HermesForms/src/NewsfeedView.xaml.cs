@@ -42,6 +42,7 @@ namespace Hermes.Forms
         private bool IsLoadingHistory;
         private bool IsLoadingHistoryCancelled;
         private bool IsPullToRefreshControlRefreshing;
+        private bool IsGettingArticles;
         private const int PlaceholderCount = 6;
         private const int LoadingArticleCount = 10;
         private const int MaxRestoredHistoryItemCount = 50;
@@ -163,6 +164,16 @@ namespace Hermes.Forms
                         await AddArticle(new NewsfeedHistoryItem { Article = notificationItem.Article, IsPrimary = true });
                         GetNextArticles();
                     }
+                    else
+                    {
+                        // With no notification article at the end of the chat, the flag is
+                        // dropped and the feed loads as it would without it.
+                        Settings.HasUnviewedNotificationArticle = false;
+                        if (!hasContent)
+                        {
+                            GetNextArticles();
+                        }
+                    }
                 }
                 else if (!hasContent)
                 {
@@ -191,8 +202,8 @@ namespace Hermes.Forms
         private void RefreshFromTop()
         {
             // A pull is ignored while a request is already pending, and the spinner is stopped at
-            // once.
-            if (IsAuthenticated && CanShowMoreSearchResults)
+            // once. After a short page, which ends the paging, a pull still asks again.
+            if (IsAuthenticated && !IsGettingArticles)
             {
                 Log.Debug(Tag, "RefreshFromTop");
                 // The bottom spinner is hidden because the pull indicator already shows progress.
@@ -334,11 +345,13 @@ namespace Hermes.Forms
             // This stays false until a reply or an error arrives, so scroll events fire at most
             // one request at a time.
             CanShowMoreSearchResults = false;
+            IsGettingArticles = true;
             HermesWSClient.GetArticles(LoadingArticleCount);
         }
         private void OnWebSocketError()
         {
             Log.Debug(Tag, $"OnWebSocketError");
+            IsGettingArticles = false;
             if (IsPullToRefreshControlRefreshing)
             {
                 StopPullToRefresh();
@@ -349,6 +362,7 @@ namespace Hermes.Forms
         private async Task OnGetArticlesSuccess(HermesArticle[] articles)
         {
             Log.Debug(Tag, $"OnGetArticlesSuccess with articles={articles.Array2String()}");
+            IsGettingArticles = false;
             // A pull-to-refresh replaces the list rather than prepending to it. Old articles are
             // cleared only once new ones arrive, so a failed refresh keeps the current list.
             if (IsPullToRefreshControlRefreshing)
@@ -522,7 +536,9 @@ namespace Hermes.Forms
                         }
                     }
 
-                    for (var i = 0; i < oldCount; i++)
+                    // The count is checked again at each step: a refresh may clear and refill the
+                    // list during the pauses, and its new articles stay.
+                    for (var i = 0; i < oldCount && Articles.Count > MaxRestoredHistoryItemCount; i++)
                     {
                         // Each RemoveAt(0) raises a Remove event, and RemoveArticleView detaches
                         // that card's view and its handlers.

@@ -33,9 +33,9 @@ namespace Hermes.Forms
 
             var boundary = "";
 
-            // Keys are sorted with the default string comparer. Each pair is encoded, and then
+            // Keys are sorted by byte order, as OAuth 1 requires. Each pair is encoded, and then
             // encoded again as part of the whole parameter string.
-            foreach (var key in parameters.Keys.OrderBy(x => x))
+            foreach (var key in parameters.Keys.OrderBy(x => x, StringComparer.Ordinal))
             {
                 var pair = $"{boundary}{key.PercentEncode()}={parameters[key].PercentEncode()}";
 

@@ -1,3 +1,5 @@
+using ValtaNor.Core;
+
 namespace Hermes.Forms
 {
 	public class HermesSignUpRequest
@@ -137,13 +139,9 @@ namespace Hermes.Forms
 	{
 		public string[] topics { get; set; }
 
-		/// <summary>
-		/// The cast to object[] spreads the topics over the format arguments, so only the first
-		/// topic fills {0} and the rest are dropped; a null array throws.
-		/// </summary>
 		public override string ToString()
 		{
-			return string.Format("[HermesImportCompleteRequest: topics={0}]", (object[])topics);
+			return string.Format("[HermesImportCompleteRequest: topics={0}]", topics.Array2String());
 		}
 	}
 

@@ -603,9 +603,9 @@ namespace Hermes.Forms
                 var value = AppSettings.GetValueOrDefault(key, string.Empty);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    // TryParse uses the current culture, but ISO 8601 strings written in "O"
-                    // format parse under any culture.
-                    if (DateTime.TryParse(value, out DateTime result))
+                    // The "O" string parses back with its Kind, so a UTC value stays UTC and keeps
+                    // its ticks.
+                    if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime result))
                     {
                         return result;
                     }

@@ -345,7 +345,8 @@ namespace Hermes.Forms
 
         void OnSignInCanceled()
         {
-            AccountSettingCell.CancelSignIn();
+            // The cell is still null before the page first shows it.
+            AccountSettingCell?.CancelSignIn();
         }
 
         async Task OnSignOutCellTapped()

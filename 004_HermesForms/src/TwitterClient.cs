@@ -43,7 +43,8 @@ namespace Hermes.Forms
 		{
 			HttpClient = new HttpClient
 			{
-				MaxResponseContentBufferSize = 256000
+				// A timeline page of 200 tweets with their entities can pass a megabyte.
+				MaxResponseContentBufferSize = 4096000
 			};
 
 			AccessTokenSecret = string.Empty;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Android.App;
 using Hermes.Droid;
@@ -113,10 +114,19 @@ namespace Hermes.Tests
         [Fact]
         public void AnArticleWhosePageIsGoneIsReportedAndLeft()
         {
-            Open(ArticleInChat("beauty", "en-28"));
+            var gone = ArticleInChat("beauty", "en-28").Item;
+            var bubble = app.Find<ArticlePreviewBubble>(app.ChatPage, b => b.Item?.Article != null && b.Item != gone);
+            var shown = bubble.Item;
+            var deleted = new List<string>();
+            app.ChatPage.HermesClient.DeleteArticleSuccess += url => { lock (deleted) deleted.Add(url); };
+            var page = Open(bubble);
+            // The page goes back to the shown article while the gone one is still being checked.
+            app.OnMain(() => { page.SetArticle(gone); page.SetArticle(shown); });
             AppFixture.Eventually(() => Dialogs.Pending.Any(d => d.Title == AppResources.PageNotFoundDialogTitle));
             Dialogs.Answer(AppResources.OK);
             app.WaitUntil(() => Navigation.CurrentPage is ChatPage);
+            AppFixture.Eventually(() => { lock (deleted) return deleted.Contains(gone.Article.url); });
+            lock (deleted) Assert.DoesNotContain(shown.Article.url, deleted);
         }
     }
 }

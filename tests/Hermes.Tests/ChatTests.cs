@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Hermes.Forms;
 using ValtaNor.Xamarin.Forms;
@@ -135,6 +136,8 @@ namespace Hermes.Tests
             app.OS.Leave();
             app.OS.Return();
             app.WaitUntil(() => Intros() == before + 1);
+            // The time of the check is read back as it was stored, in UTC.
+            Assert.Equal(System.DateTimeKind.Utc, Settings.LastPendingQueryCheckTime.Kind);
 
             TestEnvironment.Train("IT");
             app.OS.Leave();
@@ -164,6 +167,9 @@ namespace Hermes.Tests
                 TestEnvironment.Train(topic);
             try
             {
+                // A notification flag whose article is not at the end of the chat leaves the feed as usual.
+                app.OnMain(() => chat.AddBotSpeech("Here is your feed.")).Wait();
+                app.OnMain(() => Settings.HasUnviewedNotificationArticle = true);
                 var feedButton = app.OnMain(() => panel.GetShowNewsfeedButton());
                 app.WaitUntil(() => feedButton.IsEnabled && feedButton.IsVisible);
                 app.Click(feedButton);
@@ -172,18 +178,33 @@ namespace Hermes.Tests
                 app.WaitUntil(() => Settings.IsHomeViewNewsfeed && app.Find<NewsfeedArticleView>(app.ChatPage, v => v.Item?.Article != null) != null, 30);
                 Assert.All(app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.topic).ToList()),
                     topic => Assert.Contains(topic, topics));
+                Assert.False(Settings.HasUnviewedNotificationArticle);
 
                 // Pulling the feed down asks for the next page, which replaces the list. A pull while
                 // a page is on its way is ignored, so the user pulls again.
                 var pull = app.Find<Refractored.XamForms.PullToRefresh.PullToRefreshLayout>(app.ChatPage);
-                var first = app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.url).ToList());
-                AppFixture.Eventually(() =>
+                List<string> Shown() => app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.url).ToList());
+                List<string> Pull()
                 {
                     app.OnMain(() => { pull.IsRefreshing = true; pull.RefreshCommand.Execute(null); });
                     System.Threading.Thread.Sleep(1000);
-                    var shown = app.OnMain(() => AppFixture.Descendants(app.ChatPage).OfType<NewsfeedArticleView>().Where(v => v.Item?.Article != null).Select(v => v.Item.Article.url).ToList());
-                    return !app.OnMain(() => pull.IsRefreshing) && shown.Any() && !shown.Intersect(first).Any();
-                });
+                    app.WaitUntil(() => !pull.IsRefreshing);
+                    return Shown();
+                }
+                var first = Shown();
+                AppFixture.Eventually(() => Pull() is var shown && shown.Any() && !shown.Intersect(first).Any());
+
+                // A page shorter than 10 ends the paging, not the pulls.
+                AppFixture.Eventually(() => Pull().Count < 10);
+
+                // A new auth token drops the feed's socket, which connects again for the next page
+                // only; that new connection starts the feed over.
+                AppFixture.Eventually(() => { var quiet = Settings.AuthToken; System.Threading.Thread.Sleep(1000); return quiet == Settings.AuthToken; });
+                app.ChatPage.HermesClient.Authenticate(new HermesAuthenticateRequest { provider = Settings.ExternalTokenProvider, externalToken = Settings.ExternalToken }).Wait();
+                var token = Settings.AuthToken;
+                System.Threading.Thread.Sleep(2000);
+                Assert.Equal(token, Settings.AuthToken);
+                AppFixture.Eventually(() => Pull().Intersect(first).Any());
             }
             finally
             {

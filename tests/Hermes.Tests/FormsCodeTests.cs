@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Hermes.Forms;
 using Xunit;
 
@@ -30,6 +32,20 @@ namespace Hermes.Tests
             Assert.Equal("copy", OtherAppUtils.NormalizeAppName("com.google.android.apps.docs"));
             Assert.Equal("chrome", OtherAppUtils.NormalizeAppName("COM.ANDROID.CHROME"));
             Assert.Equal("kakaotalk", OtherAppUtils.NormalizeAppName("com.kakao.talk"));
+        }
+
+        [Fact]
+        public void TheOAuthBaseStringSortsTheParametersByByteOrder()
+        {
+            var parameters = new Dictionary<string, string> { ["screen_name"] = "a", ["Zone"] = "b", ["oauth_token"] = "t" };
+            Assert.Equal("GET&https%3A%2F%2Fapi.example%2F1.1%2Fx.json&Zone%3Db%26oauth_token%3Dt%26screen_name%3Da",
+                OAuth1Utils.GetBaseString("GET", new Uri("https://api.example/1.1/x.json?screen_name=a"), parameters));
+        }
+
+        [Fact]
+        public void AnImportCompletionNamesEveryTopic()
+        {
+            Assert.Equal("[HermesImportCompleteRequest: topics=[cinema,food]]", new HermesImportCompleteRequest { topics = new[] { "cinema", "food" } }.ToString());
         }
 
         [Fact]

@@ -105,6 +105,11 @@ namespace Hermes.Tests
             {
                 var page = OpenFromSettings<ImportInterestsPage>(AppResources.ImportInterestsCellTitle);
                 app.TapView(app.Find<BrandedButton>(page, b => b.LogoIcon == "ic_twitter"));
+                // Leaving the page during the import and coming back to it shows the import going on.
+                app.WaitUntil(() => page.IsImporting);
+                app.OnMain(() => Navigation.PopAsync());
+                app.WaitUntil(() => Navigation.CurrentPage is SettingsPage);
+                Assert.Same(page, OpenFromSettings<ImportInterestsPage>(AppResources.ImportInterestsCellTitle));
                 var expected = new[] { "automotive", "gaming", "science" };
                 app.WaitUntil(() => AppFixture.Descendants(page).OfType<TopicToggleButton>().Select(b => b.Topic).OrderBy(t => t).SequenceEqual(expected), 30);
                 Assert.Empty(app.OnMain(() => app.App.MainPage.Navigation.ModalStack));
@@ -184,13 +189,18 @@ namespace Hermes.Tests
         public void AGuestConnectsToFacebookThenSignsOutBackToTheGuest()
         {
             var page = OpenSettings();
+            // A settings page that the bar made but never showed hears the cancelled sign-in too.
+            var unshown = app.OnMain(() => new SettingsPage(app.ChatPage.HermesClient, app.ChatPage.AccountConnector));
+            var uncaught = Android.OS.Looper.MainLooper.UncaughtExceptions.Count;
             try
             {
                 app.ConnectFacebookThenSignOut(page);
                 Assert.Null(Xamarin.Facebook.AccessToken.CurrentAccessToken);
+                Assert.Equal(uncaught, Android.OS.Looper.MainLooper.UncaughtExceptions.Count);
             }
             finally
             {
+                app.OnMain(unshown.Clean);
                 Close();
             }
         }
