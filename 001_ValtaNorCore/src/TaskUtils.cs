@@ -14,16 +14,24 @@ namespace ValtaNor.Core
 
         public static Task RetryWhile(Func<Task> func, Func<Exception, int, bool> shouldRetryOnFault, Func<int, int> retryDelayMillis, TaskCompletionSource<object> tcs, int previousAttempts, IEnumerable<Exception> previousExceptions)
         {
-            // The async lambda result is discarded; completion is reported only through tcs.
+            // Completion is reported through tcs; a throw inside the async lambda, from a callback
+            // or from func on a retry, faults tcs through the unwrapped task.
             func().ContinueWith<Task>(async (antecedent) =>
             {
-                // Cancellation retries without consulting shouldRetryOnFault, so repeated
-                // cancellation retries forever.
+                // Cancellation is retried while shouldRetryOnFault agrees, as a fault is, and
+                // otherwise cancels the whole sequence.
                 if (antecedent.IsCanceled)
                 {
-                    var attempts = previousAttempts + 1;
-                    await Task.Delay(retryDelayMillis(attempts));
-                    await RetryWhile(func, shouldRetryOnFault, retryDelayMillis, tcs, attempts, previousExceptions);
+                    if (shouldRetryOnFault(new TaskCanceledException(antecedent), previousAttempts))
+                    {
+                        var attempts = previousAttempts + 1;
+                        await Task.Delay(retryDelayMillis(attempts));
+                        await RetryWhile(func, shouldRetryOnFault, retryDelayMillis, tcs, attempts, previousExceptions);
+                    }
+                    else
+                    {
+                        tcs.TrySetCanceled();
+                    }
                 }
                 else if (antecedent.IsFaulted)
                 {
@@ -51,7 +59,8 @@ namespace ValtaNor.Core
                     // Success, signal completion
                     tcs.TrySetResult(null);
                 }
-            }, TaskContinuationOptions.ExecuteSynchronously);
+            }, TaskContinuationOptions.ExecuteSynchronously).Unwrap()
+                .ContinueWith(t => tcs.TrySetException(t.Exception.InnerExceptions), TaskContinuationOptions.OnlyOnFaulted);
 
             // The same tcs is passed through every retry, so callers hold a single task for the
             // whole sequence.

@@ -67,6 +67,25 @@ namespace Hermes.Tests
         }
 
         [Fact]
+        public async Task RetryWhileEndsWithTheFaultOfARetryThatThrows()
+        {
+            int calls = 0;
+            var task = TaskUtils.RetryWhile(() => ++calls == 1 ? Task.FromException(new InvalidOperationException()) : throw new ArgumentException("second"),
+                (ex, attempts) => true, attempts => 1);
+            Assert.Equal("second", (await Assert.ThrowsAsync<ArgumentException>(() => task.WaitAsync(TimeSpan.FromSeconds(5)))).Message);
+        }
+
+        [Fact]
+        public async Task RetryWhileAsksBeforeRetryingACancellation()
+        {
+            int calls = 0;
+            var task = TaskUtils.RetryWhile(() => { calls++; return Task.FromCanceled(new System.Threading.CancellationToken(true)); },
+                (ex, attempts) => attempts < 2, attempts => 1);
+            await Assert.ThrowsAsync<TaskCanceledException>(() => task.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal(3, calls);
+        }
+
+        [Fact]
         public void CreateLogTagShortensNamespacesThenName()
         {
             Assert.Equal("V.C.Log", Log.CreateLogTag(typeof(Log)));
