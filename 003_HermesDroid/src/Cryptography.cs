@@ -11,8 +11,8 @@ namespace Hermes.Droid
 	{
 		public byte[] GetHMACSHA1Hash(string key, string baseString)
 		{
-			var hash = new HMACSHA1(Encoding.UTF8.GetBytes(key));
-			return hash.ComputeHash(Encoding.UTF8.GetBytes(baseString));
+			using (var hash = new HMACSHA1(Encoding.UTF8.GetBytes(key)))
+				return hash.ComputeHash(Encoding.UTF8.GetBytes(baseString));
 		}
 	}
 }

@@ -54,9 +54,10 @@ namespace Hermes.Droid
             Control.Settings.DisplayZoomControls = false;
 
             // The ScrollChange event needs API 23; on older devices scroll positions are never
-            // reported.
+            // reported. It is removed first, so a reused control reports once.
             if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
+                Control.ScrollChange -= OnScrollChange;
                 Control.ScrollChange += OnScrollChange;
             }
         }
