@@ -121,10 +121,10 @@ namespace Hermes.Forms
 		private void Save()
 		{
 			if (ChatHistoryId >= 0) {
-				HistoryDatabase.Instance.UpdateChatHistory(ChatHistoryId, ValtaNor.Core.JsonConvert.SerializeObject(this));
+				HistoryDatabase.Instance.UpdateChatHistory(ChatHistoryId, ValtaNor.Core.JsonConvert.SerializeObject(this)).Forget();
 			}
 			if (NewsfeedHistoryId >= 0) {
-				HistoryDatabase.Instance.UpdateNewsfeedHistory(NewsfeedHistoryId, ValtaNor.Core.JsonConvert.SerializeObject(this));
+				HistoryDatabase.Instance.UpdateNewsfeedHistory(NewsfeedHistoryId, ValtaNor.Core.JsonConvert.SerializeObject(this)).Forget();
 			}
 		}
 

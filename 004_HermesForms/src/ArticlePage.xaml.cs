@@ -337,11 +337,13 @@ namespace Hermes.Forms
             if (IsReaderModeSupported && !IsReaderModeEnabled && !Item.Article.IsCannedResponse())
             {
                 ResetReaderMode(url);
+                // The context of this navigation, so a later navigation's check drops this HTML.
+                var navContext = NavContext;
                 OriginalWebView.EvalWithResult(JavascriptGetHtml, html =>
                 {
                     FirstReadabilityCheck = DateTime.Now;
 
-                    InitReaderModePage(url, html, NavContext);
+                    InitReaderModePage(url, html, navContext);
                 });
             }
         }
@@ -431,6 +433,8 @@ namespace Hermes.Forms
 
             // so we don't mess the JS string template literal which is formatted by the server
             // manualy unescaped according to https://www.w3schools.com/js/js_string_templates.asp
+            // Backslashes go first, so the escapes below stay escapes.
+            renderedHtml = renderedHtml.Replace("\\", "\\\\");
             renderedHtml = renderedHtml.Replace("`", "\\u0060");
             renderedHtml = renderedHtml.Replace("$", "\\u0024");
 

@@ -146,7 +146,7 @@ namespace Hermes.Forms
                 ArticlePage.SetArticle(article);
                 try
                 {
-                    Navigation.PushAsync(ArticlePage);
+                    Navigation.PushAsync(ArticlePage).Forget();
                 }
                 catch (Exception ex)
                 {

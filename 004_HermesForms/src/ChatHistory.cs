@@ -201,16 +201,17 @@ namespace Hermes.Forms
 			return System.Linq.Enumerable.FirstOrDefault(items);
 		}
 
-		public void UpdateChatHistory(long id, string content)
+		public Task UpdateChatHistory(long id, string content)
 		{
 			Log.Debug(Tag, $"UpdateChatHistory with id={id}, content={content}");
 			// Reads synchronously through the underlying connection, while the update itself is
-			// queued and not awaited.
+			// queued and returned.
 			ChatHistoryRow row = Database.GetConnection().Table<ChatHistoryRow>().FirstOrDefault(i => i.Id == id);
 			if (row != null) {
 				row.Content = content;
-				Database.UpdateAsync(row);
+				return Database.UpdateAsync(row);
 			}
+			return Task.CompletedTask;
 		}
 
 		public async Task ClearChatHistory()
@@ -232,14 +233,15 @@ namespace Hermes.Forms
 			return Database.InsertAsync(item);
 		}
 
-		public void UpdateNewsfeedHistory(long id, string content)
+		public Task UpdateNewsfeedHistory(long id, string content)
 		{
 			Log.Debug(Tag, $"UpdateNewsfeedHistory with id={id}, content={content}");
 			NewsfeedHistoryRow row = Database.GetConnection().Table<NewsfeedHistoryRow>().FirstOrDefault(i => i.Id == id);
 			if (row != null) {
 				row.Content = content;
-				Database.UpdateAsync(row);
+				return Database.UpdateAsync(row);
 			}
+			return Task.CompletedTask;
 		}
 
 		public Task<int> DeleteNewsfeedHistory(long id)

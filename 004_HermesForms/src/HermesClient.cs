@@ -325,7 +325,7 @@ namespace Hermes.Forms
 
         /// <summary>
         /// When topic is null or empty the topic parameter is left out entirely. Otherwise it is
-        /// appended to the URL as given, without escaping.
+        /// appended to the URL escaped.
         /// </summary>
         public async Task GetArticles(int count = 10, string topic = null)
         {
@@ -335,7 +335,7 @@ namespace Hermes.Forms
                     string url = ServerAddress + $"/articles?count={count}";
                     if (!string.IsNullOrEmpty(topic))
                     {
-                        url += "&topic=" + topic;
+                        url += "&topic=" + Uri.EscapeDataString(topic);
                     }
                     Log.Debug(Tag, $"GetArticles with count={count}, topic={topic}");
                     HttpRequestMessage request = BuildAuthenticatedRequest(HttpMethod.Get, url);
@@ -880,7 +880,7 @@ namespace Hermes.Forms
 
         /// <summary>
         /// With a null or empty topic the request goes to /topics with no query, and the event then
-        /// reports that same null or empty value. A non-empty topic is appended without escaping.
+        /// reports that same null or empty value. A non-empty topic is appended escaped.
         /// </summary>
         public async Task DeleteTopic(string topic = null)
         {
@@ -890,7 +890,7 @@ namespace Hermes.Forms
                     string topicUri = ServerAddress + "/topics";
                     if (!string.IsNullOrEmpty(topic))
                     {
-                        topicUri += "?topic=" + topic;
+                        topicUri += "?topic=" + Uri.EscapeDataString(topic);
                     }
                     Log.Debug(Tag, $"DeleteTopic uri={topicUri}");
                     HttpRequestMessage httpRequest = BuildAuthenticatedRequest(HttpMethod.Delete, topicUri);

@@ -74,6 +74,12 @@ namespace Hermes.Forms
                 iconButton.ClickedCustom += OnHighlightedButtonClicked;
             }
 
+            // A scroll view of an earlier Start stops moving the oval.
+            if (HighlightScrollView != null)
+            {
+                HighlightScrollView.Scrolled -= OnHighlightScrollViewScrolled;
+            }
+
             HighlightTarget = target;
             HighlightDiameter = highlightDiameter;
             HighlightScrollView = scrollView;
@@ -90,8 +96,13 @@ namespace Hermes.Forms
 
             UpdateHighlighterBounds();
 
-            // Waits before animating, presumably so layout can settle first.
+            // Waits before animating, presumably so layout can settle first. A Stop during the
+            // wait has removed the oval, and no animation starts.
             await Task.Delay(HighlightDelayMillis);
+            if (!AbsoluteContainer.Children.Contains(HighlightView))
+            {
+                return;
+            }
 
             AbsoluteContainer.Animate(HighlightAnimationTag, d =>
             {

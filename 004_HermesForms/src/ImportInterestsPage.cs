@@ -485,7 +485,7 @@ namespace Hermes.Forms
             this.Animate(ProgressAnimationTag,
                 d =>
                 {
-                    if (d < 1)
+                    if (d <= 1)
                     {
                         Progress = start + (stop - start) * d;
                         ProgressText = string.Format("{0:P0}", Progress);

@@ -7,7 +7,7 @@ namespace Hermes.Forms
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TopicToggleButton : TelralorButton
     {
-        public static BindableProperty TintProperty = BindableProperty.Create("Tint", typeof(Color), typeof(ChatOptionButton), Color.Default, BindingMode.TwoWay);
+        public static BindableProperty TintProperty = BindableProperty.Create("Tint", typeof(Color), typeof(TopicToggleButton), Color.Default, BindingMode.TwoWay);
 
         public static BindableProperty IsToggledProperty = BindableProperty.Create("IsToggled", typeof(bool), typeof(TopicToggleButton), false, BindingMode.TwoWay);
 
