@@ -107,7 +107,7 @@ namespace Android.Views
         public virtual Content.Res.Resources Resources => Content.Res.Resources.System;
         public IViewParent Parent { get; internal set; }
         public Java.Lang.Object Tag { get; set; }
-        /// <summary>The view's edges in its parent, whose left and top edges it keeps.</summary>
+        /// <summary>The right and bottom edges in the parent; the left and top edges stay at 0, so these are the size.</summary>
         public int Right { get; set; }
         public int Bottom { get; set; }
         public int Width => Right;
