@@ -17,6 +17,8 @@ namespace Hermes.Droid
         private BaseCellView View;
         private TextView MainView;
         private TextView DetailView;
+        // The main text's size as the platform first lays it out, before any cell changed it.
+        private static float? DefaultMainTextSize;
         
         protected override AView GetCellCore(Cell item, AView convertView, ViewGroup parent, Android.Content.Context context)
         {
@@ -75,11 +77,16 @@ namespace Hermes.Droid
         {
             if (View != null)
             {
+                DefaultMainTextSize = DefaultMainTextSize ?? MainView.TextSize;
                 var hermesTextCell = Cell as HermesTextCell;
-                // Zero or negative leaves the platform's default size.
+                // Zero or negative gives the platform's default size, also to a recycled view.
                 if (hermesTextCell is HermesTextCell && hermesTextCell.MainFontSize > 0)
                 {
                     MainView.SetTextSize(Android.Util.ComplexUnitType.Dip, (float) hermesTextCell.MainFontSize);
+                }
+                else
+                {
+                    MainView.SetTextSize(Android.Util.ComplexUnitType.Px, DefaultMainTextSize.Value);
                 }
             }
         }

@@ -67,10 +67,13 @@ namespace Hermes.Forms
             // This must run before the subscription below, because it assigns the Button field
             // that the subscription uses.
             InitializeComponent();
-            // The XAML bindings name no Source, so they resolve against this control's own
-            // properties. Bindings a page puts on this control's properties also resolve against
-            // the control itself unless they name their own Source.
-            BindingContext = this;
+            // The XAML bindings name no Source, so the parts they sit on resolve them against this
+            // control's own properties. The control keeps the context it inherits, so bindings a
+            // page puts on its properties resolve against the page's view model.
+            RowDefinitions[0].BindingContext = this;
+            ColumnDefinitions[0].BindingContext = this;
+            BackgroundDisc.BindingContext = this;
+            Button.BindingContext = this;
 
             // Handlers receive the inner button's sender, not this ArticleSideButton. The event
             // only fires when the inner button raises its ClickedCustom. A trigger in the XAML

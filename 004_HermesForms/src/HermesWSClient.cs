@@ -25,6 +25,7 @@ namespace Hermes.Forms
 		bool Connecting;
 		bool FirstConnection;
 		int Attempts;
+		Task Authenticating;
 		readonly List<Action> PendingMessages = new List<Action>();
 
 		public const string ErrorAction = "error";
@@ -67,13 +68,14 @@ namespace Hermes.Forms
 		}
 
 		/// <summary>
-		/// Connecting guards against starting a second attempt. The first connect reuses the stored
-		/// token; later connects re-authenticate first and open the socket from the Authenticated
-		/// event.
+		/// Connecting guards against starting a second attempt while a socket or an authentication
+		/// is on its way; an authentication that ended without raising Authenticated lets the next
+		/// connect go ahead. The first connect reuses the stored token; later connects
+		/// re-authenticate first and open the socket from the Authenticated event.
 		/// </summary>
 		private void Connect()
 		{
-			if (Connecting)
+			if (Connecting && (Connection != null || Authenticating?.IsCompleted == false))
 				return;
 
 			Connecting = true;
@@ -92,13 +94,13 @@ namespace Hermes.Forms
 			{
 				Log.Debug(Tag, "Connect");
 
-				HermesClient
+				Authenticating = HermesClient
 					.Authenticate(new HermesAuthenticateRequest
 					{
 						externalToken = Settings.ExternalToken,
 						provider = Settings.ExternalTokenProvider
-					})
-					.Forget();
+					});
+				Authenticating.Forget();
 			}
 			else
 			{

@@ -94,6 +94,8 @@ namespace Hermes.Tests
                 var page = Open(bubble);
                 app.WaitUntil(() => AppFixture.Descendants(page).OfType<HermesWebView>().Select(w => w.Source).OfType<HtmlWebViewSource>()
                     .Any(s => s.Html.Contains(url) && s.Html.Contains("class=\"dark sans-serif\"") && !s.Html.Contains("[CONTENT_PLACEHOLDER]")));
+                // The reader mode button turns white while reader mode is on.
+                Assert.Equal(Color.White, app.OnMain(() => { page.IsReaderModeEnabled = true; return page.FindByName<ArticleSideButton>("ToggleReaderModeButton").DiscFillColor; }));
                 Back();
             }
             finally

@@ -115,6 +115,16 @@ namespace Hermes.Tests
 
             var bubble = app.Find<ArticlePreviewBubble>(chat, b => b.Item?.Article?.topic == "music");
             app.Click(app.Find<TelralorIconButton>(bubble, b => b.IconKey == "miu_heart_outline"));
+            // A side button whose IsToggled is bound with no source follows the context it sits in.
+            app.WaitUntil(() => bubble.Item.IsLiked);
+            var side = app.OnMain(() =>
+            {
+                var button = new ArticleSideButton { OutlineIconKey = "miu_heart_outline", FilledIconKey = "miu_heart" };
+                button.SetBinding(ArticleSideButton.IsToggledProperty, nameof(ArticleItem.IsLiked));
+                new StackLayout { BindingContext = bubble.Item, Children = { button } };
+                return button;
+            });
+            Assert.Equal("miu_heart", app.Find<TelralorIconButton>(side).IconKey);
             app.WaitUntil(() => app.ChatTexts().Any(t => IsParagraphOf(t, AppResources.ChatSendFeedbackProposal)));
             app.Tap(chat, AppResources.ChatReplyAgree);
             AppFixture.Eventually(() => { lock (Android.App.AndroidSystem.OpenedUris) return Android.App.AndroidSystem.OpenedUris.Any(u => u.Contains("play.google.com/store/apps/details?id=")); });
@@ -154,6 +164,30 @@ namespace Hermes.Tests
             app.WaitUntil(() => app.ChatTexts().Any(t => IsParagraphOf(t, AppResources.KoreanLanguageSwitchProposal)));
             app.Tap(chat, AppResources.KoreanLanguageSwitchProposalReplyNo);
             Assert.Equal("en", Settings.Language);
+        }
+
+        [Fact]
+        public void TheFeedsSocketConnectsOnTheNextRequestAfterAnAuthenticationThatFailed()
+        {
+            app.WaitUntil(() => !string.IsNullOrEmpty(Settings.AuthToken));
+            var socket = new HermesWSClient(HConstants.HermesWSServerAddress);
+            var pages = 0;
+            socket.GetArticlesSuccess += articles => System.Threading.Interlocked.Increment(ref pages);
+            // This address answers 404 to the authentication, which raises no Authenticated.
+            socket.SetHermesClient(new HermesClient(HConstants.HermesServerAddress + "/missing"));
+            try
+            {
+                socket.GetArticles(1);
+                AppFixture.Eventually(() => pages == 1);
+                socket.Disconnect();
+                socket.GetArticles(1);
+                socket.SetHermesClient(new HermesClient(HConstants.HermesServerAddress));
+                AppFixture.Eventually(() => { socket.GetArticles(1); System.Threading.Thread.Sleep(500); return pages > 1; });
+            }
+            finally
+            {
+                socket.Disconnect();
+            }
         }
 
         [Fact]
