@@ -26,9 +26,9 @@ namespace Hermes.Droid
         {
             var bmp = await ImageLoaderSourceHandler.LoadImageAsync(imageSource, context, cancelationToken);
 
-            var p = imageSource.GetStatusChangedHandler();
+            var statusChangedHandler = imageSource.GetStatusChangedHandler();
             // Reports success as a non-null bitmap; null or a failed load reports false.
-            p?.Invoke(imageSource, bmp != null);
+            statusChangedHandler?.Invoke(imageSource, bmp != null);
 
             return bmp;
         }

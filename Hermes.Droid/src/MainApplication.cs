@@ -11,8 +11,8 @@ namespace Hermes.Droid
     [Application(Debuggable = false)]
     public class MainApplication : TelralorApplication
     {
-        public MainApplication(IntPtr handle, JniHandleOwnership transer)
-            : base(handle, transer)
+        public MainApplication(IntPtr handle, JniHandleOwnership transfer)
+            : base(handle, transfer)
         {
         }
     }

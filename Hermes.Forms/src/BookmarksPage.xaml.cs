@@ -35,7 +35,7 @@ namespace Hermes.Forms
                 {
                     // Built once on first use and cached, so chat history rows added later are not
                     // searched. Only bot article rows are kept.
-                    historyArticleItems = HistoryDatabase.Instance.GetChatHistoryRows().Result.Where(i => i.Type == ChatItemType.BotArticle).Select(i => i.ToItem(_HermesClient).Article).ToArray();
+                    historyArticleItems = HistoryDatabase.Instance.GetChatHistoryRows().Result.Where(i => i.Type == ChatItemType.BotArticle).Select(i => i.ToItem(HermesClient).Article).ToArray();
                 }
                 return historyArticleItems;
             }
@@ -43,7 +43,7 @@ namespace Hermes.Forms
         public List<ArticleItem> LoadedArticleItems { get; set; }
 
         ObservableCollection<HermesArticle> BookmarkedArticles = new ObservableCollection<HermesArticle>();
-        HermesClient _HermesClient;
+        HermesClient HermesClient;
         public BookmarksPage(HermesClient hermesClient)
         {
             InitializeComponent();
@@ -51,7 +51,7 @@ namespace Hermes.Forms
             // language change arrives.
             OnLanguageChange();
 			LoadedArticleItems = new List<ArticleItem>();
-            _HermesClient = hermesClient;
+            HermesClient = hermesClient;
             ArticleList.ItemsSource = BookmarkedArticles;
             // The template reads CellWidth only when a cell is created, so it sees the value set
             // just below.
@@ -78,13 +78,13 @@ namespace Hermes.Forms
             base.Setup();
             // This handler is added in Setup and removed in Clean, so it stays attached across
             // appear and disappear.
-            _HermesClient.GetBookmarksSuccess += OnBookmarkList;
+            HermesClient.GetBookmarksSuccess += OnBookmarkList;
         }
         public override void Clean()
         {
             Log.Debug(Tag, $"Clean");
             base.Clean();
-            _HermesClient.GetBookmarksSuccess -= OnBookmarkList;
+            HermesClient.GetBookmarksSuccess -= OnBookmarkList;
         }
 
         protected override void OnLanguageChange(string oldValue = null, string newValue = null)
@@ -108,13 +108,13 @@ namespace Hermes.Forms
             base.OnAppearing();
             // Attached only while the page is visible, so deletions made elsewhere refresh the
             // list only when it can be seen. The refresh in Update runs on every appearance.
-            _HermesClient.DeleteBookmarkSuccess += OnBookmarkDeleted;
+            HermesClient.DeleteBookmarkSuccess += OnBookmarkDeleted;
             Update();
         }
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
-            _HermesClient.DeleteBookmarkSuccess -= OnBookmarkDeleted;
+            HermesClient.DeleteBookmarkSuccess -= OnBookmarkDeleted;
         }
         void OnBookmarkDeleted(string url)
         {
@@ -122,7 +122,7 @@ namespace Hermes.Forms
         }
         void Update()
         {
-            _HermesClient.GetBookmarks().Forget();
+            HermesClient.GetBookmarks().Forget();
         }
 
         void OnArticleSelection(HermesArticle selectedArticle)
@@ -170,7 +170,7 @@ namespace Hermes.Forms
                 // because it came from this list.
                 article = new ArticleItem()
                 {
-                    HermesClient = _HermesClient,
+                    HermesClient = HermesClient,
                     Article = selectedArticle,
                     IsBookmarked = true
                 };

@@ -17,7 +17,7 @@ namespace Hermes.Forms {
 
 		public static readonly BindableProperty IsAuthenticatedProperty = BindableProperty.Create("IsAuthenticated", typeof(bool), typeof(ChatPage), false, BindingMode.TwoWay, null, UpdateCanChat);
 
-		public static readonly BindableProperty IsHistoryReplayedProperty = BindableProperty.Create("IsChatHistoryReplayed", typeof(bool), typeof(ChatPage), false, BindingMode.TwoWay, null, UpdateCanChat);
+		public static readonly BindableProperty IsChatHistoryReplayedProperty = BindableProperty.Create("IsChatHistoryReplayed", typeof(bool), typeof(ChatPage), false, BindingMode.TwoWay, null, UpdateCanChat);
 
 		public static readonly BindableProperty CanChatProperty = BindableProperty.Create("CanChat", typeof(bool), typeof(ChatPage), false, BindingMode.TwoWay);
 
@@ -36,10 +36,10 @@ namespace Hermes.Forms {
 
 		public bool IsChatHistoryReplayed {
 			get {
-				return GetValue<bool>(IsHistoryReplayedProperty);
+				return GetValue<bool>(IsChatHistoryReplayedProperty);
 			}
 			set {
-				SetValue(IsHistoryReplayedProperty, value);
+				SetValue(IsChatHistoryReplayedProperty, value);
 			}
 		}
 
@@ -102,8 +102,8 @@ namespace Hermes.Forms {
 			HermesClient.GetArticlesSuccess += delegate (HermesArticle[] articles) {
 				OnReadResult(articles).Forget();
 			};
-			HermesClient.TrainByInterestSuccess += delegate (string i, string t, bool s, HermesTrainResponse r) {
-				OnTrainByInterestSuccess(i, t, s, r).Forget();
+			HermesClient.TrainByInterestSuccess += delegate (string interest, string manualTopic, bool isSuggestion, HermesTrainResponse response) {
+				OnTrainByInterestSuccess(interest, manualTopic, isSuggestion, response).Forget();
 			};
 			HermesClient.ChatSuccess += delegate (HermesChatResponse response) {
 				OnChatResponse(response).Forget();
@@ -535,17 +535,17 @@ namespace Hermes.Forms {
 				INativeViewHelper nativeViewHelper = DependencyService.Get<INativeViewHelper>();
 				nativeViewHelper.ScaleXY(hidingView, 1.0, 1.0);
 				nativeViewHelper.ScaleXY(showingView, 0.0, 1.0);
-				Animation a = new Animation();
+				Animation animation = new Animation();
 				// The first half of the 400 ms animation shrinks the hiding view horizontally from
 				// 1 to 0; the second half grows the showing view from 0 to 1, which looks like a
 				// flip.
-				a.Add(0.0, 0.5, new Animation(delegate (double d) {
+				animation.Add(0.0, 0.5, new Animation(delegate (double d) {
 					nativeViewHelper.ScaleXY(hidingView, d, 1.0);
 				}, 1.0, 0.0, Easing.CubicIn));
-				a.Add(0.5, 1.0, new Animation(delegate (double d) {
+				animation.Add(0.5, 1.0, new Animation(delegate (double d) {
 					nativeViewHelper.ScaleXY(showingView, d, 1.0);
 				}, 0.0, 1.0, Easing.CubicOut));
-				a.Commit(this, ModeSwitchAnimationTag, 16u, 400u, null, delegate (double d, bool canceled) {
+				animation.Commit(this, ModeSwitchAnimationTag, 16u, 400u, null, delegate (double d, bool canceled) {
 					if (!canceled) {
 						OnEnableFeedModeFinished(enabled, chatViewScrollY, newsfeedViewScrollY);
 					}
@@ -1137,8 +1137,8 @@ namespace Hermes.Forms {
 				// If the tutorial is stopped while a user-input step is waiting, its options are
 				// withdrawn.
 				if (CurrentScenarioStep < CurrentScenario.Steps.Length) {
-					ScenarioItemType k = CurrentScenario.Steps[CurrentScenarioStep].Type;
-					if (k == ScenarioItemType.UserSpeech || k == ScenarioItemType.UserOptions) {
+					ScenarioItemType stepType = CurrentScenario.Steps[CurrentScenarioStep].Type;
+					if (stepType == ScenarioItemType.UserSpeech || stepType == ScenarioItemType.UserOptions) {
 						ChatView.CancelUserAction();
 					}
 				}

@@ -30,11 +30,11 @@ namespace Hermes.Forms
 		/// Registered under the name "iOSDetailPosition", so bindings use that name; defaults to
 		/// Bottom.
 		/// </summary>
-		public static readonly BindableProperty DetailStyleProperty = BindableProperty.Create(nameof(iOSDetailPosition), typeof(iOSDetailPosition), typeof(HermesTextCell), iOSDetailPosition.Bottom);
+		public static readonly BindableProperty iOSDetailPositionProperty = BindableProperty.Create(nameof(iOSDetailPosition), typeof(iOSDetailPosition), typeof(HermesTextCell), iOSDetailPosition.Bottom);
 		public iOSDetailPosition iOSDetailPosition
 		{
-			get => (iOSDetailPosition)GetValue(DetailStyleProperty);
-			set => SetValue(DetailStyleProperty, value);
+			get => (iOSDetailPosition)GetValue(iOSDetailPositionProperty);
+			set => SetValue(iOSDetailPositionProperty, value);
 		}
 	}
 }

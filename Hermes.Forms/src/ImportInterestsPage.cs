@@ -267,7 +267,7 @@ namespace Hermes.Forms
             Feedback.Text = AppResources.TopicImportStepLinkSearch;
 
             // Up to 100 links over at most 7 timeline calls, keeping only links that pass IsValidLink.
-            TwitterClient.GetUserTimelineLinks(collectMax: 100, callMax: 7, IsValidLink: IsValidLink).Forget();
+            TwitterClient.GetUserTimelineLinks(collectMax: 100, callMax: 7, isValidLink: IsValidLink).Forget();
         }
 
         private void OnTwitterUserTimelineLinks(string[] links)
@@ -355,7 +355,7 @@ namespace Hermes.Forms
                     FacebookClient.GetPostedLinks(
                         collectMax: 100,
                         callMax: 100,
-                        IsValidLink: IsValidLink).Forget();
+                        isValidLink: IsValidLink).Forget();
                 }
                 else
                 {

@@ -152,8 +152,8 @@ namespace Hermes.Forms
 
                 if (Settings.HasUnviewedNotificationArticle)
                 {
-                    ChatHistoryRow r = await HistoryDatabase.Instance.GetChatHistoryLastItem();
-                    var notificationItem = r?.ToItem(HermesClient);
+                    ChatHistoryRow lastRow = await HistoryDatabase.Instance.GetChatHistoryLastItem();
+                    var notificationItem = lastRow?.ToItem(HermesClient);
                     if (notificationItem?.Article != null)
                     {
                         Settings.HasUnviewedNotificationArticle = false;

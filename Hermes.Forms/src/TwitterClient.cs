@@ -168,14 +168,14 @@ namespace Hermes.Forms
 				AccessToken = GetStringField(responseFields, "oauth_token");
 				AccessTokenSecret = GetStringField(responseFields, "oauth_token_secret");
 
-				var response2 = new TwitterAccessTokenResponse
+				var accessTokenResponse = new TwitterAccessTokenResponse
 				{
 					oauth_token = AccessToken,
 					user_id = GetStringField(responseFields, "user_id"),
 					screen_name = GetStringField(responseFields, "screen_name")
 				};
 
-				GetAccessTokenSuccess?.Invoke(response2);
+				GetAccessTokenSuccess?.Invoke(accessTokenResponse);
 			}
 			else
 			{
@@ -218,7 +218,7 @@ namespace Hermes.Forms
 
 		// https://dev.twitter.com/rest/reference/get/statuses/user_timeline
 		// https://dev.twitter.com/rest/public/timelines
-		public async Task GetUserTimelineLinks(int collectMax, int callMax, Func<string, bool> IsValidLink)
+		public async Task GetUserTimelineLinks(int collectMax, int callMax, Func<string, bool> isValidLink)
 		{
 			// Pages back through the timeline in batches of 200 until a page is empty, a call
 			// fails, collectMax links are collected, or callMax calls are made. Success is raised
@@ -254,7 +254,7 @@ namespace Hermes.Forms
 					{
 						// Leaves out links already collected, so every link appears once, in
 						// timeline order.
-						collected.AddRange(tweet.entities.urls.Where(e => IsValidLink(e.expanded_url) && !collected.Contains(e.expanded_url)).Select(e => e.expanded_url));
+						collected.AddRange(tweet.entities.urls.Where(e => isValidLink(e.expanded_url) && !collected.Contains(e.expanded_url)).Select(e => e.expanded_url));
 					}
 
 					// The next page starts just below the oldest tweet seen, so no tweet is

@@ -8,7 +8,7 @@ namespace Hermes.Forms
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public sealed partial class TwitterLoginPage : ModalPage
     {
-        private static readonly string Tag = Log.CreateLogTag(typeof(ArticlePage));
+        private static readonly string Tag = Log.CreateLogTag(typeof(TwitterLoginPage));
         private const string OAuthTokenKey = "oauth_token";
         private const string OAuthVerifierKey = "oauth_verifier";
 

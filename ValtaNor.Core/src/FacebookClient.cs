@@ -146,7 +146,7 @@ namespace ValtaNor.Core
         // https://developers.facebook.com/docs/facebook-login/review/#filereview
         // View Your Published Posts msut be approval by Facebook Login Review process
         // so not use this until approved.
-        public async Task GetPostedLinks(int collectMax, int callMax, Func<string, bool> IsValidLink)
+        public async Task GetPostedLinks(int collectMax, int callMax, Func<string, bool> isValidLink)
         {
             // The first page asks for 150 posts; later pages use the paging.next URL as given, and
             // that URL already carries the token.
@@ -171,7 +171,7 @@ namespace ValtaNor.Core
                     var posts = result.data;
                     // Duplicates are skipped only against links collected on earlier pages, so one
                     // link repeated within a single page can still be added twice.
-                    collected.AddRange(posts.Where(p => p.type == "link" && IsValidLink(p.link) && !collected.Contains(p.link)).Select(p => p.link));
+                    collected.AddRange(posts.Where(p => p.type == "link" && isValidLink(p.link) && !collected.Contains(p.link)).Select(p => p.link));
                     // A missing paging block or next link gives null, and the loop condition then
                     // ends paging.
                     uri = result.paging?.next;

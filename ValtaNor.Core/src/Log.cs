@@ -16,7 +16,7 @@ namespace ValtaNor.Core
         public static string CreateLogTag(Type type)
         {
             // Each namespace segment shrinks to its first character, e.g.
-            // "ValtaNor.Core.FacebookClient" becomes "Q.C.FacebookClient".
+            // "ValtaNor.Core.FacebookClient" becomes "V.C.FacebookClient".
             var tag = LogTagRegex.Replace(type.FullName, "$1.");
             if (tag.Length > AndroidLogTagMaxLength)
             {

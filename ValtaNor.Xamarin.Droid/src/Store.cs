@@ -23,18 +23,18 @@ namespace ValtaNor.Xamarin.Droid
 			{
 				// The market: scheme opens the installed store app; NewTask is required because
 				// the application context is not an activity.
-				Intent intent1 = new Intent(Intent.ActionView, Android.Net.Uri.Parse("market://details?id=" + packageName));
-				intent1.AddFlags(ActivityFlags.NewTask);
+				Intent marketIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse("market://details?id=" + packageName));
+				marketIntent.AddFlags(ActivityFlags.NewTask);
 
-				context.StartActivity(intent1);
+				context.StartActivity(marketIntent);
 			}
 			catch (ActivityNotFoundException)
 			{
                 // Without a handler for market:, the web store page is opened in a browser
                 // instead.
-                Intent intent2 = new Intent(Intent.ActionView, Android.Net.Uri.Parse("http://play.google.com/store/apps/details?id=" + packageName));
-                intent2.AddFlags(ActivityFlags.NewTask);
-				context.StartActivity(intent2);
+                Intent webIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse("http://play.google.com/store/apps/details?id=" + packageName));
+                webIntent.AddFlags(ActivityFlags.NewTask);
+				context.StartActivity(webIntent);
 			}
 		}
 	}

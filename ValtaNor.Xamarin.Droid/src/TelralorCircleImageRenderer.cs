@@ -66,11 +66,11 @@ namespace ValtaNor.Xamarin.Droid
                 float borderThickness = ((TelralorCircleImage)this.Element).BorderThickness;
                 if (borderThickness > 0f)
                 {
-                    float pixels = this.Context.Resources.DisplayMetrics.Density;
+                    float density = this.Context.Resources.DisplayMetrics.Density;
                     // The border thickness in dp becomes whole pixels; e.g. 2 dp at density 3
                     // gives ceil(6.5) = 7 px. The radius shrinks by half the stroke so the border
                     // stays within the view.
-                    strokeWidth = (float)Math.Ceiling(borderThickness * pixels + 0.5f);
+                    strokeWidth = (float)Math.Ceiling(borderThickness * density + 0.5f);
                     radius -= strokeWidth / 2f;
                 }
 

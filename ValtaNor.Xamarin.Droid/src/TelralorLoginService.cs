@@ -30,7 +30,7 @@ namespace ValtaNor.Xamarin.Droid
                 // Logs out first so each call shows a fresh login instead of reusing a session;
                 // the callback is registered again on every call.
                 LoginManager.Instance.LogOut();
-                LoginManager.Instance.RegisterCallback(resultReceiver.GetFacebookCallbackManager(), new MyFacebookCallback<LoginResult>(settings));
+                LoginManager.Instance.RegisterCallback(resultReceiver.GetFacebookCallbackManager(), new FacebookCallback<LoginResult>(settings));
 
                 LoginManager.Instance.LogInWithReadPermissions(activity, settings.ReadPermissions);
             } else {
@@ -41,13 +41,13 @@ namespace ValtaNor.Xamarin.Droid
     }
 
     /// <summary>
-    /// The LoginResult type parameter shadows the Facebook type of that name and is never used.
+    /// The type parameter, the Facebook result type, is never used.
     /// </summary>
-    class MyFacebookCallback<LoginResult> : Java.Lang.Object, IFacebookCallback where LoginResult : Java.Lang.Object
+    class FacebookCallback<TResult> : Java.Lang.Object, IFacebookCallback where TResult : Java.Lang.Object
     {
         readonly FacebookLoginSettings Owner;
 
-        public MyFacebookCallback(FacebookLoginSettings owner)
+        public FacebookCallback(FacebookLoginSettings owner)
         {
             Owner = owner;
         }

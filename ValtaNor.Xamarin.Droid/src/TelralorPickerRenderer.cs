@@ -119,16 +119,16 @@ namespace ValtaNor.Xamarin.Droid
 		{
 			// Width is recomputed from the text; height keeps at least the base height.
 			SizeRequest borderSize = base.GetDesiredSize(widthConstraint, heightConstraint);
-			var spinner = GetTextView();
-			if (spinner == null)
+			var textView = GetTextView();
+			if (textView == null)
 			{
 				return borderSize;
 			}
 
 			var rect = new Android.Graphics.Rect();
-			var paint = new Android.Graphics.Paint() { TextSize = spinner.TextSize };
+			var paint = new Android.Graphics.Paint() { TextSize = textView.TextSize };
 
-			string text = spinner.Text;
+			string text = textView.Text;
 			paint.GetTextBounds(text, 0, text.Length, rect);
 			// 65 and 10% added for the spinner arrow, cannot programatically get the correct width
 			double width = rect.Width() * 1.1 + 65 * Resources.DisplayMetrics.Density;

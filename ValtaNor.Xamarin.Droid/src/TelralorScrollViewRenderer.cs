@@ -74,10 +74,10 @@ namespace ValtaNor.Xamarin.Droid
 		public override bool OnInterceptTouchEvent(MotionEvent ev)
 		{
 			var scrollView = Element as TelralorScrollView;
-			var CanInteract = scrollView?.IsScrollingEnabled;
+			var canInteract = scrollView?.IsScrollingEnabled;
 			// Scrolling is blocked only when IsScrollingEnabled is explicitly false. For other
-			// scroll views, CanInteract is null and the base behaviour applies.
-			if (CanInteract == false)
+			// scroll views, canInteract is null and the base behaviour applies.
+			if (canInteract == false)
 			{
 				return false;
 			}
