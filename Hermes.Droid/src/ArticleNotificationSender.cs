@@ -63,17 +63,17 @@ namespace Hermes.Droid
             // through AccountConnector, and unknown values send nothing.
             switch (Settings.ExternalTokenProvider)
             {
-                case "google":
+                case HConstants.GoogleProvider:
                     HermesClient
                         .Authenticate(
                             new HermesAuthenticateRequest
                             {
                                 externalToken = Settings.RefreshToken,
-                                provider = "refreshToken"
+                                provider = HConstants.RefreshTokenProvider
                             }).Forget();
                     break;
-                case "facebook":
-                case "guest":
+                case HConstants.FacebookProvider:
+                case HConstants.GuestProvider:
                     var accountConnector = new AccountConnector(HermesClient);
                     accountConnector.InitAccount();
                     break;
@@ -139,8 +139,8 @@ namespace Hermes.Droid
             if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 var channel = new Android.App.NotificationChannel(
-                    "neil_article", 
-                    "Neil", 
+                    HConstants.NotificationAndroidChannelId, 
+                    HConstants.NotificationAndroidChannelName, 
                     Android.App.NotificationImportance.Default);
 
                 var notificationManager = (Android.App.NotificationManager) context.GetSystemService(Context.NotificationService);
@@ -160,7 +160,7 @@ namespace Hermes.Droid
             var pendingIntent = Android.App.PendingIntent.GetActivity(
                 context, 0, intent, Android.App.PendingIntentFlags.UpdateCurrent);
 
-            var notification = new NotificationCompat.Builder(context, "neil_article")
+            var notification = new NotificationCompat.Builder(context, HConstants.NotificationAndroidChannelId)
                 .SetContentIntent(pendingIntent)
                 .SetContentText(string.Format(AppResources.PendingQueryNotification, query))
                 .SetSmallIcon(Resource.Mipmap.notification_icon)
@@ -179,7 +179,7 @@ namespace Hermes.Droid
             var pendingIntent = Android.App.PendingIntent.GetActivity(
                 context, 0, intent, Android.App.PendingIntentFlags.UpdateCurrent);
             
-            var notification = new NotificationCompat.Builder(context, "neil_article")
+            var notification = new NotificationCompat.Builder(context, HConstants.NotificationAndroidChannelId)
                 .SetContentIntent(pendingIntent)
                 .SetContentTitle(article.title)
                 .SetContentText(article.description)

@@ -33,7 +33,7 @@ namespace Hermes.Droid
                     // Alarms do not survive a reboot, so the schedule is rebuilt here.
                     NotificationsHelper.Schedule(context);
                     break;
-                case "send_notification":
+                case NotificationsHelper.SendNotificationAction:
                     ArticleNotificationSender.SendNotification(context);
                     break;
                 default:

@@ -25,7 +25,7 @@ namespace Hermes.Droid
             if (PreferredLanguage != language)
             {
                 PreferredLanguage = language;
-                PreferredCultureInfo = LocaleUtils.GetCultureInfo(language, "en", HConstants.LanguageOptions.Keys);
+                PreferredCultureInfo = LocaleUtils.GetCultureInfo(language, HConstants.DefaultLanguage, HConstants.LanguageOptions.Keys);
             }
 
             return PreferredCultureInfo;

@@ -35,7 +35,7 @@ namespace Hermes.Droid
                     Log.Debug(Tag, $"OnReceive shared to app={targetAppName}");
                     targetAppName = OtherAppUtils.NormalizeAppName(targetAppName);
                     var analytics = DependencyService.Get<IUserEngagementTracker>();
-                    analytics.LogEvent("Share To", new System.Collections.Generic.Dictionary<string, string>
+                    analytics.LogEvent(HConstants.AnalyticsEventShareTo, new System.Collections.Generic.Dictionary<string, string>
                     {
                         { "App", targetAppName },
                         { ExtraUrl, url }

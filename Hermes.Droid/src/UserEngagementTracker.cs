@@ -18,7 +18,7 @@ namespace Hermes.Droid
         private readonly Lazy<AppEventsLogger> Logger = new Lazy<AppEventsLogger>(() =>
         {
             var context = Application.Context;
-            return AppEventsLogger.NewLogger(context, "YOUR_FACEBOOK_APP_ID");
+            return AppEventsLogger.NewLogger(context, HConstants.FacebookAppId);
         });
 
         public void LogEvent(string eventName, Dictionary<string, string> parameters = null)

@@ -88,8 +88,8 @@ namespace Hermes.Forms
 			if (!string.IsNullOrEmpty(ExternalTokenProvider) && !string.IsNullOrEmpty(ExternalToken)) {
 				// Guests need only a token; Facebook and Google also need id, name and picture
 				// URL, or a new guest sign-up starts.
-				if (ExternalTokenProvider == "guest" ||
-				    (ExternalTokenProvider == "facebook" || ExternalTokenProvider == "google") &&
+				if (ExternalTokenProvider == HConstants.GuestProvider ||
+				    (ExternalTokenProvider == HConstants.FacebookProvider || ExternalTokenProvider == HConstants.GoogleProvider) &&
 				    (!string.IsNullOrEmpty(ExternalId) && !string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(UserPictureUrl))) {
 					Log.Debug(Tag, $"Existing authentication details with ExternalTokenProvider={ExternalTokenProvider}, ExternalId={ExternalId}, UserName={UserName}");
 					OnConnectedToExternalProvider();
@@ -106,7 +106,7 @@ namespace Hermes.Forms
 			// With no active provider but a saved guest token, the earlier guest account is reused
 			// instead of a new one.
 			if (string.IsNullOrEmpty(Settings.ExternalTokenProvider) && !string.IsNullOrEmpty(Settings.GuestExternalToken)) {
-				Settings.ExternalTokenProvider = "guest";
+				Settings.ExternalTokenProvider = HConstants.GuestProvider;
 				Settings.ExternalToken = Settings.GuestExternalToken;
 				Log.Debug(Tag, "LoadConnectionDetails reuse guest account");
 			}
@@ -146,7 +146,7 @@ namespace Hermes.Forms
 		{
 			Log.Debug(Tag, "OnFacebookLoginCompleted");
 			ExternalToken = token;
-			ExternalTokenProvider = "facebook";
+			ExternalTokenProvider = HConstants.FacebookProvider;
 			FacebookClient.AccessToken = token;
 			// The sign-in continues in OnFacebookProfile once the profile arrives.
 			FacebookClient.GetProfile().Forget();
@@ -180,7 +180,7 @@ namespace Hermes.Forms
 		{
 			Log.Debug(Tag, $"OnGoogleLoginCompleted with result={result}");
 			ExternalToken = result.IdToken;
-			ExternalTokenProvider = "google";
+			ExternalTokenProvider = HConstants.GoogleProvider;
 			ExternalId = result.UserID;
 			UserName = result.Name;
 			UserPictureUrl = result.ImageUrl;
@@ -239,10 +239,10 @@ namespace Hermes.Forms
 			ActionFollowingExternalReauthentication = retryAction;
 			Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
 				switch (ExternalTokenProvider) {
-					case "facebook":
+					case HConstants.FacebookProvider:
 						ConnectingWithFacebook();
 						break;
-					case "google":
+					case HConstants.GoogleProvider:
 						// The first attempt tries silent Google sign-in; repeated failures show
 						// the interactive one.
 						ConnectingWithGoogle(ExternalAuthenticationFailureCount <= 1);
@@ -262,7 +262,7 @@ namespace Hermes.Forms
 		{
 			// Status 412 leads to saving the external details and authenticating with them rather
 			// than finishing as the guest.
-			if (statusCode == 412) {
+			if (statusCode == (int)HermesStatusCodes.PreconditionFailed) {
 				Log.Debug(Tag, $"Sign in with ExternalTokenProvider={ExternalTokenProvider}");
 				SaveConnectionDetails();
 				Authenticate();

@@ -25,7 +25,7 @@ namespace Hermes.Forms
 
         private static string[] ScalableDimensionResources = {
             "Space",
-            "HalfSpace",
+            HermesResourceKeys.HalfSpace,
             "Margin",
             "HorizontalMargin",
             "VerticalMargin",
@@ -55,7 +55,7 @@ namespace Hermes.Forms
                 ScaleResources(1.2, ScalableFontResources);
 
                 if (Device.RuntimePlatform == Device.Android)
-                    Resources["NavBarHeight"] = 64.0;
+                    Resources[HermesResourceKeys.NavBarHeight] = 64.0;
             }
 
             Resources.MergedWith = typeof(HermesStyleResources);

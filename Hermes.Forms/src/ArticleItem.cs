@@ -82,7 +82,7 @@ namespace Hermes.Forms
 			if (IsBookmarked) {
 				HermesClient.AddBookmark(Article).Forget();
 				DependencyService.Get<IUserEngagementTracker>().LogEvent(
-					"Add Bookmark", new System.Collections.Generic.Dictionary<string, string>() {{"origin", origin.ToString()}});
+					HConstants.AnalyticsEventAddBookmark, new System.Collections.Generic.Dictionary<string, string>() {{"origin", origin.ToString()}});
 			} else {
 				HermesClient.DeleteBookmark(Article.url).Forget();
 			}

@@ -273,7 +273,7 @@ namespace Hermes.Forms
             {
                 IsNavigating = true;
 
-                ProgressBar.FadeTo(1, 100);
+                ProgressBar.FadeTo(1, Constants.FastAnimationDurationMillis);
 
                 if (!IsAnimatingProgress)
                 {
@@ -286,7 +286,7 @@ namespace Hermes.Forms
                         if (ProgressBar.Progress > 0.99)
                         {
                             IsNavigating = false;
-                            ProgressBar.FadeTo(0, 500);
+                            ProgressBar.FadeTo(0, Constants.SlowAnimationDurationMillis);
                         }
                         else if (FullscreenState == FullscreenState.Hiding || FullscreenState == FullscreenState.Hidden)
                         {
@@ -313,7 +313,7 @@ namespace Hermes.Forms
 
             IsNavigating = false;
 
-            ProgressBar.FadeTo(0, 500);
+            ProgressBar.FadeTo(0, Constants.SlowAnimationDurationMillis);
 
             // The current WebView will navigate back to the reader web view in the readerable pages
             if (url != null && url.StartsWith("file", StringComparison.OrdinalIgnoreCase) &&
@@ -394,8 +394,8 @@ namespace Hermes.Forms
             var fadeOutWebView = enabled ? OriginalWebView : ReaderWebView;
             var fadeInWebView = enabled ? ReaderWebView : (VisualElement) OriginalWebView;
 
-            fadeOutWebView.FadeOut(300).Forget();
-            fadeInWebView.FadeTo(1, 300);
+            fadeOutWebView.FadeOut(Constants.MediumAnimationDurationMillis).Forget();
+            fadeInWebView.FadeTo(1, Constants.MediumAnimationDurationMillis);
 
             fadeInWebView.IsVisible = true;
 
@@ -509,7 +509,7 @@ namespace Hermes.Forms
                     case "1":
                         NeedReadabilityResult = false;
 
-                        ProgressBar.FadeTo(0, 500).Forget();
+                        ProgressBar.FadeTo(0, Constants.SlowAnimationDurationMillis).Forget();
 
                         if (IsSessionAutoReaderMode)
                         {
@@ -695,7 +695,7 @@ namespace Hermes.Forms
         private void AnimateFullscreen(bool isShowingControls)
         {
             var hasFunkyStatusBar = Device.RuntimePlatform == Device.iOS &&
-                                    !SafeArea.Instance.Top.AboutEquals(ScrollDeltaThreshold);
+                                    !SafeArea.Instance.Top.AboutEquals(Constants.iOSDefaultStatusBarHeight);
 
             ShowWindowDecor(isShowingControls || hasFunkyStatusBar);
 
@@ -804,8 +804,8 @@ namespace Hermes.Forms
             {
                 var shareAnchorX = ShareButton.X + ShareButton.Width / 2;
                 QuickShareView.TranslationX = Math.Max(0, shareAnchorX - QuickShareView.WidthRequest / 2);
-                QuickShareView.FadeIn(100);
-                Overlay.FadeIn(100);
+                QuickShareView.FadeIn(Constants.FastAnimationDurationMillis);
+                Overlay.FadeIn(Constants.FastAnimationDurationMillis);
             }
             else
             {
@@ -829,8 +829,8 @@ namespace Hermes.Forms
 
         private void HideQuickShareView()
         {
-            Overlay.FadeOut(100).Forget();
-            QuickShareView.FadeOut(100).Forget();
+            Overlay.FadeOut(Constants.FastAnimationDurationMillis).Forget();
+            QuickShareView.FadeOut(Constants.FastAnimationDurationMillis).Forget();
         }
     }
 }

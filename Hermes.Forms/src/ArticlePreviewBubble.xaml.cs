@@ -56,7 +56,7 @@ namespace Hermes.Forms
             // binding follow the current article.
             BindingContext = this;
 
-            var sideButtonSize = FormsUtils.GetResource<GridLength>("SideActionIconButtonDimension").Value;
+            var sideButtonSize = FormsUtils.GetResource<GridLength>(HermesResourceKeys.SideActionIconButtonDimension).Value;
             var sideButtonsWidth = sideButtonSize + SideButtonPanel.Margin.HorizontalThickness + Spacing;
 
             // Worked example: bubbleWidth 300, side button 40, panel margin 0, Spacing 8 and
@@ -68,7 +68,7 @@ namespace Hermes.Forms
 
             FrontImage.WidthRequest = childrenWidth;
             // The image keeps a fixed 5:3 box, so a width of 236 gives a height of 141.6.
-            FrontImage.HeightRequest = childrenWidth * 0.6;
+            FrontImage.HeightRequest = childrenWidth * HConstants.ArticleImageDimensionRatio;
 
             LikeButton.ClickedCustom += (s, e) => Item.ToggleLike();
             DislikeButton.ClickedCustom += (s, e) => Item.ToggleDislike();
@@ -178,7 +178,7 @@ namespace Hermes.Forms
                 LoadFavicon(article.favIconUrl);
 
                 Uri.TryCreate(article.url, UriKind.Absolute, out var sourceUri);
-                Source.Text = sourceUri?.Host.Replace("www.", string.Empty);
+                Source.Text = sourceUri?.Host.Replace(HConstants.DefaultSubdomain, string.Empty);
 
                 isCannedResponse = article.IsCannedResponse();
 
@@ -238,7 +238,7 @@ namespace Hermes.Forms
             var imgInfo = e.ImageInformation;
             // Images under 100 px on either side count as failures. The container is hidden and
             // the item drops its image.
-            if (imgInfo.OriginalWidth < 100 || imgInfo.OriginalHeight < 100)
+            if (imgInfo.OriginalWidth < HConstants.ArticleOriginalImageMinDimension || imgInfo.OriginalHeight < HConstants.ArticleOriginalImageMinDimension)
             {
                 Log.Warn(Tag, $"Ignore small image with width={imgInfo.OriginalWidth}, height={imgInfo.OriginalHeight}, url={imgInfo.Path}");
                 // The error handler ignores its event args, so null is passed.
@@ -316,7 +316,7 @@ namespace Hermes.Forms
 
         public void TextFadeTo(double opacity)
         {
-            ContentPanel.FadeTo(opacity, 100);
+            ContentPanel.FadeTo(opacity, Constants.FastAnimationDurationMillis);
         }
 
         public TelralorLabel GetDescriptionLabel()

@@ -44,7 +44,7 @@ namespace Hermes.Forms
         /// </summary>
         public static readonly BindableProperty SideLengthProperty = BindableProperty.Create(nameof(SideLength),
             typeof(GridLength), typeof(ArticleSideButton),
-            FormsUtils.GetResource<GridLength>("SideActionIconButtonDimension"), BindingMode.TwoWay);
+            FormsUtils.GetResource<GridLength>(HermesResourceKeys.SideActionIconButtonDimension), BindingMode.TwoWay);
 
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize),
             typeof(double), typeof(ArticleSideButton), 20d, BindingMode.TwoWay);

@@ -22,7 +22,7 @@ namespace Hermes.Forms
             CellWidth = cellWidth;
             // Height follows the XAML width at a 0.6 ratio: 200 wide gives 120 high, and the grid
             // row is fixed to match.
-            FrontImage.HeightRequest = FrontImage.WidthRequest * 0.6;
+            FrontImage.HeightRequest = FrontImage.WidthRequest * HConstants.ArticleImageDimensionRatio;
             FrontImageContainer.RowDefinitions.Add(new RowDefinition { Height = FrontImage.HeightRequest });
             UpdateLayout();
             // DownsampleUseDipUnits is set in XAML, so with WidthRequest 200 the bitmap is decoded
@@ -107,7 +107,7 @@ namespace Hermes.Forms
             FFImageLoading.Work.ImageInformation info = e.ImageInformation;
             // Pictures under 100 pixels on either side in their original size are treated as
             // failed loads, so the column is hidden.
-            if (info.OriginalWidth < 100 || info.OriginalHeight < 100)
+            if (info.OriginalWidth < HConstants.ArticleOriginalImageMinDimension || info.OriginalHeight < HConstants.ArticleOriginalImageMinDimension)
             {
                 Log.Warn(Tag, $"Ignore small image with width={info.OriginalWidth}, height={info.OriginalHeight}, url={info.Path}");
                 OnFrontImageError(sender, null);

@@ -98,7 +98,7 @@ namespace Hermes.Forms
         {
             NavigationPage.SetHasNavigationBar(this, !isVisible);
             // Row 0 holds the fake nav bar. A height of 0 hides it while the system bar is shown.
-            Container.RowDefinitions[0].Height = isVisible ? FormsUtils.GetResource<GridLength>("NavBarHeight") : 0;
+            Container.RowDefinitions[0].Height = isVisible ? FormsUtils.GetResource<GridLength>(HermesResourceKeys.NavBarHeight) : 0;
         }
 
         // Lifecycle

@@ -1,4 +1,5 @@
 using System;
+using ValtaNor.Core;
 using ValtaNor.Xamarin.Forms;
 using Log = ValtaNor.Core.Log;
 using Xamarin.Forms;
@@ -45,7 +46,7 @@ namespace Hermes.Forms
         {
             FreeInputEntry.Text = null;
             FreeInputEntry.Placeholder = ShowPlaceholder ? ChatView.GetRandomParagraphFromResource(AppResources.ChatInputPlaceholderForInterest) : string.Empty;
-            this.FadeIn(100, null);
+            this.FadeIn(Constants.FastAnimationDurationMillis, null);
             // Focus is queued on the main thread so it runs after the fade starts and the current
             // layout pass finishes.
             Device.BeginInvokeOnMainThread(() => FreeInputEntry.Focus());

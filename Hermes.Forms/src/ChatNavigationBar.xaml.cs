@@ -88,7 +88,7 @@ namespace Hermes.Forms
 
         private void OnSettingsChanged(string key, object oldValue, object newValue)
         {
-            if (key == "is_home_view_newsfeed")
+            if (key == Settings.IsHomeViewNewsfeedKey)
             {
                 UpdateTitle().Forget();
             }
@@ -100,7 +100,7 @@ namespace Hermes.Forms
             // fade-out.
             if (Device.RuntimePlatform == Device.iOS && !string.IsNullOrEmpty(NavBarTitle.Text))
             {
-                await NavBarTitle.FadeOut(100);
+                await NavBarTitle.FadeOut(Constants.FastAnimationDurationMillis);
             }
 
             NavBarTitle.Text = Settings.IsHomeViewNewsfeed ? AppResources.NewsfeedPageTitle : AppResources.ChatPageTitle;
@@ -108,7 +108,7 @@ namespace Hermes.Forms
             if (Device.RuntimePlatform == Device.iOS)
             {
                 // Not awaited, so the method returns before the fade-in ends.
-                NavBarTitle.FadeIn(100);
+                NavBarTitle.FadeIn(Constants.FastAnimationDurationMillis);
             }
         }
 

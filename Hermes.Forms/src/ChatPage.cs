@@ -264,7 +264,7 @@ namespace Hermes.Forms {
                 // While the tutorial runs its first two steps (0 and 1), the server language is
                 // not fetched, so an account language cannot switch the UI in the middle of the
                 // intro.
-                if (CurrentScenario == null || CurrentScenarioStep >= 2) {
+                if (CurrentScenario == null || CurrentScenarioStep >= TutorialScenario.SwitchLanguageStep) {
                     HermesClient.GetLanguage().Forget();
                 }
             });
@@ -306,7 +306,7 @@ namespace Hermes.Forms {
 				if (!CheckPendingQueryNotification()) {
 					ResumeTutorialScenario().Forget();
 				}
-			} else if (HasNoChatHistory && Settings.ExternalTokenProvider == "guest") {
+			} else if (HasNoChatHistory && Settings.ExternalTokenProvider == HConstants.GuestProvider) {
 				Settings.CurrentScenarioStep = -1;
 				ResumeTutorialScenario().Forget();
 			} else {
@@ -333,10 +333,10 @@ namespace Hermes.Forms {
 
 		private async Task OnFlowFinished() {
             if (CurrentScenario != null) {
-                await Task.Delay(1000);
+                await Task.Delay(HConstants.TutorialResumePostFlowDelayMillis);
                 ContinueScenario().Forget();
             } else if (Settings.CurrentScenarioStep > -1) {
-                await Task.Delay(1000);
+                await Task.Delay(HConstants.TutorialResumePostFlowDelayMillis);
                 ResumeTutorialScenario().Forget();
             }
 		}
@@ -484,7 +484,7 @@ namespace Hermes.Forms {
                         pendingAction();
                     };
                     HermesClient.SetLanguageSuccess += LanguageChangePendingActionHandler;
-                    Settings.Language = "ko";
+                    Settings.Language = HConstants.LanguageKorean;
                 }
             }, new OptionEntry {
                 Text = AppResources.KoreanLanguageSwitchProposalReplyNo
@@ -585,7 +585,7 @@ namespace Hermes.Forms {
 			double availableWidth = ScreenArea.DisplayScreenWidth - PlaceholderContainer.Margin.HorizontalThickness;
 			// Builds PlaceholderCount (4) fake bot panels, each with an empty article and two
 			// empty speeches, shown while history loads.
-			for (int i = 0; i < 4; i++) {
+			for (int i = 0; i < PlaceholderCount; i++) {
 				HermesBotSpeechPanel panel = new HermesBotSpeechPanel(availableWidth);
 				await panel.AddSpeech(new ArticleItem(), true);
 				await panel.AddSpeech(string.Empty, true);
@@ -602,7 +602,7 @@ namespace Hermes.Forms {
 
 		private void HideChatPlaceholders() {
 			if (PlaceholderContainer.IsVisible) {
-				PlaceholderContainer.FadeOut(300u).Forget();
+				PlaceholderContainer.FadeOut(Constants.MediumAnimationDurationMillis).Forget();
 			}
 		}
 
@@ -758,7 +758,7 @@ namespace Hermes.Forms {
 		}
 
         private void OnSettingsChangedForAppRatingRequest(string key, object oldValue, object newValue) {
-            if (key == "article_like_count") {
+            if (key == Settings.ArticleLikeCountKey) {
                 CheckAndRequestStoreFeedback().Forget();
             }
         }
@@ -768,9 +768,9 @@ namespace Hermes.Forms {
             // the first launch, at least 124 days after the last request, after 3 or more likes,
             // and while no option is pending.
             if (!IsAuthenticated || CurrentScenario != null
-                    || (DateTime.Now - Settings.FirstAppLaunchTime).TotalDays < 3.0
-                    || (DateTime.Now - Settings.LastStoreFeedbackRequestTime).TotalDays < 124.0
-                    || Settings.ArticleLikeCount < 3 || ChatView.WaitingForUserOptionSelection) {
+                    || (DateTime.Now - Settings.FirstAppLaunchTime).TotalDays < HConstants.StoreFeedbackRequestMinDaysAfterFirstLaunch
+                    || (DateTime.Now - Settings.LastStoreFeedbackRequestTime).TotalDays < HConstants.StoreFeedbackRequestIntervalInDays
+                    || Settings.ArticleLikeCount < HConstants.StoreFeedbackRequestMinArticleLikeCount || ChatView.WaitingForUserOptionSelection) {
                 return;
             }
             // The time is stamped before the prompt is shown, so the 124-day wait starts even if
@@ -833,7 +833,7 @@ namespace Hermes.Forms {
         private async Task HideInputSuggestions() {
             if (SuggestionsPanelContainer.IsVisible) {
                 ControlPanel.BackgroundColor = Color.Transparent;
-                await SuggestionsPanelContainer.FadeOut(100u);
+                await SuggestionsPanelContainer.FadeOut(Constants.FastAnimationDurationMillis);
             }
         }
 
@@ -842,7 +842,7 @@ namespace Hermes.Forms {
 				ChatView.CancelUserAction();
 			}
 			ControlPanel.BackgroundColor = Color.White;
-			SuggestionsPanelContainer.FadeIn(100u);
+			SuggestionsPanelContainer.FadeIn(Constants.FastAnimationDurationMillis);
 		}
 
 		private void ToggleInputSuggestions() {
@@ -895,7 +895,7 @@ namespace Hermes.Forms {
 			ChatView.AddUserSpeech(query);
             // Korean text typed while another language is set first asks to switch; the query is
             // sent only after the language has been set.
-            if (Settings.Language != "ko" && query.ContainsKorean()) {
+            if (Settings.Language != HConstants.LanguageKorean && query.ContainsKorean()) {
                 AskToSwitchToKorean(delegate {
                     HermesClient.Chat(query, null).Forget();
                 }).Forget();
@@ -1061,7 +1061,7 @@ namespace Hermes.Forms {
 
 		private async Task HandleWeatherRequest() {
 			// Weather is answered only in Korean; in other languages the flow just goes on.
-			if (Settings.Language == "ko") {
+			if (Settings.Language == HConstants.LanguageKorean) {
 				await AddArticlePreview(HConstants.KoreanWeatherArticle);
 			}
 			OnFlowFinished().Forget();

@@ -80,87 +80,87 @@ namespace Hermes.Forms
                 }
             });
 
-            AddLine("guest_external_token", Settings.GuestExternalToken,
+            AddLine(Settings.GuestExternalTokenKey, Settings.GuestExternalToken,
                 value => Settings.GuestExternalToken = value);
 
             // Settings that feed the connection details are followed by a reload so the connector
             // uses the new value; auth_token and refresh_token are stored without one.
-            AddLine("external_token_provider", Settings.ExternalTokenProvider,
+            AddLine(Settings.ExternalTokenProviderKey, Settings.ExternalTokenProvider,
                 value =>
                 {
                     Settings.ExternalTokenProvider = value;
                     Connector.LoadConnectionDetails();
                 });
 
-            AddLine("external_token", Settings.ExternalToken,
+            AddLine(Settings.ExternalTokenKey, Settings.ExternalToken,
                 value =>
                 {
                     Settings.ExternalToken = value;
                     Connector.LoadConnectionDetails();
                 });
 
-            AddLine("auth_token", Settings.AuthToken,
+            AddLine(Settings.AuthTokenKey, Settings.AuthToken,
                 value => Settings.AuthToken = value);
 
-            AddLine("refresh_token", Settings.RefreshToken,
+            AddLine(Settings.RefreshTokenKey, Settings.RefreshToken,
                 value => Settings.RefreshToken = value);
 
-            AddLine("facebook_access_token", Settings.FacebookAccessToken,
+            AddLine(Settings.FacebookAccessTokenKey, Settings.FacebookAccessToken,
                 value => Settings.FacebookAccessToken = value);
 
-            AddLine("external_id", Settings.ExternalId,
+            AddLine(Settings.ExternalIdKey, Settings.ExternalId,
                 value =>
                 {
                     Settings.ExternalId = value;
                     Connector.LoadConnectionDetails();
                 });
 
-            AddLine("user_name", Settings.UserName,
+            AddLine(Settings.UserNameKey, Settings.UserName,
                 value =>
                 {
                     Settings.UserName = value;
                     Connector.LoadConnectionDetails();
                 });
 
-            AddLine("user_picture_url", Settings.UserPictureUrl,
+            AddLine(Settings.UserPictureUrlKey, Settings.UserPictureUrl,
                 value =>
                 {
                     Settings.UserPictureUrl = value;
                     Connector.LoadConnectionDetails();
                 });
 
-            AddLine("notification_pending_query", Settings.NotificationPendingQuery,
+            AddLine(Settings.NotificationPendingQueryKey, Settings.NotificationPendingQuery,
                 value => Settings.NotificationPendingQuery = value);
 
-            AddLine("debug_pending_query", Settings.DebugPendingQuery,
+            AddLine(Settings.DebugPendingQueryKey, Settings.DebugPendingQuery,
                 value => Settings.DebugPendingQuery = value);
 
             // int.Parse throws on empty or non-numeric text, so the stored value stays unchanged.
-            AddLine("current_scenario_step", Settings.CurrentScenarioStep.ToString(),
+            AddLine(Settings.CurrentScenarioStepKey, Settings.CurrentScenarioStep.ToString(),
                 value => Settings.CurrentScenarioStep = int.Parse(value));
             
             // The cast picks the overload with a string setter; passing none means these times
             // can't be edited here.
-            AddLine("first_app_launch_time", Settings.FirstAppLaunchTime.ToString(DateTimeFormat), (Action<string>)null);
+            AddLine(Settings.FirstAppLaunchTimeKey, Settings.FirstAppLaunchTime.ToString(DateTimeFormat), (Action<string>)null);
             
-            AddLine("last_store_feedback_request_time", Settings.LastStoreFeedbackRequestTime.ToString(DateTimeFormat), (Action<string>)null);
+            AddLine(Settings.LastStoreFeedbackRequestTimeKey, Settings.LastStoreFeedbackRequestTime.ToString(DateTimeFormat), (Action<string>)null);
 
-            AddLine("article_like_count", Settings.ArticleLikeCount.ToString(),
+            AddLine(Settings.ArticleLikeCountKey, Settings.ArticleLikeCount.ToString(),
                 value => Settings.ArticleLikeCount = int.Parse(value));
 
-            AddLine("is_home_view_newsfeed", Settings.IsHomeViewNewsfeed,
+            AddLine(Settings.IsHomeViewNewsfeedKey, Settings.IsHomeViewNewsfeed,
                 value => Settings.IsHomeViewNewsfeed = value);
                 
-            AddLine("language", Settings.Language,
+            AddLine(Settings.LanguageKey, Settings.Language,
                 value => Settings.Language = value);
                 
-            AddLine("notification_schedule_hour", Settings.NotificationScheduleHour.ToString(),
+            AddLine(Settings.NotificationScheduleHourKey, Settings.NotificationScheduleHour.ToString(),
                 value => Settings.NotificationScheduleHour = int.Parse(value));
                 
-            AddLine("notification_schedule_minute", Settings.NotificationScheduleMinute.ToString(),
+            AddLine(Settings.NotificationScheduleMinuteKey, Settings.NotificationScheduleMinute.ToString(),
                 value => Settings.NotificationScheduleMinute = int.Parse(value));
                 
-            AddLine("notification_schedule_jitter_minutes", Settings.NotificationScheduleJitterMinutes.ToString(),
+            AddLine(Settings.NotificationScheduleJitterMinutesKey, Settings.NotificationScheduleJitterMinutes.ToString(),
                 value => Settings.NotificationScheduleJitterMinutes = int.Parse(value));
         }
 

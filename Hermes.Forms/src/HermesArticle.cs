@@ -89,9 +89,9 @@ namespace Hermes.Forms
 			}
 
 			// Korean gets about 2.5 times the time per letter that every other language gets.
-			int millisPerLetter = languageCode == "ko" ? 162 : 65;
+			int millisPerLetter = languageCode == HConstants.LanguageKorean ? HConstants.KoreanCharacterReadingTimeMillis : HConstants.EnglishCharacterReadingTimeMillis;
 
-			int millis = 1300 + length * millisPerLetter;
+			int millis = HConstants.ArticleInitialReadingTimeMillis + length * millisPerLetter;
 
 			// round up time to max(1, min)
 			readingTimeMinutes = (int)Math.Max(1, Math.Ceiling(TimeSpan.FromMilliseconds(millis).TotalMinutes));
@@ -104,7 +104,7 @@ namespace Hermes.Forms
 		{
 			if (readingTimeMinutes == 0)
 			{
-				InitReadingTimeMillis("en");
+				InitReadingTimeMillis(HConstants.LanguageEnglish);
 			}
 
 			return readingTimeMinutes;

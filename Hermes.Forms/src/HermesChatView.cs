@@ -79,9 +79,9 @@ namespace Hermes.Forms
 
             MonitoredBubbles = new List<ArticlePreviewBubble>();
 
-            var isIOS = Device.RuntimePlatform == "iOS";
+            var isIOS = Device.RuntimePlatform == Device.iOS;
 
-            ReplayIndicator = new ActivityIndicator { Color = FormsUtils.GetResource<Color>("ActivityIndicatorColor"),
+            ReplayIndicator = new ActivityIndicator { Color = FormsUtils.GetResource<Color>(HermesResourceKeys.ActivityIndicatorColor),
                                              Margin = new Thickness(10),
                                              IsVisible = false, IsRunning = false };
             AddHeader(ReplayIndicator);
@@ -155,7 +155,7 @@ namespace Hermes.Forms
             }
 
             IsRestoring = true;
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 ReplayIndicator.IsVisible = true;
                 ReplayIndicator.IsRunning = true;
@@ -171,7 +171,7 @@ namespace Hermes.Forms
             // Restores a page of at most 20 rows ending at maxId; limit is the offset and count
             // the row count, e.g. maxId=45 gives limit=25, count=20, while maxId=8 gives limit=0,
             // count=8.
-            long limit = Math.Max(0, maxId - 20);
+            long limit = Math.Max(0, maxId - HConstants.HistoryRestoreItemCount);
             long count = maxId - limit;
             List<ChatHistoryRow> history = await HistoryDatabase.Instance.GetChatHistoryRows(limit, count);
             if (history.Any())
@@ -439,9 +439,9 @@ namespace Hermes.Forms
             // When more than 50 children are shown, the oldest 20 are removed; OldestRestoredId
             // moves forward by the number of history rows they held, so scrolling to the top
             // reloads them.
-            if (!replay && GetChildCount() > 50)
+            if (!replay && GetChildCount() > HConstants.ChatTrimmingTriggerChildCount)
             {
-                var removedElementsCount = RemoveOldChildren(20);
+                var removedElementsCount = RemoveOldChildren(HConstants.ChatTrimmingMaxChildCount);
                 OldestRestoredId += removedElementsCount;
                 // The indicator is shown again because the removed rows can now be restored.
                 ReplayIndicator.IsVisible = true;

@@ -42,7 +42,7 @@ namespace Hermes.Forms
             HttpClient = new HttpClient
             {
                 MaxResponseContentBufferSize = 256000,
-                Timeout = TimeSpan.FromMilliseconds(12000)
+                Timeout = TimeSpan.FromMilliseconds(HConstants.HermesClientTimeoutMillis)
             };
         }
 
@@ -116,7 +116,7 @@ namespace Hermes.Forms
         /// </summary>
         private static int RetryDelay(int attempts)
         {
-            return Math.Min(6 * 1000, 1000 * attempts);
+            return Math.Min(HConstants.HermesClientMaxRetryDelayMillis, HConstants.HermesClientExtraDelayByAttemptMillis * attempts);
         }
 
         #region Internal requests/responses
@@ -157,9 +157,8 @@ namespace Hermes.Forms
                         string body = await response.Content.ReadAsStringAsync();
                         HermesGuestSignUpResponse signUpResponse = JsonConvert.DeserializeObject<HermesGuestSignUpResponse>(body);
 
-                        // This literal must match the check in OnAuthenticated, otherwise the
-                        // guest token is not kept.
-                        Settings.ExternalTokenProvider = "guest";
+                        // OnAuthenticated keeps the guest token only for this provider.
+                        Settings.ExternalTokenProvider = HConstants.GuestProvider;
                         Settings.ExternalToken = signUpResponse.externalToken;
                         OnAuthenticated(Settings.ExternalTokenProvider, Settings.ExternalToken, signUpResponse.authToken);
                     }
@@ -273,7 +272,7 @@ namespace Hermes.Forms
         protected virtual void OnAuthenticated(string provider, string externalToken, string authToken)
         {
             Log.Debug(Tag, $"OnAuthenticated with provider={provider}");
-            if (provider == "guest")
+            if (provider == HConstants.GuestProvider)
             {
                 Settings.GuestExternalToken = externalToken;
             }

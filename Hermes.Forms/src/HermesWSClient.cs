@@ -289,7 +289,7 @@ namespace Hermes.Forms
 
 		private static int RetryDelay(int attempts)
 		{
-			return Math.Min(6000, 1000 * attempts);
+			return Math.Min(HConstants.HermesClientMaxRetryDelayMillis, HConstants.HermesClientExtraDelayByAttemptMillis * attempts);
 		}
 	}
 

@@ -127,7 +127,7 @@ namespace Hermes.Forms
                 // A stored Facebook token is reused only on the first attempt. Any later tap goes
                 // through the interactive login, because FacebookConnectAttempt returns to 0 only
                 // once user_posts is granted.
-                if (Settings.ExternalTokenProvider == "facebook" && FacebookConnectAttempt == 0)
+                if (Settings.ExternalTokenProvider == HConstants.FacebookProvider && FacebookConnectAttempt == 0)
                 {
                     FacebookClient.AccessToken = Settings.ExternalToken;
                     OnConnectedToFacebook();
@@ -258,9 +258,9 @@ namespace Hermes.Forms
             Log.Debug(Tag, $"OnTwitterProfile with profile={profile}");
 
             DebugId = profile.screen_name;
-            ProfileView.SetProfile("twitter", profile.name, profile.profile_image_url_https);
+            ProfileView.SetProfile(HConstants.TwitterProvider, profile.name, profile.profile_image_url_https);
             ProfileView.Opacity = 0;
-            ProfileView.FadeTo(1, 100);
+            ProfileView.FadeTo(1, Constants.FastAnimationDurationMillis);
             IsConnected = true;
 
             FeedbackPanel.IsVisible = true;
@@ -275,7 +275,7 @@ namespace Hermes.Forms
             // With no usable links, no import is started and only the no-result text is shown.
             if (links != null && links.Any())
             {
-                HermesClient.StartTopicImport("twitter", DebugId, links.ToArray()).Forget();
+                HermesClient.StartTopicImport(HConstants.TwitterProvider, DebugId, links.ToArray()).Forget();
             }
             else
             {
@@ -315,7 +315,7 @@ namespace Hermes.Forms
             FacebookClient.AccessToken = token;
 
             // Only guest sessions keep this token in settings.
-            if (Settings.ExternalTokenProvider == "guest")
+            if (Settings.ExternalTokenProvider == HConstants.GuestProvider)
             {
                 Settings.FacebookAccessToken = token;
             }
@@ -346,7 +346,7 @@ namespace Hermes.Forms
                 if (permissions != null && permissions.Any(p => p.permission == "user_posts" && p.status == "granted"))
                 {
                     FacebookConnectAttempt = 0;
-                    ProfileView.SetProfile("facebook", profile.name, profile.picture?.data?.url);
+                    ProfileView.SetProfile(HConstants.FacebookProvider, profile.name, profile.picture?.data?.url);
                     IsConnected = true;
 
                     FeedbackPanel.IsVisible = true;
@@ -382,7 +382,7 @@ namespace Hermes.Forms
         {
             if (links != null && links.Any())
             {
-                HermesClient.StartTopicImport("facebook", DebugId, links.ToArray()).Forget();
+                HermesClient.StartTopicImport(HConstants.FacebookProvider, DebugId, links.ToArray()).Forget();
             }
             else
             {
@@ -491,7 +491,7 @@ namespace Hermes.Forms
                         ProgressText = string.Format("{0:P0}", Progress);
                     }
                 },
-                length: 500,
+                length: Constants.SlowAnimationDurationMillis,
                 easing: Easing.CubicInOut,
                 repeat: (() => false));
         }

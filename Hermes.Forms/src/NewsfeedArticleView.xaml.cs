@@ -61,7 +61,7 @@ namespace Hermes.Forms
             }
             FrontImage.WidthRequest  = imageWidth;
             // The height is 0.6 of the width; a 100 wide side image is 60 high.
-            FrontImage.HeightRequest = imageWidth * 0.6;
+            FrontImage.HeightRequest = imageWidth * HConstants.ArticleImageDimensionRatio;
             // This must run after WidthRequest is set, because the side layout subtracts the image
             // width from the text width.
             UpdateTextWidth();
@@ -173,7 +173,7 @@ namespace Hermes.Forms
                     } 
                 },
                 16,
-                2000,
+                Constants.PlaceholderAnimationCycleMillis,
                 FormsUtils.CubicInOutOutIn,
                 null,
                 () => {
@@ -194,7 +194,7 @@ namespace Hermes.Forms
             Description.Text = article.description;
             LoadFavicon( article.favIconUrl );
 
-            Source.Text      = uri.Host.Replace( "www.", string.Empty );
+            Source.Text      = uri.Host.Replace( HConstants.DefaultSubdomain, string.Empty );
             ReadingTime.Text = string.Format( AppResources.ReadingTime, article.GetReadingTimeMinutes() );
             var imageUrl = article.imageUrl;
             if ( !string.IsNullOrEmpty( imageUrl ) &&
@@ -241,8 +241,8 @@ namespace Hermes.Forms
             ImageInformation imageInformation = e.ImageInformation;
             // An image under 100 in either dimension counts as a failure. For example, 120x80 is
             // dropped and the card is laid out as if it had no image.
-            if ( imageInformation.OriginalWidth < SideImageWidth ||
-                 imageInformation.OriginalHeight < SideImageWidth ) {
+            if ( imageInformation.OriginalWidth < HConstants.ArticleOriginalImageMinDimension ||
+                 imageInformation.OriginalHeight < HConstants.ArticleOriginalImageMinDimension ) {
                 Log.Warn( Tag, $"Ignore small image with width={imageInformation.OriginalWidth}, height={imageInformation.OriginalHeight}, url={imageInformation.Path}" );
                 OnFrontImageError( sender, null );
                 return;
@@ -317,14 +317,14 @@ namespace Hermes.Forms
         private void ShowTopic()
         {
             // Korean topic text uses the chat font size instead of Tiny.
-            if ( Settings.Language == "ko" ) {
+            if ( Settings.Language == HConstants.LanguageKorean ) {
                 TopicLabel.FontSize = FormsUtils.GetResource< double >( "ChatFontSize" );
             }
 
             TopicContainer.IsVisible = true;
             var topic = Item.Article.topic;
-            if ( topic == "notification" ) {
-                TopicContainer.BackgroundColor = FormsUtils.GetResource< Color >( "NotificationTopicColor" );
+            if ( topic == HConstants.NotificationTopic ) {
+                TopicContainer.BackgroundColor = FormsUtils.GetResource< Color >( HermesResourceKeys.NotificationTopicColor );
             }
             var topicForDisplay = AppResources.Culture.TextInfo.ToUpper( ChatPage.GetTopicForDisplay( topic ) );
             // The topic is upper-cased with the resource culture, and a trailing space is

@@ -83,11 +83,11 @@ namespace Hermes.Forms
         {
             // A new auth token drops the socket. A change of token provider wipes the feed, since
             // those articles belonged to the previous identity.
-            if (key == "auth_token")
+            if (key == Settings.AuthTokenKey)
             {
                 HermesWSClient.Disconnect();
             }
-            else if (key == "external_token_provider")
+            else if (key == Settings.ExternalTokenProviderKey)
             {
                 Log.Debug(Tag, $"OnSettingsChanged ExternalTokenProvider oldValue={oldValue}, newValue={newValue}");
                 Device.BeginInvokeOnMainThread(() =>
@@ -159,7 +159,7 @@ namespace Hermes.Forms
                         Settings.HasUnviewedNotificationArticle = false;
                         // The notification article is shown under a fixed "notification" topic,
                         // and the pending flag is cleared only once an article was actually found.
-                        notificationItem.Article.Article.topic = "notification";
+                        notificationItem.Article.Article.topic = HConstants.NotificationTopic;
                         await ClearArticles();
                         await AddArticle(new NewsfeedHistoryItem { Article = notificationItem.Article, IsPrimary = true });
                         GetNextArticles();
@@ -328,7 +328,7 @@ namespace Hermes.Forms
                 // The add is not awaited. Restored items already have ids, so AddArticle does not
                 // write to the database for them.
                 AddArticle(historyItem).Forget();
-                await Task.Delay(LoadingArticleCount);
+                await Task.Delay(10);
             }
             if(IsLoadingHistoryCancelled)
             {
@@ -547,7 +547,7 @@ namespace Hermes.Forms
                         // don't show the trimming and restoring in a slow pace: it's confusing
                         if (Device.RuntimePlatform == Device.Android)
                         {
-                            await Task.Delay(LoadingArticleCount);
+                            await Task.Delay(10);
                         }
                     }
                     IsTrimming = false;

@@ -33,7 +33,7 @@ namespace Hermes.Forms
 			{
 				// The copy option uses its own string. Other schemes look up "AppScheme_" plus the
 				// scheme and show the raw scheme if no resource exists.
-				var btnText = appScheme == "copy" ? AppResources.CopyLink :
+				var btnText = appScheme == HConstants.CopyLinkAppScheme ? AppResources.CopyLink :
 					AppResources.ResourceManager.GetString("AppScheme_" + appScheme, AppResources.Culture) ?? appScheme;
 
 				var btn = BuildBrandButton(appScheme, btnText);
@@ -88,26 +88,26 @@ namespace Hermes.Forms
 			// Schemes not listed here get a text-only button with no logo.
 			switch (scheme)
 			{
-				case "fb":
+				case HConstants.FacebookAppScheme:
 					btn.LogoColor = FormsUtils.GetResource<Color>("FacebookBlue");
 					btn.LogoIcon = "ic_facebook";
 					btn.LogoFontSize = 24;
 					break;
-				case "twitter":
+				case HConstants.TwitterAppScheme:
 					btn.LogoColor = FormsUtils.GetResource<Color>("TwitterBlue");
 					btn.LogoIcon = "ic_twitter";
 					btn.LogoFontSize = 21;
 					break;
-				case "firefox":
+				case HConstants.FirefoxAppScheme:
 					btn.LogoImageSource = FormsResources.FirefoxLogo;
 					break;
-				case "googlechrome":
+				case HConstants.GoogleChromeAppScheme:
 					btn.LogoImageSource = FormsResources.GoogleChromeLogo;
 					break;
-				case "safari":
+				case HConstants.SafariAppScheme:
 					btn.LogoImageSource = FormsResources.SafariLogo;
 					break;
-				case "copy":
+				case HConstants.CopyLinkAppScheme:
 					btn.LogoColor = TelralorColors.ControlTint;
 					btn.LogoIcon = "ic_copy";
 					btn.LogoFontSize = 30;

@@ -57,9 +57,7 @@ namespace Hermes.Forms
 
         private void OnSettingsChanged(string key, object oldValue, object newValue)
         {
-            // This key string must match the key Settings reports for ReaderModeSerif, or the
-            // checkmarks stop following taps.
-            if (key == "reader_mode_serif")
+            if (key == Settings.ReaderModeSerifKey)
             {
                 UpdateSelection();
             }

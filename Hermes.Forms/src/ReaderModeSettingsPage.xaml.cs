@@ -66,14 +66,13 @@ namespace Hermes.Forms
 
         private void OnSettingsChanged(string key, object oldValue, object newValue)
         {
-            // These keys must match the keys Settings reports for ReaderModeDark and
-            // ReaderModeSerif, or the details stop refreshing. Any other key is ignored.
+            // Any other key is ignored.
             switch (key)
             {
-                case "reader_mode_dark":
+                case Settings.ReaderModeDarkKey:
                     UpdateThemeDetail();
                     break;
-                case "reader_mode_serif":
+                case Settings.ReaderModeSerifKey:
                     UpdateFontFamilyDetail();
                     break;
             }

@@ -69,11 +69,10 @@ namespace Hermes.Forms {
         }
 
         /// <summary>
-        /// Only the reader mode key refreshes the checkmarks; this string has to match the key
-        /// ReaderModeDark is saved under, or taps stop moving them.
+        /// Only the reader mode key refreshes the checkmarks.
         /// </summary>
         private void OnSettingsChanged(string key, object oldValue, object newValue) {
-            if (key == "reader_mode_dark")
+            if (key == Settings.ReaderModeDarkKey)
                 UpdateSelection();
         }
 

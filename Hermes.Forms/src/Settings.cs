@@ -219,7 +219,7 @@ namespace Hermes.Forms
             {
                 // Any value not present in LanguageOptions is stored as "en". For example, setting
                 // "de" when it is not a key stores and reports "en".
-                var correctedValue = HConstants.LanguageOptions.ContainsKey(value) ? value : "en";
+                var correctedValue = HConstants.LanguageOptions.ContainsKey(value) ? value : HConstants.DefaultLanguage;
                 // The old value is read as a raw string with a null default, so the first write
                 // reports oldValue as null, not the culture fallback used by the getter.
                 var oldValue = AppSettings.GetValueOrDefault(LanguageKey, default(string));
@@ -248,7 +248,7 @@ namespace Hermes.Forms
                 // The tracker event is logged on every assignment, even when the value is
                 // unchanged and Changed did not fire.
                 SetAndNotify(UseExternalBrowserKey, value);
-                DependencyService.Get<IUserEngagementTracker>().LogEvent("Setting - External Browser", new Dictionary<string, string>
+                DependencyService.Get<IUserEngagementTracker>().LogEvent(HConstants.AnalyticsEventSettingExternalBrowser, new Dictionary<string, string>
                 {
                     { "enabled", value.ToString() }
                 });
@@ -265,7 +265,7 @@ namespace Hermes.Forms
             set
             {
                 SetAndNotify(AutoReaderModeKey, value);
-                DependencyService.Get<IUserEngagementTracker>().LogEvent("Setting - Reader Mode - Auto", new Dictionary<string, string>
+                DependencyService.Get<IUserEngagementTracker>().LogEvent(HConstants.AnalyticsEventSettingReaderModeAuto, new Dictionary<string, string>
                 {
                     { "enabled", value.ToString() }
                 });
@@ -282,7 +282,7 @@ namespace Hermes.Forms
             set
             {
                 SetAndNotify(ReaderModeDarkKey, value);
-                DependencyService.Get<IUserEngagementTracker>().LogEvent("Setting - Reader Mode - Theme", new Dictionary<string, string>
+                DependencyService.Get<IUserEngagementTracker>().LogEvent(HConstants.AnalyticsEventSettingReaderModeTheme, new Dictionary<string, string>
                 {
                     { "theme", value ? "dark" : "light" }
                 });
@@ -299,7 +299,7 @@ namespace Hermes.Forms
             set
             {
                 SetAndNotify(ReaderModeSerifKey, value);
-                DependencyService.Get<IUserEngagementTracker>().LogEvent("Setting - Reader Mode - Font", new Dictionary<string, string>
+                DependencyService.Get<IUserEngagementTracker>().LogEvent(HConstants.AnalyticsEventSettingReaderModeFont, new Dictionary<string, string>
                 {
                     { "font", value ? "serif" : "sans-serif" }
                 });
@@ -328,7 +328,7 @@ namespace Hermes.Forms
                 {
                     notificationsHelper.StopNotifications();
                 }
-                DependencyService.Get<IUserEngagementTracker>().LogEvent("Setting - Daily Notifications", new Dictionary<string, string>
+                DependencyService.Get<IUserEngagementTracker>().LogEvent(HConstants.AnalyticsEventSettingDailyNotifications, new Dictionary<string, string>
                 {
                     { "enabled", value.ToString() }
                 });

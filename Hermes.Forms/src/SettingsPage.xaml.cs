@@ -40,8 +40,8 @@ namespace Hermes.Forms
             {
                 NotificationTimePickerCell = new HourPickerCell()
                 {
-                    TextColor = FormsUtils.GetResource<Color>("TextCellMainColor"),
-                    MainFontSize = FormsUtils.GetResource<double>("SettingsCellMainFontSize")
+                    TextColor = FormsUtils.GetResource<Color>(HermesResourceKeys.TextCellMainColor),
+                    MainFontSize = FormsUtils.GetResource<double>(HermesResourceKeys.SettingsCellMainFontSize)
                 };
 
                 PreferenceSection.Add(NotificationTimePickerCell);
@@ -49,7 +49,7 @@ namespace Hermes.Forms
 
             SignOutCell = new TextCell
             {
-                TextColor = FormsUtils.GetResource<Color>("WarningRed")
+                TextColor = FormsUtils.GetResource<Color>(HermesResourceKeys.WarningRed)
             };
 
             // This must run after SignOutCell and the Android picker cell exist, because it sets
@@ -200,7 +200,7 @@ namespace Hermes.Forms
         {
             // The profile picture is refreshed only for Facebook sign-ins. The request is not
             // awaited, so the picture URL is updated later when the profile arrives.
-            if (string.Equals(Settings.ExternalTokenProvider, "facebook"))
+            if (string.Equals(Settings.ExternalTokenProvider, HConstants.FacebookProvider))
             {
                 var client = new FacebookClient();
 
@@ -218,7 +218,7 @@ namespace Hermes.Forms
             NavigationPage.SetHasNavigationBar(this, !isVisible);
             // Row 0 holds the tinted BoxView. Giving it the nav bar height while hiding the real
             // bar makes it stand in as the bar.
-            Container.RowDefinitions[0].Height = isVisible ? FormsUtils.GetResource<GridLength>("NavBarHeight") : 0;
+            Container.RowDefinitions[0].Height = isVisible ? FormsUtils.GetResource<GridLength>(HermesResourceKeys.NavBarHeight) : 0;
         }
 
         protected override void OnAppearing()
@@ -287,7 +287,7 @@ namespace Hermes.Forms
         void UpdateAuthenticationSection()
         {
             // A guest session counts as signed out, the same as having no provider.
-            bool isSignedOut = string.IsNullOrEmpty(Settings.ExternalTokenProvider) || (Settings.ExternalTokenProvider == "guest");
+            bool isSignedOut = string.IsNullOrEmpty(Settings.ExternalTokenProvider) || (Settings.ExternalTokenProvider == HConstants.GuestProvider);
 
             // The section is rebuilt only when the signed-out state flips. Switching from one
             // signed-in provider to another keeps the current cell.

@@ -14,13 +14,13 @@ namespace Hermes.Forms
         {
             switch (Settings.Language)
             {
-                case "en":
+                case HConstants.LanguageEnglish:
                     // Returns the shared static array, not a copy. Changing an element here
                     // changes the suggestions for every later call.
                     return EnglishSuggestions;
-                case "fr":
+                case HConstants.LanguageFrench:
                     return FrenchSuggestions;
-                case "ko":
+                case HConstants.LanguageKorean:
                     return KoreanSuggestions;
                 default:
                     Log.Error(Tag, "Failed to initialize suggestions because language is not set");

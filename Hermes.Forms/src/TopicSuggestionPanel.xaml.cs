@@ -26,8 +26,8 @@ namespace Hermes.Forms {
         void SizeSuggestionContainer() {
             // The extra 2 is added to each button's width in the column count and the width
             // request.
-            var buttonSize = FormsUtils.GetResource<double>("TopicSuggestionDimension") + 2;
-            var buttonHorizontalSpacing = FormsUtils.GetResource<double>("TopicSuggestionHorizontalSpacing");
+            var buttonSize = FormsUtils.GetResource<double>(HermesResourceKeys.TopicSuggestionDimension) + 2;
+            var buttonHorizontalSpacing = FormsUtils.GetResource<double>(HermesResourceKeys.TopicSuggestionHorizontalSpacing);
             // Spacing is added to the width because n columns need only n - 1 gaps; for example a
             // 360 width, 80 buttons and 10 spacing give (360 + 10) / 90 = 4 columns.
             var numColumns = (int) ((ScreenArea.DisplayScreenWidth + buttonHorizontalSpacing) / (buttonSize + buttonHorizontalSpacing));

@@ -67,7 +67,7 @@ namespace Hermes.Forms
                         // English needs no choice and moves straight on. Any other culture offers
                         // English or the current language, and the scenario waits for the answer.
                         var lang = AppResources.Culture.TwoLetterISOLanguageName;
-                        if (lang == "en")
+                        if (lang == HConstants.LanguageEnglish)
                             ChatPage.ContinueScenario().Forget();
                         else
                             AskToSwitchLanguage(lang).Forget();
@@ -141,7 +141,7 @@ namespace Hermes.Forms
                     IllustrationSpec = new SpeechIllustrationSpec
                     {
                         IconKey = "miu_heart_outline",
-                        Color = FormsUtils.GetResource<Color>("LikeColor"),
+                        Color = FormsUtils.GetResource<Color>(HermesResourceKeys.LikeColor),
                         Margin = new Thickness(0, 2, 0, 0)
                     }
                 },
@@ -335,7 +335,7 @@ namespace Hermes.Forms
             await chatView.AddOptions(new OptionEntry
             {
                 Text = "English",
-                Action = () => SetLanguage("en")
+                Action = () => SetLanguage(HConstants.LanguageEnglish)
             }, new OptionEntry
             {
                 Text = HConstants.LanguageOptions[currentLanguage],
@@ -361,7 +361,7 @@ namespace Hermes.Forms
 
         private void OnSettingsChanged(string key, object oldValue, object newValue)
         {
-            if (key != "language")
+            if (key != Settings.LanguageKey)
                 return;
 
             // Detach first so a later language change made outside the tutorial cannot advance the
@@ -427,7 +427,7 @@ namespace Hermes.Forms
         {
             // Only the home view flag matters. Other settings changes, including the language, are
             // ignored here.
-            if (key != "is_home_view_newsfeed")
+            if (key != Settings.IsHomeViewNewsfeedKey)
                 return;
 
             // Turning the flag on means the newsfeed was opened, so the user is guided back.
@@ -501,7 +501,7 @@ namespace Hermes.Forms
                     // A guest user with a stored Facebook token is completed with that token,
                     // which is then cleared so it is used only once. Other users go through the
                     // normal Facebook sign-in.
-                    if (Settings.ExternalTokenProvider == "guest" && !string.IsNullOrEmpty(Settings.FacebookAccessToken))
+                    if (Settings.ExternalTokenProvider == HConstants.GuestProvider && !string.IsNullOrEmpty(Settings.FacebookAccessToken))
                     {
                         ChatPage.AccountConnector.OnFacebookLoginCompleted(null, Settings.FacebookAccessToken);
                         Settings.FacebookAccessToken = null;

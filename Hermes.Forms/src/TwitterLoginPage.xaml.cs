@@ -40,7 +40,7 @@ namespace Hermes.Forms
                 var url = e?.Url;
                 // Only the OAuth callback address is intercepted; every other navigation inside
                 // the sign-in flow loads normally in the web view.
-                if (url != null && url.StartsWith("http://localhost/sign-in-with-twitter/", StringComparison.OrdinalIgnoreCase))
+                if (url != null && url.StartsWith(TwitterClient.OAuthCallback, StringComparison.OrdinalIgnoreCase))
                 {
                     Log.Debug(Tag, $"OnNavigating to url={url}");
                     var queryParams = TwitterClient.GetQueryParameters(new Uri(url));

@@ -200,7 +200,7 @@ namespace ValtaNor.Xamarin.Droid
 		{
 			// Taps within 600 ms of the last accepted tap are dropped and return false. This
 			// debounces double taps for 600 ms.
-			if((DateTime.Now - LastButtonClickTime).TotalMilliseconds < 600.0)
+			if((DateTime.Now - LastButtonClickTime).TotalMilliseconds < Core.Constants.MinimumDelayBetweenClickMillis)
 			{
 				return false;
 			}

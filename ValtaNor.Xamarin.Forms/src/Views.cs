@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Plugin.Iconize;
+using ValtaNor.Core;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -245,7 +246,7 @@ namespace ValtaNor.Xamarin.Forms
 
         public void SetTextOpacity(double opacity) => GetLabel().Opacity = opacity;
 
-        public void TextFadeTo(double opacity) => GetLabel().FadeTo(opacity, 100);
+        public void TextFadeTo(double opacity) => GetLabel().FadeTo(opacity, Constants.FastAnimationDurationMillis);
 
         public void RegisterContentChangedListener(EventHandler handler)
         {
