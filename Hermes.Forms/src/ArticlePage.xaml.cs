@@ -392,7 +392,7 @@ namespace Hermes.Forms
             Log.Debug(Tag, $"SetReaderMode with enabled={enabled}");
 
             var fadeOutWebView = enabled ? OriginalWebView : ReaderWebView;
-            var fadeInWebView = enabled ? ReaderWebView : (VisualElement) OriginalWebView;
+            var fadeInWebView = enabled ? ReaderWebView : OriginalWebView;
 
             fadeOutWebView.FadeOut(Constants.MediumAnimationDurationMillis).Forget();
             fadeInWebView.FadeTo(1, Constants.MediumAnimationDurationMillis);

@@ -79,8 +79,6 @@ namespace Hermes.Forms
 
             MonitoredBubbles = new List<ArticlePreviewBubble>();
 
-            var isIOS = Device.RuntimePlatform == Device.iOS;
-
             ReplayIndicator = new ActivityIndicator { Color = FormsUtils.GetResource<Color>(HermesResourceKeys.ActivityIndicatorColor),
                                              Margin = new Thickness(10),
                                              IsVisible = false, IsRunning = false };

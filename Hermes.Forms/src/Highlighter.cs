@@ -115,7 +115,7 @@ namespace Hermes.Forms
                     HighlightView.StrokeColor = TelralorColors.ControlTint.MultiplyAlpha(d * 0.2);
                     HighlightView.StrokeWidth = (float)(d * HighlightView.Width / 2);
                 }
-            }, repeat: () => true, rate: 16, length: (uint)HighlightAnimationCycleDuration, easing: FormsUtils.CubicInOutOutIn);
+            }, repeat: () => true, rate: 16, length: HighlightAnimationCycleDuration, easing: FormsUtils.CubicInOutOutIn);
         }
 
         /// <summary>

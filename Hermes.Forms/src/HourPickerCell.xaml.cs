@@ -14,7 +14,7 @@ namespace Hermes.Forms
             set { SetValue(TextProperty, value); }
         }
 
-        public static readonly BindableProperty MainFontSizeProperty = BindableProperty.Create("MainFontSize", typeof(double), typeof(HourPickerCell), (double)0, BindingMode.TwoWay);
+        public static readonly BindableProperty MainFontSizeProperty = BindableProperty.Create("MainFontSize", typeof(double), typeof(HourPickerCell), 0d, BindingMode.TwoWay);
         public double MainFontSize
         {
             get { return (double)this.GetValue(MainFontSizeProperty); }

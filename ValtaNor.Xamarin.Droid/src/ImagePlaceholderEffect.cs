@@ -66,7 +66,7 @@ namespace ValtaNor.Xamarin.Droid
             {
                 // Failures are logged as warnings and swallowed, so a missing placeholder never
                 // breaks the image.
-                Core.Log.Warn(Tag, $"Failed to load placeholder with exception={e}");
+                Log.Warn(Tag, $"Failed to load placeholder with exception={e}");
             }
         }
 

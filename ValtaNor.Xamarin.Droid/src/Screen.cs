@@ -10,8 +10,7 @@ namespace ValtaNor.Xamarin.Droid
         {
             Context context = global::Android.App.Application.Context;
             global::Android.Util.DisplayMetrics metrics = context.Resources.DisplayMetrics;
-            double px = (double)metrics.Density;
-            return px;
+            return metrics.Density;
         }
 
         // Returns display width in design pixels, e.g. 320, 375
@@ -20,8 +19,7 @@ namespace ValtaNor.Xamarin.Droid
             Context context = global::Android.App.Application.Context;
             global::Android.Util.DisplayMetrics metrics = context.Resources.DisplayMetrics;
             // Density is the scale from dp to pixels; e.g. 1080 px at density 3.0 gives 360.
-            double width = (double)metrics.WidthPixels / (double)metrics.Density;
-            return width;
+            return (double)metrics.WidthPixels / metrics.Density;
         }
     }
 }

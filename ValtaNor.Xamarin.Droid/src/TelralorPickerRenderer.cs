@@ -159,7 +159,7 @@ namespace ValtaNor.Xamarin.Droid
 		/// </summary>
 		private void OnControlItemSelected(object sender, Android.Widget.AdapterView.ItemSelectedEventArgs e)
 		{
-			((Picker)Element).SelectedIndex = e.Position;
+			Element.SelectedIndex = e.Position;
 
             UpdateTextColor();
             UpdateFontSize();
@@ -169,7 +169,7 @@ namespace ValtaNor.Xamarin.Droid
 		private void UpdateSpinnerSelection()
 		{
 			// Falls back to the first item when nothing is selected (-1) or Items is null.
-			Control.SetSelection((((Picker)Element).SelectedIndex == -1 || ((Picker)Element).Items == null) ? 0 : ((Picker)Element).SelectedIndex);
+			Control.SetSelection((Element.SelectedIndex == -1 || Element.Items == null) ? 0 : Element.SelectedIndex);
 		}
 
 		private void UpdateTextColor()
@@ -180,7 +180,7 @@ namespace ValtaNor.Xamarin.Droid
                 return;
             }
 
-			var textColorSelected = ((Picker)Element).TextColor.ToAndroid();
+			var textColorSelected = Element.TextColor.ToAndroid();
 			// The same colour is used for enabled and disabled states so a disabled picker keeps
 			// the chosen colour.
 			textView.SetTextColor(new Android.Content.Res.ColorStateList(
@@ -200,7 +200,7 @@ namespace ValtaNor.Xamarin.Droid
 
             // Forms FontSize is passed straight to TextView.TextSize, which Android treats as
             // scaled pixels.
-            textView.TextSize = (float)((Picker)Element).FontSize;
+            textView.TextSize = (float)Element.FontSize;
         }
     }
 }
