@@ -6,13 +6,12 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Button = Xamarin.Forms.Button;
 using View = Android.Views.View;
-using RendererButton = Xamarin.Forms.Platform.Android.ButtonRenderer;
 
 namespace ValtaNor.Xamarin.Droid
 {
 	/// <summary>   A button renderer applying minimum size, padding and caps. </summary>
-	/// <seealso cref="RendererButton"/>
-	public class TelralorButtonRenderer : RendererButton
+	/// <seealso cref="ButtonRenderer"/>
+	public class TelralorButtonRenderer : ButtonRenderer
 	{
 		/// <inheritdoc/>
 		public TelralorButtonRenderer(Context context) : base(context)
